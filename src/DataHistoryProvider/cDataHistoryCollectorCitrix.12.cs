@@ -1,0 +1,6 @@
+using SysaRo.DataSources;
+
+namespace LORDALIX.DataHistoryProvider {
+    public partial class cDataHistoryCollectorCitrix : cDataHistoryCollectorModule, ISearchResultRelationProvider {
+    }
+}

@@ -1,0 +1,14 @@
+namespace LORDALIX.Logging
+{
+    /// <summary>
+    /// Levels are ordered by severity from Debug up to Fatal.
+    /// </summary>
+    public enum LogLevels
+    {
+        Debug,
+        Info,
+        Warning,
+        Error,
+        Fatal
+    }
+}
