@@ -1,4 +1,3 @@
-using LORDALIX.Extensions;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Configuration;

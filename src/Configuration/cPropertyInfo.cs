@@ -83,7 +83,7 @@ namespace LORDALIX.Configuration
     /// IsSetByUser is recorded even when fieldInfo is neither a field nor a property and no value
     /// was written.
     /// </summary>
-    public void SetValue(Object value, bool IsSetByUser)
+    public void SetValue(Object value, bool IsSetByUser = false)
       {
       if ((fieldInfo) is FieldInfo Field)
         {

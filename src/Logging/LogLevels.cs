@@ -5,6 +5,7 @@ namespace LORDALIX.Logging
     /// </summary>
     public enum LogLevels
     {
+        None,
         Debug,
         Info,
         Warning,

@@ -1,5 +1,3 @@
-using LORDALIX.F4SD.SupportCaseProtocoll;
-using LORDALIX.F4SD.SupportCaseProtocoll.LogData;
 using System;
 
 namespace LORDALIX.Logging

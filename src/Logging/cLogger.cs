@@ -30,11 +30,9 @@ namespace LORDALIX.Logging
 
         public bool IsDebug => Manager.Level <= LogLevels.Debug;
 
-        [DllImport("kernel32.dll")]
-        private static extern uint GetCurrentThreadId();
+        private static uint GetCurrentThreadId() => (uint)Environment.CurrentManagedThreadId;
 
-        [DllImport("kernel32.dll")]
-        private static extern uint GetCurrentProcessId();
+        private static uint GetCurrentProcessId() => (uint)Environment.ProcessId;
 
         private static cLogEntry GetFirstEntry(LogLevels Level, string ThemeName, string Line)
         {
@@ -917,9 +915,9 @@ namespace LORDALIX.Logging
                 FileSystemAccessRule rule = new FileSystemAccessRule(SID, rights, iFlags, pFlags, AccessControlType.Allow);
 
 
-                DirectorySecurity dsecurity = Directory.GetAccessControl(Path);
+                DirectorySecurity dsecurity = new DirectoryInfo(Path).GetAccessControl();
                 dsecurity.AddAccessRule(rule);
-                Directory.SetAccessControl(Path, dsecurity);
+                new DirectoryInfo(Path).SetAccessControl(dsecurity);
             }
             catch
             {

@@ -1,4 +1,3 @@
-using LORDALIX.Extensions;
 using LORDALIX.Logging;
 using LORDALIX.Security;
 using System.Security.Cryptography;
