@@ -440,6 +440,9 @@ namespace LORDALIX.Configuration
                                                     List<string> strListVals = ConvertDictionaryToStringList(prop, val);
                                                     SaveToRegStringList(RegKey3, RegKey4, prop.Name, strListVals.ToArray());
                                                 }
+                                                // serialised values are stored in their string form, the readers take both forms
+                                                else if (prop.Attribute?.ValueType == true)
+                                                    SaveToRegString(RegKey3, RegKey4, prop.Name, ConvertValueToString(prop.TypeName, val));
                                                 else
                                                 {
                                                     switch (prop.TypeName)

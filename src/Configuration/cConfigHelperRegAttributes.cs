@@ -11,14 +11,19 @@ namespace LORDALIX.Configuration
     {
     public string RegName { get; private set; } = null;
     public bool ReadOnly { get; private set; } = false;
+    /// <summary>
+    /// false: the value is stored as a plain registry value, true: as its serialised string form.
+    /// </summary>
+    public bool ValueType { get; private set; } = false;
 
     /// <summary>
     /// A null RegName leaves choosing the registry name to the code that reads the attribute.
     /// </summary>
-    public RegConfigAttribute(string RegName = null, bool ReadOnly = false)
+    public RegConfigAttribute(string RegName = null, bool ReadOnly = false, bool _ValueType = false)
       {
       this.RegName = RegName;
       this.ReadOnly = ReadOnly;
+      this.ValueType = _ValueType;
       }
     }
 

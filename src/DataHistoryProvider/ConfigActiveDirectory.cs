@@ -25,6 +25,8 @@ namespace LORDALIX.DataHistoryProvider
         public cDataHistoryScanTiming ScanTiming { get; private set; } = null;
         public Dictionary<string, cDataHistoryAdDomain> Domains { get; private set; } = new Dictionary<string, cDataHistoryAdDomain>();
         public Dictionary<string, cDataHistoryAdScan> Scans { get; private set; } = new Dictionary<string, cDataHistoryAdScan>();
+        // the directory servers of all domains
+        public List<cDataHistoryAdServer> Hosts { get { var L = new List<cDataHistoryAdServer>(); foreach (var D in Domains.Values) L.AddRange(D.Servers); return L; } }
         /// <summary>
         /// Problems are reported through Parser and not thrown. An exception is only logged, which
         /// leaves IsValid false.

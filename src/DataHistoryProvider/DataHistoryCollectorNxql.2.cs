@@ -123,15 +123,15 @@ namespace LORDALIX.DataHistoryProvider
                         // The query is limited to the single device Nxt_Id and the time range From
                         // to To. It selects only the columns that passed validation.
                         string NXQL = cDataHistoryCollectorNxql.getNxqlStatement(
-                            NXQL: Template.Query,
-                            InfoClass: Table.ParentCluster.InformationClass,
-                            idValues: new List<object>(1) { Nxt_Id },
-                            idCols: new List<cDataHistoryConfigColumnBase>(1) { IdCol },
-                            limit: Template.Limit,
-                            fromTime: From,
-                            toTime: To,
-                            resultCols: Cols,
-                            subTable: SubTable.Name
+                            NxqlQuery: Template.Query,
+                            Class: Table.ParentCluster.InformationClass,
+                            KeyValues: new List<object>(1) { Nxt_Id },
+                            KeyColumns: new List<cDataHistoryConfigColumnBase>(1) { IdCol },
+                            Limit: Template.Limit,
+                            From: From,
+                            To: To,
+                            Columns: Cols,
+                            TableName: SubTable.Name
                             );
 
                         // The constructor registers itself with TableCollector, so the table knows
@@ -548,15 +548,15 @@ namespace LORDALIX.DataHistoryProvider
                                 // Without id values or id columns the query is not limited to a
                                 // device and covers all records in the time range.
                                 string NXQL = cDataHistoryCollectorNxql.getNxqlStatement(
-                                    NXQL: Template.Query,
-                                    InfoClass: Table.ParentCluster.InformationClass,
-                                    idValues: null,
-                                    idCols: null,
-                                    limit: Template.Limit,
-                                    fromTime: From,
-                                    toTime: To,
-                                    resultCols: Cols,
-                                    subTable: SubTable.Name
+                                    NxqlQuery: Template.Query,
+                                    Class: Table.ParentCluster.InformationClass,
+                                    KeyValues: null,
+                                    KeyColumns: null,
+                                    Limit: Template.Limit,
+                                    From: From,
+                                    To: To,
+                                    Columns: Cols,
+                                    TableName: SubTable.Name
                                 );
                                 cNxqlDataCollectorSubTable Collector = new cNxqlDataCollectorSubTable(NXQL, SubTable, TableCollector, Srv, requestInfo, LogDeep + 1);
                                 Orchestrator.AddJob(Srv.Name + "|" + SubTable.Name, Srv.Address,

@@ -34,6 +34,18 @@ namespace LORDALIX.DataHistoryProvider
         public bool WildcardFilterNot { get; private set; } = false;
 
         public cDataHistoryAdScan parentScan { get; private set; } = null;
+
+        // read by the LDAP scan (cDataHistoryCollectorActiveDirectory.DoAdScanAsync): taken from the domain, its first server and the path
+        public class cNodeDN { public string strDN; }
+        public cNodeDN NodeDN => new cNodeDN() { strDN = AdDomain == null ? null : (string.IsNullOrWhiteSpace(Path) ? "" : Path + ",") + "DC=" + AdDomain.FQDN.Replace(".", ",DC=") };
+        public string AdHost => (AdDomain?.Servers?.Count > 0) ? AdDomain.Servers[0].FQDN + (AdDomain.Servers[0].Port > 0 ? ":" + AdDomain.Servers[0].Port : "") : AdDomain?.FQDN;
+        public System.Net.NetworkCredential DomainNetworkCred => AdDomain?.Credential?.NwCredential;
+        public string strName => parentScan?.Name + "|" + AdDomain?.Name + "|" + Path;
+        public bool bUseGlobalCatalog => (AdDomain?.Servers?.Count > 0) && AdDomain.Servers[0].useSSL;
+        public bool bNoSubnodes { get; private set; } = false;
+        public bool bDoSinglePageDebugging { get; private set; } = false;
+        public bool bDoBailOutDebugging { get; private set; } = false;
+        public bool bDeleteOldComputerScanData { get; private set; } = false;
         /// <summary>
         /// Reads one &lt;AD-Scan-Node&gt; element. Any early return or exception leaves IsValid
         /// false, so the caller drops the entry.
@@ -173,6 +185,8 @@ namespace LORDALIX.DataHistoryProvider
         public string FQDN { get; private set; } = null;
         public cCredential Credential { get; private set; } = null;
         public List<cDataHistoryAdServer> Servers { get; private set; } = new List<cDataHistoryAdServer>();
+        // date of the domain's previous scan (LDAP scan: cleanup of old computer scan data)
+        public DateTime? LastDomainScanDateTime { get; set; } = null;
 
         /// <summary>
         /// The base constructor reads and checks the name. A domain that already failed there is
@@ -316,6 +330,7 @@ namespace LORDALIX.DataHistoryProvider
         public string FQDN { get; private set; }
         public int Port { get; private set; }
         public bool useSSL { get; private set; }
+        public string HostName => FQDN;
 
         internal cDataHistoryAdServer(System.Xml.XmlElement XNode, cXmlParser Parser)
         {

@@ -118,6 +118,7 @@ namespace LORDALIX.DataHistoryProvider
 		public string        SourceName  = null;
 		public readonly bool LateDelivery = false;
 		public string        SourceTable = null;
+		public string        TagName     = null;
 		public bool          IsWritable  { get; private set; } = false;
 		[JsonIgnore]
 		public readonly cDataHistoryConfigSubTable  ParentTable = null;
@@ -171,6 +172,7 @@ namespace LORDALIX.DataHistoryProvider
 
 				LateDelivery = cXmlParser.GetBoolFromXmlAttribute(XNode, "LateDelivery");
 				IsWritable = cXmlParser.GetBoolFromXmlAttribute(XNode, "IsWritable");
+				TagName = cXmlParser.GetStringFromXmlAttribute(XNode, "TagName", null);
 				// A null SQL type means the value type cannot be stored, and that is reported as
 				// fatal. An empty or null binary type only means there is no extra binary column.
 				SqlType = cDataHistoryConfigClusters.GetSqlDataTypeFromHistoryType(ValueType, Cardinal);
@@ -192,6 +194,14 @@ namespace LORDALIX.DataHistoryProvider
 			{
 				if (MB != null) cLogManager.LogMethodEnd(MB);
 			}
+		}
+
+		/// <summary>
+		/// A column of the details table Table, named as this column.
+		/// </summary>
+		public cF4SDHealthCardRawData.cHealthCardDetailsTableColumn Clone(cF4SDHealthCardRawData.cHealthCardDetailsTable Table)
+		{
+			return new cF4SDHealthCardRawData.cHealthCardDetailsTableColumn(Table, Name);
 		}
 
 		/// <summary>

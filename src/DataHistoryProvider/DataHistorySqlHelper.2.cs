@@ -13,7 +13,6 @@ using System.Runtime;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using LORDALIX.FASD.Resources;
 using LORDALIX.FASD.Base;
 using Newtonsoft.Json.Serialization;
 
@@ -63,7 +62,7 @@ namespace LORDALIX.DataHistoryProvider
         /// Does not throw; on failure the error is logged and IsOpen stays false, so callers must
         /// check IsOpen before use.
         /// </summary>
-        public cDbConnection(cDataHistoryConfigSqlConnection Connector, int? Timeout = null, bool MARS=false, bool WithoutDatabase=false, bool LogError = true)
+        public cDbConnection(cDataHistoryConfigSqlConnection Connector, int? Timeout = null, bool MARS=false, bool WithoutDatabase=false, bool LogError = true, bool allowTransactions = true)
         {
             bool Debug = cLogManager.DefaultLogger.IsDebug;
             MethodBase CM = null;

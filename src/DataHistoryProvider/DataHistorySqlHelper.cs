@@ -1,5 +1,4 @@
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.DMS;
 using LORDALIX.Logging;
 using LORDALIX.XML;
 using System;

@@ -14,10 +14,6 @@ using System.Threading.Tasks;
 using LORDALIX.Logging;
 using LORDALIX.DataHistoryProvider;
 using Newtonsoft.Json.Linq;
-using static LORDALIX_DataHistoryCollector_Module.DefaultStuff;
-using static SysaRo.DataSources.Ldap;
-using static LORDALIX.Logging.cF4sdJsonLogging;
-using static SysaRo.DataSources.DataProtection;
 using System.Text.RegularExpressions;
 
 namespace LORDALIX.DataHistoryProvider

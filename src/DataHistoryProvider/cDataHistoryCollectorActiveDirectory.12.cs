@@ -8,7 +8,6 @@ using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using LORDALIX.Logging;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.DataModel;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Linq;
@@ -18,17 +17,15 @@ using System.Net.Http.Headers;
 using System.DirectoryServices.AccountManagement;
 using System.Security.Principal;
 using LORDALIX.MsGraph;
-using LORDALIX.DataHistoryProvider.ExtensionMethods;
 
 namespace LORDALIX.DataHistoryProvider
 {
-  using Module;
-  using static SqlConstantsActiveDirecory;
+  using static Module;
 
   public partial class cDataHistoryCollectorActiveDirectory : cDataHistoryCollectorModule, SysaRo.DataSources.ISearchResultRelationProvider
   {
     #region IDataHistoryCollector
-    public async Task<bool> DoScanAsync( bool Always, bool Rescan, cF4sdWebRequestInfo requestInfo = null, int LogDeep = 0, CancellationToken Token = default( CancellationToken ) )
+    public override async Task<bool> DoScanAsync( bool Always, bool Rescan, cF4sdWebRequestInfo requestInfo = null, int LogDeep = 0, CancellationToken Token = default( CancellationToken ), bool EnhancedDebug = false )
     {
       MethodBase mb = null;
       if ( cLogManager.DefaultLogger.IsDebug ) { mb = MethodInfo.GetCurrentMethod(); cLogManager.LogMethodBegin( mb ); }

@@ -1,6 +1,4 @@
-using LORDALIX.F4SD.FasdCockpit;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Extensions;
 using LORDALIX.Logging;
 using SysaRo.DataSources;
 using Newtonsoft.Json.Linq;
@@ -311,7 +309,7 @@ namespace LORDALIX.DataHistoryProvider
                 {
                     if (AdConfig.Domains == null) return $"Could not scan domain 'unknown': No domains defined!";
                     if (AdConfig.Domains.Count == 0) return $"Could not scan domain 'unknown': No domains defined!";
-                    NodeDN = "DC=" + string.Join(",DC=", System.Linq.Enumerable.Reverse(AdConfig.Domains[0].FQDN.Split('.')));
+                    NodeDN = "DC=" + string.Join(",DC=", System.Linq.Enumerable.Reverse(AdConfig.Domains.Values.First().FQDN.Split('.')));
                 }
 
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Info, $"scanning AD at '{NodeDN}'");
@@ -321,7 +319,7 @@ namespace LORDALIX.DataHistoryProvider
 
                 LdapDirectoryIdentifier ldapDI = new LdapDirectoryIdentifier(Node.AdHost);
 
-                LC = new LdapConnection(ldapDI, Node.DomainNetworkCred, System.DirectoryServices.Protocols.AuthType.Negotiate);
+                LC = new LdapConnection(ldapDI, Node.DomainNetworkCred, OperatingSystem.IsWindows() ? System.DirectoryServices.Protocols.AuthType.Negotiate : System.DirectoryServices.Protocols.AuthType.Basic);
 
                 LC.SessionOptions.HostName = Node.AdHost;
                 LC.Credential = Node.DomainNetworkCred;
@@ -331,7 +329,6 @@ namespace LORDALIX.DataHistoryProvider
                 // SSL is tied to the global-catalog setting. When it is off, the connection runs
                 // without SSL.
                 LC.SessionOptions.SecureSocketLayer = Node.bUseGlobalCatalog;
-                if (!string.IsNullOrWhiteSpace(Node.ApplicationNameSO)) LC.SessionOptions.ApplicationName = Node.ApplicationNameSO;
 
                 LC.Bind(Node.DomainNetworkCred);
 
@@ -363,11 +360,11 @@ namespace LORDALIX.DataHistoryProvider
                     if (requestInfo != null) requestInfo.AssignSupportCaseLogger(OurSCL);
                     // AdConfig.Hosts must hold at least one entry here and two lines below, or an
                     // IndexOutOfRange exception ends the scan.
-                    OurSCL.SupportCaseLog_AddInfo(SupportCaseLogEntryTopic.ConnectorProcessing, string.Format("Creating administrative directory scan task for directory service at '{0}:{1}' scanning objects with LDAP distinguished name '{2}'", AdConfig.Hosts[0].HostName, LdapConnection.DEFAULT_GLOBAL_CATALOG_SSL_PORT, NodeDN));
+                    OurSCL.SupportCaseLog_AddInfo(SupportCaseLogEntryTopic.ConnectorProcessing, string.Format("Creating administrative directory scan task for directory service at '{0}:{1}' scanning objects with LDAP distinguished name '{2}'", AdConfig.Hosts[0].HostName, AdConfig.Hosts[0].Port, NodeDN));
                 }
 
                 oLastHostName = AdConfig.Hosts[0].HostName;
-                oLastPortNumber = LdapConnection.DEFAULT_GLOBAL_CATALOG_SSL_PORT;
+                oLastPortNumber = AdConfig.Hosts[0].Port;
 
                 foreach (string OneNode in SubNodes)
                 {
@@ -432,7 +429,7 @@ namespace LORDALIX.DataHistoryProvider
 
                         PageCount++;
 
-                        SearchResponse SPR = (SearchResponse) await LC.SendRequestAsync(SR);
+                        SearchResponse SPR = (SearchResponse) await Task.Factory.FromAsync(LC.BeginSendRequest, LC.EndSendRequest, SR, PartialResultProcessing.NoPartialResultSupport, null);
                         PageResultResponseControl PRRCRes = (PageResultResponseControl)SPR.Controls[0];
 
                         foreach (SearchResultEntry oEntry in SPR.Entries)

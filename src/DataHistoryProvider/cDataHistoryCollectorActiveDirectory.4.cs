@@ -1,6 +1,5 @@
 using LORDALIX.Logging;
 using LORDALIX.MsGraph;
-using LORDALIX.Matrix42.DataSource.Ldap;
 using Ldap = System.DirectoryServices.Protocols;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using SysaRo.Helper;
 using System.Security.Cryptography;
 using SysaRo.DataSources;
 
@@ -26,7 +24,6 @@ namespace LORDALIX.DataHistoryProvider
         /// Lists only directory devices synced from on-premises; {0} is the page size and must
         /// agree with the page-end check in the scan loop.
         /// </summary>
-        public const String constMsGraphDeviceList = "devices/?$top={0}&$select=id,deviceId,displayName,onPremisesSyncEnabled,onPremisesSecurityIdentifier&$filter=onPremisesSyncEnabled eq true";
 
         /// <summary>
         /// Stores the cloud object id and device id of every synced device against the computer

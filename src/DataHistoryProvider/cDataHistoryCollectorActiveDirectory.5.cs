@@ -12,14 +12,12 @@ using System.Threading;
 using System.Data.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Web.Security;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using LORDALIX.Logging;
 using LORDALIX.MsGraph;
 using SysaRo;
 using LORDALIX.FASD.Base;
-using SysaRo.Db;
 
 namespace LORDALIX.DataHistoryProvider
 {

@@ -18,29 +18,13 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using LORDALIX.DataHistoryProvider;
-using LORDALIX.FASD.Base.Converters;
 using System.Reflection;
-using static LORDALIX.FASD.Base.cProtocolComparer;
-using LORDALIX.F4SD.DisplayFormatting;
 
 // Define aliases to resolve ambiguity
-using cADProperty = SysaRo.DataSources.cADProperty;
-using cADEntry = SysaRo.DataSources.cADEntry;
-using cADSearchResult = SysaRo.DataSources.cADSearchResult;
-using cADGroup = SysaRo.DataSources.cADGroup;
-using cADObject = SysaRo.DataSources.cADObject;
-using cADComputer = SysaRo.DataSources.cADComputer;
-using cADUser = SysaRo.DataSources.cADUser;
-using cActiveDirectoryBase = SysaRo.DataSources.cActiveDirectoryBase;
-using cADSearchResultRelation = SysaRo.DataSources.cADSearchResultRelation;
-using cADSearchResults = SysaRo.DataSources.cADSearchResults;
-using LORDALIX.DataHistoryProvider.DataSources;
 using System.Threading.Channels;
 
-using LORDALIX.ADAL;
 using LORDALIX.MsGraph;
 using LORDALIX.Logging;
-using LORDALIX.FASD.Base.ManagementPackConnector;
 using System.Security.Cryptography.X509Certificates;
 
 namespace LORDALIX.DataHistoryProvider

@@ -5,17 +5,14 @@ using System.Reflection;
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
 using LORDALIX.MsGraph;
-using Microsoft.Graph;
 using System;
 using System.DirectoryServices.Protocols;
 using System.Net.Http;
 
 using SysaRo.DataSources;
-using LORDALIX.DataHistoryProvider.AdConnector;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
-using SysaRo.Models;
 using System.Linq;
 using SysaRo;
 

@@ -2,7 +2,6 @@ using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
 using LORDALIX.MsGraph;
 using SysaRo.DataSources;
-using LORDALIXIdentectRestService.Filter;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -15,7 +14,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DisplayFormatting;
 
 namespace LORDALIX.DataHistoryProvider
 {
@@ -283,7 +281,7 @@ namespace LORDALIX.DataHistoryProvider
                 { "lifetimeInMinutes", IntuneConfig?.TAPLifeTimeInMinutes ?? 60 },
             };
 
-            cMsGraphResultBase Result = await MsGraph.RequestAsync(strUrl, false, HTTP.eHttpMethod.post, body: body);
+            cMsGraphResultBase Result = await MsGraph.RequestAsync(strUrl, false, HTTP.eHttpMethod.post, JsonData: body);
 
             if (Result != null)
             {

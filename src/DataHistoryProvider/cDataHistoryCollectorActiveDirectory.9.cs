@@ -1,11 +1,7 @@
-using LORDALIX.DataHistoryProvider.Microsoft;
-using LORDALIX.F4SD.Base;
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
-using LORDALIX.Threading;
 using LORDALIX.XML;
 using SysaRo.DataSources;
-using LORDALIX_FASD_Base;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;

@@ -1,13 +1,9 @@
 #define SQL_LogSql
 
-using LORDALIX.AS_IIS;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Base.MsGraphBasic;
 using LORDALIX.Logging;
 using LORDALIX.MsGraph;
 using SysaRo.DataSources;
-using Microsoft.Web.Administration;
-using MSGraphBasicUserData;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
@@ -22,7 +18,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using MsGraphTest;
 
 namespace LORDALIX.DataHistoryProvider
 {

@@ -1,7 +1,6 @@
 using LORDALIX.FASD.Base;
 using LORDALIX.FASD.Communication.Agent;
 using LORDALIX.Logging;
-using Microsoft.Web.Administration;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

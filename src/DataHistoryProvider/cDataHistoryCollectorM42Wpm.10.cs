@@ -11,7 +11,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using Newtonsoft.Json;
-using LORDALIX.FASD.Base.Localization;
 using LORDALIX.Matrix42.WebClient;
 using LORDALIX.Logging;
 using System.Runtime.CompilerServices;
@@ -448,7 +447,7 @@ namespace LORDALIX.DataHistoryProvider {
         public async Task<cF4sdStagedSearchResultRelations> GetRelationsAsync(IEnumerable<cF4sdConnectorIds> ids, enumFasdInformationClass informationClass, int age, CancellationToken token = default) {
             try {
                 // Any exception is logged and yields null instead of an empty relation set.
-                List<cF4sdApiSearchResultRelation> relations = await getTicketUsage(ids, token);
+                List<cF4sdApiSearchResultRelation> relations = await getTicketUsage(ids, token, null, 0);
 
                 return new cF4sdStagedSearchResultRelations() {
                     Relations = relations
@@ -511,6 +510,8 @@ namespace LORDALIX.DataHistoryProvider {
 			public bool? Enabled { get; set; }
 			public DateTime? ValidUntil { get; set; }
 			public string UserId { get; set; }
+			public string accessToken { get; set; }
+			public int expiresIn { get; set; }
 		}
 		private partial class cApiTokenRequestModelBase {
 			public string Name { get; set; }

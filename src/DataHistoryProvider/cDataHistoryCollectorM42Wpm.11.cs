@@ -1,7 +1,6 @@
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42.WebClient;
-using LORDALIX.Matrix42.WebManagementRemoteService;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

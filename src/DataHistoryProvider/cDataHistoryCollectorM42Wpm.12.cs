@@ -1,7 +1,6 @@
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42;
-using LORDALIX.Matrix42.Api;
 using LORDALIX.Matrix42.WebClient;
 using Newtonsoft.Json;
 using System;
@@ -222,7 +221,7 @@ namespace LORDALIX.DataHistoryProvider
 		/// Any one of the three extra values is enough; only when none applies and the id is not
 		/// empty is the ticket looked up by id.
 		/// </summary>
-		private async Task<bool> IsTicketActivityAsync(cApiM42Ticket ticketInfo, Guid ticketId, cF4sdWebRequestInfo requestInfo, int logDeep, CancellationToken token)
+		private async Task<bool> ResolveIsTicketAsync(cApiM42Ticket ticketInfo, Guid ticketId, cF4sdWebRequestInfo requestInfo, int logDeep, CancellationToken token)
 		{
 			if (ticketInfo != null && ticketInfo.AdditionalValues != null)
 			{

@@ -1,7 +1,6 @@
 using LORDALIX.Logging;
 using System;
 using Newtonsoft.Json;
-using LORDALIX.M42;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;

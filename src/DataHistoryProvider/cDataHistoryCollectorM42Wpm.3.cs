@@ -1,9 +1,7 @@
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Helpers;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42.WebClient;
 using SysaRo.DataSources;
-using SysaRo.Db;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -11,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO.Compression;
-using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -447,7 +444,7 @@ namespace LORDALIX.DataHistoryProvider
             {
                 // Requests the Name column of every role related to the user through MemberOf. A
                 // page size of 0 is sent as part of the query.
-                cM42DataQueryRelationInfo2 _QueryRelationInfo = new cM42DataQueryRelationInfo2()
+                cM42DataQueryRelationInfo _QueryRelationInfo = new cM42DataQueryRelationInfo()
                 {
                     EntityClassName = "SPSUserClassBase",
                     EntityTypeName = "SPSSecurityTypeRole",

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace LORDALIX.DataHistoryProvider
 {
-    public class cDataHistoryCollectorM42Wpm : cDataHistoryCollectorModule, SysaRo.DataSources.ISearchResultRelationProvider
+    public partial class cDataHistoryCollectorM42Wpm : cDataHistoryCollectorModule, SysaRo.DataSources.ISearchResultRelationProvider
     {
         /// <summary>
         /// Opens a help desk ticket for the reporting user and returns the new ticket ID as a

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using LORDALIX.DataHistoryModuleProvider;
 using LORDALIX.DataHistoryProvider;
-using LORDALIX.F4SD.SupportCaseProtocoll.Models;
+using LORDALIX.FASD.Base;
 using SysaRo;
 using SysaRo.DataSources;
-using SysaRo.DataSources.BaseData;
-using SysaRo.DataSources.SearchResult;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -14,10 +14,8 @@ using Newtonsoft.Json.Linq;
 
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
-using LORDALIX.F4SD.SupportCaseProtocoll.Models;
 
 using LORDALIX.Matrix42.WebClient;
-using LORDALIX.Matrix42.WebServices.InstanceService;
 
 namespace LORDALIX.DataHistoryProvider
 {

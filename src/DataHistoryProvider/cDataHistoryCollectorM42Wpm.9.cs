@@ -11,11 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using LORDALIX.Matrix42.WebClient;
 using LORDALIX.Logging;
-using LORDALIX.JWT;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.DBCommon;
-using LORDALIX.F4SD.DisplayFormatting;
-using SysaRo.Auth;
 using SysaRo.DataSources;
 
 namespace LORDALIX.DataHistoryProvider
@@ -126,7 +122,7 @@ namespace LORDALIX.DataHistoryProvider
                 // A single row with a single column is enough to decide the type. The id is put
                 // into the filter text by string formatting. A Guid formats only as hex digits and
                 // hyphens, so it cannot break out of the quotes.
-                var fragments = await GetFragmentListAsync(new cDataFragmentsParams
+                dynamic fragments = await GetFragmentListAsync(new cDataFragmentsParams
                 {
                     Columns = "TypeID",
                     Ddname = "SPSCommonClassBase",

@@ -1,6 +1,5 @@
 using LORDALIX.Matrix42.WebClient;
 using LORDALIX.Logging;
-using LORDALIX.DataHistoryProvider.DataSources;
 using SysaRo.DataSources;
 using LORDALIX.FASD.Base;
 using System;
@@ -13,11 +12,8 @@ using System.Reflection;
 using System.Text;
 using System.Security.Principal;
 using Newtonsoft.Json;
-using LORDALIX.DataHistoryProvider.QuerySupport;
 using System.Web;
 using System.Diagnostics;
-using LORDALIX.FASD.Base.ServerInteractionObjects;
-using static LORDALIX.DataHistoryProvider.cDataHistoryCollectorModuleBase;
 using Newtonsoft.Json.Linq;
 
 namespace LORDALIX.DataHistoryProvider

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using LORDALIX.FASD.Base;
-using LORDALIX.DataHistoryProvider.DBCore;
 using System.Reflection;
 
 namespace LORDALIX.DataHistoryProvider
@@ -355,7 +354,7 @@ namespace LORDALIX.DataHistoryProvider
 							return _retVal;
 						}
 
-						using (var Reader = await DataHistorySqlHelper.GetTableResultAsync(Conn, Query, Params))
+						using (var Reader = await DataHistorySqlHelper.GetTableResultAsync(Conn, Query, Params, CancellationToken.None))
 						{
 							if (Reader == null) return _retVal;
 
@@ -404,7 +403,7 @@ namespace LORDALIX.DataHistoryProvider
 						return _retVal;
 					}
 
-					using (var Reader = await DataHistorySqlHelper.GetTableResultAsync(Conn, Query, Params))
+					using (var Reader = await DataHistorySqlHelper.GetTableResultAsync(Conn, Query, Params, CancellationToken.None))
 					{
 						if (Reader == null) return _retVal;
 

@@ -1,7 +1,6 @@
 using LORDALIX.Configuration;
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
-using LORDALIX.Trace;
 using LORDALIX.XML;
 using Newtonsoft.Json;
 using System;

@@ -1,6 +1,5 @@
 using LORDALIX.DataHistoryProvider.Base.Modules.Citrix;
 using LORDALIX.Logging;
-using LORDALIX.Trace;
 using LORDALIX.XML;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.XPath;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.DataSource;
 using LORDALIX.Logging;
 using LORDALIX.MultiLanguage;
 using LORDALIX.Security;
@@ -69,6 +68,17 @@ namespace LORDALIX.DataHistoryProvider
         /// days30.
         /// </summary>
         public cDataHistoryConfigM42Wpm.enumApiTokenLifetime ApiLifetime { get; private set; } = cDataHistoryConfigM42Wpm.enumApiTokenLifetime.never;
+
+        /// <summary>
+        /// Lifetime in days of the API tokens created for a user; uint.MaxValue stands for a
+        /// token that does not expire.
+        /// </summary>
+        public uint ApiTokenExpiryDays => ApiLifetime == enumApiTokenLifetime.never ? uint.MaxValue : (uint)ApiLifetime;
+
+        /// <summary>
+        /// A user's API token is only created when the user holds the web api logon permission.
+        /// </summary>
+        public bool CheckHasApiPermission { get; private set; } = false;
 
         [Obsolete("This property is no longer used and will be removed in future versions.")]
         public enumShowDocumentCaseDialog ShowDocumentCaseDialog
@@ -202,6 +212,8 @@ namespace LORDALIX.DataHistoryProvider
                                 ApiLifetime = cDataHistoryConfigM42Wpm.enumApiTokenLifetime.days30;
                                 break;
                         }
+
+                        CheckHasApiPermission = cXmlParser.GetBoolFromXmlAttribute(xM42, "CheckHasApiPermission");
 
                         // Runs before IsValid is set. Its own errors are caught inside it, so they
                         // never make the connection invalid.

@@ -20,6 +20,7 @@ namespace LORDALIX.DataHistoryProvider
 
         public bool IsValid { get; protected set; } = false;
         public string Name { get; protected set; } = null;
+        public int ID => Data.GetTableId(Name);
         public string SourceName { get; protected set; } = null;
         public string Description { get; protected set; } = null;
         public bool LateDelivery { get; set; } = false;
@@ -29,6 +30,10 @@ namespace LORDALIX.DataHistoryProvider
         public bool IsBuildInTable { get; private set; } = false;
         public eDataHistoryTableCached Cached { get; set; } = eDataHistoryTableCached.Default;
         public bool IsVirtual { get; set; } = false;
+        public string VisualisationType { get; private set; } = null;
+        public int MaxRows { get; private set; } = 0;
+        public enumFasdInformationClass InformationClass => ParentCluster?.InformationClass ?? enumFasdInformationClass.Unknown;
+        public enumDataHistoryOrigin Origin => ParentCluster?.Origin ?? enumDataHistoryOrigin.Unknown;
 
         [JsonIgnore]
         public cDataHistoryConfigCluster ParentCluster { get; private set; } = null;
@@ -208,6 +213,8 @@ namespace LORDALIX.DataHistoryProvider
                 this.Description = XNode.GetStringFromXmlAttribute("Description");
 
                 this.LateDelivery = XNode.GetBoolFromXmlAttribute("LateDelivery");
+                this.VisualisationType = XNode.GetStringFromXmlAttribute("VisualisationType");
+                this.MaxRows = cXmlParser.GetIntegerFromXmlAttribute(XNode, "MaxRows", 0);
 
                 // Only the first AutoCreate-Historic-Table child is read. An empty name means no
                 // history table is derived.

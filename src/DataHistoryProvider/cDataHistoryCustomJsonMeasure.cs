@@ -1,4 +1,3 @@
-using LORDALIX.Json;
 using Newtonsoft.Json;
 using System.Web;
 

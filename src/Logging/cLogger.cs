@@ -170,6 +170,21 @@ namespace LORDALIX.Logging
             catch { }
         }
 
+        /// <summary>
+        /// Writes the entry whatever level the manager is set to, e.g. for logon failures that
+        /// have to be traced without switching on debug logging.
+        /// </summary>
+        public void LogExplicit(string Message, LogLevels Level = LogLevels.Info)
+        {
+            try
+            {
+                cLogEntry l = GetFirstEntry(Level, ThemeName, Message);
+                l.IsBlockEnd = true;
+                Manager.privLogSingleLine(l);
+            }
+            catch { }
+        }
+
         public void LogList(LogLevels Level, System.Collections.Generic.List<string> SL)
         {
             try
@@ -1138,6 +1153,18 @@ namespace LORDALIX.Logging
         }
     }
 
+    /// <summary>
+    /// One started performance measurement, as LogPerformanceStart hands it back.
+    /// </summary>
+    public class cF4sdPerformanceCounter
+    {
+        public int Deep;
+        public string Name;
+        public string CaseName;
+        public DateTime CaseStart;
+        public DateTime StartTime = DateTime.UtcNow;
+    }
+
     public static class cPerformanceLogger
     {
         public static cLogManager Manager;
@@ -1180,6 +1207,22 @@ namespace LORDALIX.Logging
             string LogEntry = string.Format("Start {0}'{1}-{2}' for '{3}'", sp, CaseName, CaseStart.ToString("yyy-MM-dd-HH-mm-ss"), Name);
 
             Instance.LogEntry(LogLevels.Debug, LogEntry);
+        }
+
+        /// <summary>
+        /// Form for a request that may be missing (CaseStart null: now) with an optional info text; the returned
+        /// counter holds what the matching end entry needs.
+        /// </summary>
+        public static cF4sdPerformanceCounter LogPerformanceStart(int Deep, MethodBase mb, string CaseName, DateTime? CaseStart, string Info = null)
+        {
+            var Counter = new cF4sdPerformanceCounter() { Deep = Deep, Name = cLogger.GetMethodInfo(mb) + (Info == null ? "" : " " + Info), CaseName = CaseName, CaseStart = CaseStart ?? DateTime.UtcNow };
+            LogPerformanceStart(Deep, Counter.Name, CaseName, Counter.CaseStart);
+            return Counter;
+        }
+
+        public static void LogPerformanceEnd(int Deep, MethodBase mb, string CaseName, DateTime? CaseStart, DateTime StartTime, string Result = null, int ErrorCode = 0)
+        {
+            LogPerformanceEnd(Deep, mb, CaseName, CaseStart ?? StartTime, StartTime, Result, ErrorCode);
         }
 
         public static void LogPerformanceEnd(int Deep, MethodBase mb, string CaseName, DateTime CaseStart, DateTime StartTime, string Result = null, int ErrorCode = 0)

@@ -31,7 +31,7 @@ namespace LORDALIX.MsGraph
         #endregion
 
         #region Constructor
-        public cMsGraphBase() : base("Entra ID tenant", "https://login.microsoftonline.com/{Tenant}/oauth2/v2.0/token", "MS Graph")
+        public cMsGraphBase() : base("Entra ID tenant", GetUrl("https://login.microsoftonline.com/{Tenant}/oauth2/v2.0/token"), "MS Graph")
         {
             // Forbidden responses count as retryable here: up to 2 retries, 100 apart, in the
             // units the base class uses for autoRetryDelay.
@@ -40,6 +40,16 @@ namespace LORDALIX.MsGraph
             autoRetryDelay = 100;
         }
         #endregion
+
+        /// <summary>
+        /// The environment variable LORDALIX_MSGRAPH_URL (e.g. http://127.0.0.1:8080) points the logon and Graph hosts at another server.
+        /// </summary>
+        private static string GetUrl(string Url)
+        {
+            string BaseUrl = Environment.GetEnvironmentVariable("LORDALIX_MSGRAPH_URL");
+            if (string.IsNullOrEmpty(BaseUrl)) return Url;
+            return Url.Replace("https://login.microsoftonline.com", BaseUrl).Replace("https://graph.microsoft.com", BaseUrl);
+        }
 
         override private protected List<KeyValuePair<string, string>> GetLogonParams(cOAuthLogonInfo LogonInfo)
         {
@@ -86,7 +96,7 @@ namespace LORDALIX.MsGraph
                 string strVersion = "v1.0";
                 if (UseBeta)
                     strVersion = "beta";
-                string strUrl = constMsGraphUrl.Replace("{Version}", strVersion);
+                string strUrl = GetUrl(constMsGraphUrl).Replace("{Version}", strVersion);
                 strUrl = strUrl.Replace("{Request}", Request);
                 List<KeyValuePair<string, string>> customHeaders = null;
 
@@ -126,7 +136,7 @@ namespace LORDALIX.MsGraph
                 string strVersion = "v1.0";
                 if (UseBeta)
                     strVersion = "beta";
-                string strUrl = constMsGraphUrl.Replace("{Version}", strVersion);
+                string strUrl = GetUrl(constMsGraphUrl).Replace("{Version}", strVersion);
                 strUrl = strUrl.Replace("{Request}", Request);
 
                 List<KeyValuePair<string, string>> customHeaders = null;

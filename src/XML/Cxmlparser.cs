@@ -366,9 +366,8 @@ namespace LORDALIX.XML
 
         public bool IsValid
         {
-            // This reports true once the flag has been set, and also whenever at least one message
-            // has been recorded.
-            get { return _isValid || LogMessages.Count > 0; }
+            // This reports true once the flag has been set, i.e. the document was read and validated.
+            get { return _isValid; }
             set { _isValid = value; }
         }
 

@@ -368,6 +368,51 @@ namespace LORDALIX.FASD.Base
             public string Name { get; set; }
             public List<string> Columns { get; set; }
             public Dictionary<int, List<object[]>> Values { get; set; }
+            public bool IsStatic { get; set; }
+            public eDataHistoryTableType TableType { get; set; } = eDataHistoryTableType.Unknown;
+            public enumFasdInformationClass InformationClass { get; set; } = enumFasdInformationClass.Unknown;
+            public enumDataHistoryOrigin Origin { get; set; } = enumDataHistoryOrigin.Unknown;
+            public string VisualisationType { get; set; } = null;
+            public int MaxRows { get; set; } = 0;
+            public string SortColumn { get; set; } = null;
+            public bool SortDescending { get; set; } = false;
+        }
+
+        /// <summary>
+        /// A column of a details table that is filled value by value (session based tables): it
+        /// enters its name in the table's Columns, and the n-th value added goes into the n-th row
+        /// of Values[0] at the column's position.
+        /// </summary>
+        public class cHealthCardDetailsTableColumn
+        {
+            [JsonIgnore] public readonly cHealthCardDetailsTable Table;
+            public readonly string ColumnName;
+            public readonly cValues Values;
+
+            public cHealthCardDetailsTableColumn(cHealthCardDetailsTable table, string columnName)
+            {
+                Table = table;
+                ColumnName = columnName;
+                (table.Columns ??= new List<string>()).Add(columnName);
+                Values = new cValues(this);
+            }
+
+            public class cValues
+            {
+                private readonly cHealthCardDetailsTableColumn Column;
+                public int Count { get; private set; } = 0;
+
+                internal cValues(cHealthCardDetailsTableColumn column) { Column = column; }
+
+                public void Add(object Value)
+                {
+                    var table = Column.Table;
+                    table.Values ??= new Dictionary<int, List<object[]>>();
+                    if (!table.Values.TryGetValue(0, out var rows)) table.Values[0] = rows = new List<object[]>();
+                    if (rows.Count <= Count) rows.Add(new object[table.Columns.Count]);
+                    rows[Count++][table.Columns.IndexOf(Column.ColumnName)] = Value;
+                }
+            }
         }
 
         /// <summary>
@@ -679,5 +724,13 @@ namespace LORDALIX.FASD.Base
         public string Secret { get; set; }
         public string IdRemote { get; set; }
         public bool AutoCreatePermanent { get; set; } = false;     
+
+        public enum enumSecretType
+        {
+            Plain = 0,
+            Hashed = 1
+        }
+
+        public enumSecretType SecretType { get; set; } = enumSecretType.Plain;
     }
 }

@@ -1,4 +1,3 @@
-using LORDALIX.F4SD.DisplayFormatting;
 using LORDALIX.Logging;
 using LORDALIX.MultiLanguage;
 using LORDALIX.XML;

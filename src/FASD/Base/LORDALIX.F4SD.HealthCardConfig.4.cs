@@ -11,7 +11,6 @@ using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using LORDALIX.MultiLanguage;
 using LORDALIX.XML;
-using LORDALIX.F4SD.DisplayFormatting;
 
 
 namespace LORDALIX.FASD.Base
@@ -663,7 +662,7 @@ namespace LORDALIX.FASD.Base
                             }
                             else
                             {
-                                var dayCount = hours / 24;
+                                var dayCount = (int)(hours / 24);
                                 var remHours = hours % 24;
                                 if (remHours == 0)
                                 {

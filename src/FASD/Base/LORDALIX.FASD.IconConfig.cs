@@ -3,7 +3,6 @@ using LORDALIX.MultiLanguage;
 using LORDALIX.XML;
 using MaterialIcons;
 using Microsoft.Win32;
-using Microsoft.Web.Administration;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Web.UI.WebControls.WebParts;
 using System.Xml;
 
 namespace LORDALIX.FASD.Base

@@ -9,7 +9,6 @@ using System.Xml;
 using Newtonsoft.Json;
 
 using LORDALIX.MultiLanguage;
-using LORDALIX.F4SD.DisplayFormatting;
 
 namespace LORDALIX.FASD.Base
 {

@@ -59,7 +59,8 @@ namespace LORDALIX.FASD.Base
         Events,
         HistoryEvents,
         Selection,
-        StaticDetails
+        StaticDetails,
+        SessionBased
     }
 
     /// <summary>

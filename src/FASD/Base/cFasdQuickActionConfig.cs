@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using LORDALIX.Logging;
 using LORDALIX.XML;
-using LORDALIX.XML.Xpath;
 using System.Reflection;
 
 namespace LORDALIX.FASD.Base

@@ -1,7 +1,6 @@
 using LORDALIX.Logging;
 using LORDALIX.MultiLanguage;
 using LORDALIX.XML;
-using LORDALIX.F4SD.DisplayFormatting;
 using System;
 using System.Collections.Generic;
 using System.Linq;

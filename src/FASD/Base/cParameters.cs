@@ -1,4 +1,3 @@
-using LORDALIX.F4SD.SupportCaseProtocoll.Models;
 using System;
 using System.Collections.Generic;
 

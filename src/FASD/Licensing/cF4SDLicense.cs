@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Text;
 
-using LORDALIX.Licensing;
 using LORDALIX.Logging;
 
 namespace LORDALIX.FASD.Licensing
@@ -71,6 +70,7 @@ namespace LORDALIX.FASD.Licensing
             {
                 IsIntrinsic = true
             };
+            Instance.CreateIntrinsicModules();
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace LORDALIX.FASD.Licensing
         {
             // Looks first for a License folder beside the install folder, then one inside it; a
             // null result makes File.Exists false.
-            string LicenseFile = cF4SDLicense.GetProgramFolderLocation(Assembly.GetCallingAssembly(), @"..\License", "F4SD_License.xml");
+            string LicenseFile = cF4SDLicense.GetProgramFolderLocation(Assembly.GetCallingAssembly(), Path.Combine("..", "License"), "F4SD_License.xml");
             if (!File.Exists(LicenseFile))
                 LicenseFile = cF4SDLicense.GetProgramFolderLocation(Assembly.GetCallingAssembly(), @"License", "F4SD_License.xml");
             if (File.Exists(LicenseFile))

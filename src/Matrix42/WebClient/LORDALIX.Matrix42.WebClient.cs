@@ -754,7 +754,7 @@ namespace LORDALIX.Matrix42.WebClient
 
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -816,7 +816,7 @@ namespace LORDALIX.Matrix42.WebClient
                 Logger.LogException(LogLevels.Error, E);
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -858,7 +858,7 @@ namespace LORDALIX.Matrix42.WebClient
 
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -899,7 +899,7 @@ namespace LORDALIX.Matrix42.WebClient
 
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -945,7 +945,7 @@ namespace LORDALIX.Matrix42.WebClient
                 Logger.LogException(LogLevels.Error, E);
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -1112,7 +1112,7 @@ namespace LORDALIX.Matrix42.WebClient
         public static void IgnoreHttpsCertificateErrors()
         {
             ServicePointManager.ServerCertificateValidationCallback += CustomCertificateValidation;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         public static bool CustomCertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
@@ -1122,16 +1122,17 @@ namespace LORDALIX.Matrix42.WebClient
 
         public async Task<eReason> CheckOnline()
         {
-            Int32 Port = UseSSL ? 443 : 80;
+            Uri ServerUri = new Uri((UseSSL ? "https://" : "http://") + Server);
+            Int32 Port = ServerUri.Port;
             try
             {
-                IPAddress[] ipAddresses = Dns.GetHostAddresses(Server);
+                IPAddress[] ipAddresses = Dns.GetHostAddresses(ServerUri.Host);
                 var ipAddress = ipAddresses.FirstOrDefault()?.ToString() ?? "unbekannt";
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Trying to connect to {Server} ({ipAddress}) on port {Port}.");
                 using (TcpClient Tcp = new TcpClient(AddressFamily.InterNetworkV6))
                 {
                     Tcp.Client.DualMode = true;
-                    await Tcp.ConnectAsync(Server, Port);
+                    await Tcp.ConnectAsync(ServerUri.Host, Port);
                     if (Tcp.Connected)
                     {
                         Tcp.Close();
@@ -1227,7 +1228,7 @@ namespace LORDALIX.Matrix42.WebClient
 
                 Report?.Invoke(strUrl2, 408, "Timeout", ReportTag);
             }
-            catch (HttpException E)
+            catch (HttpRequestException E)
             {
                 Int32 ec = E.GetHttpCode();
                 String em = E.GetHtmlErrorMessage();
@@ -1434,6 +1435,95 @@ namespace LORDALIX.Matrix42.WebClient
 
             return false;
         }
+        /// <summary>
+        /// The HttpClient that carries the bearer token of the last logon (LogonWinAsync, LogonWithApiKeyAsync or Open with a bearer token)
+        /// </summary>
+        public HttpClient BearerClient => Http;
+
+        /// <summary>
+        /// Windows logon for the M42 account with the login name UserLogon: the server's Windows logon hands a bearer token
+        /// back in its redirect URL, which this client then uses (BearerToken, BearerLifeTime, BearerClient).
+        /// </summary>
+        /// <returns>ok, neverLogon (no login name, or the server knows the account under another one), lock_out (server answers 423),
+        /// no_bearerToken (no access token in the answer), or the reason of the failed connection/request</returns>
+        public async Task<eReason> LogonWinAsync(string UserLogon, CancellationToken Token = default)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(UserLogon))
+                    return eReason.neverLogon;
+
+                eReason resOpen = await Open();
+                if (resOpen != eReason.ok)
+                    return resOpen;
+
+                HttpResponseMessage res = await HttpEnh.GetAsync(constLogonWinAccount, Token);
+                if (Token.IsCancellationRequested)
+                    return eReason.timeout;
+                if (res == null)
+                    return eReason.internalerror;
+                if ((int)res.StatusCode == 423)
+                    return eReason.lock_out;
+                if (!res.IsSuccessStatusCode)
+                    return GetReason(res.StatusCode);
+
+                string strRes = await res.Content.ReadAsStringAsync();
+                cM42WinLogonApiResult objRes = string.IsNullOrEmpty(strRes) ? null : JsonConvert.DeserializeObject<cM42WinLogonApiResult>(strRes);
+                if (string.IsNullOrEmpty(objRes?.RedirectUri))
+                    return eReason.no_bearerToken;
+
+                string AccessToken = null;
+                foreach (string Param in new Uri(objRes.RedirectUri).Fragment.TrimStart('#').Split('&'))
+                {
+                    string[] Items = Param.Split('=');
+                    if (Items.Length == 2 && Items[0] == "access_token")
+                        AccessToken = Items[1];
+                }
+                if (string.IsNullOrEmpty(AccessToken))
+                    return eReason.no_bearerToken;
+
+                SetBearerToken(AccessToken);
+                cM42TokenPayload Payload = cM42TokenPayload.GetAccessPayload(AccessToken, false);
+                if (Payload != null)
+                    BearerLifeTime = Payload.dtExpiered;
+                resOpen = await Open();
+                if (resOpen != eReason.ok)
+                    return resOpen;
+
+                cM42UserInfoResult UserInfo = await GetUserInfoAsync(Token);
+                if (UserInfo?.Reason != eReason.ok)
+                    return UserInfo?.Reason ?? eReason.internalerror;
+                if (!string.Equals(UserInfo.User?.LoginName, UserLogon, StringComparison.OrdinalIgnoreCase))
+                    return eReason.neverLogon;
+
+                return eReason.ok;
+            }
+            catch (Exception E)
+            {
+                cLogManager.LogException(E);
+            }
+            return eReason.internalerror;
+        }
+
+        /// <summary>
+        /// Gets the permissions of an M42 user as the raw JSON answer of the server, null on failure
+        /// </summary>
+        public async Task<string> GetUserPermissions(Guid UserId, CancellationToken Token = default)
+        {
+            try
+            {
+                if (Http == null)
+                    return null;
+                HttpResponseMessage res = await HttpEnh.GetAsync(string.Format(constUserPermissionsUrl, UserId), Token);
+                if (res?.IsSuccessStatusCode == true)
+                    return await res.Content.ReadAsStringAsync();
+            }
+            catch (Exception E)
+            {
+                cLogManager.LogException(E);
+            }
+            return null;
+        }
         #endregion
 
         #region privates
@@ -1471,6 +1561,8 @@ namespace LORDALIX.Matrix42.WebClient
         
         private const string constDataObjectDelete = @"./M42Services/api/dataobject/delete";
 
+        private const string constUserPermissionsUrl = @"./m42Services/api/userinfo/permissions/{0}";
+
 
         public enum eReason
         {
@@ -1480,7 +1572,11 @@ namespace LORDALIX.Matrix42.WebClient
             unauthorized,
             servererror,
             internalerror,
-            invalidtrust
+            invalidtrust,
+            lock_out,
+            neverLogon,
+            no_bearerToken,
+            success = ok
         };
 
         public enum enumRefreshResult

@@ -16,7 +16,7 @@ namespace LORDALIX.Nexthink.NXQL
 
     static cNXQL()
     {
-      ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
       ServicePointManager.Expect100Continue = true;
       if (ServicePointManager.ServerCertificateValidationCallback == null)
         ServicePointManager.ServerCertificateValidationCallback += cHttpHelper.CustomCertificateValidation;

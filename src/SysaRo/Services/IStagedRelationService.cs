@@ -11,7 +11,7 @@ namespace SysaRo.Services
         /// <summary>
         /// Returns a task id used later to fetch the relations or stop gathering them.
         /// </summary>
-        Task<cF4SDStagedSearchResultRelationTaskId> StartGatheringRelatedObjects(IEnumerable<cFasdApiSearchResultEntry> relatedTo, int ageInDays);
+        Task<cF4sdStagedSearchResultRelationTaskId> StartGatheringRelatedObjects(IEnumerable<cFasdApiSearchResultEntry> relatedTo, int ageInDays);
 
         Task<cF4sdStagedSearchResultRelations> GetRelatedObjectsAsync(Guid id, CancellationToken token);
 

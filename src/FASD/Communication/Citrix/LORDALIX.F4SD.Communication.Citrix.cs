@@ -12,18 +12,13 @@ namespace LORDALIX.FASD.Communication.Citrix
     using System.Dynamic;
     using Newtonsoft.Json.Linq;
     using System.Net;
-    using ReportItem;
     using System.Threading;
-    using ReportItem.Databridge;
-    using static ReportItem.cReportItem;
     using System.Diagnostics;
-    using System.Web.UI.WebControls;
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Reflection.Emit;
     using System.Net.WebSockets;
-    using LORDALIX.ReportItem;
 
 
     public class cCitrixCustomerInfo
@@ -77,6 +72,10 @@ namespace LORDALIX.FASD.Communication.Citrix
 
         public dynamic Result { get; private set; } = null;
 
+        /// <summary>
+        /// An empty result: the request succeeded without returning content.
+        /// </summary>
+        public cCitrixApiResultBase() { }
 
         /// <summary>
         /// Each property is read in its own try block so that a missing or mistyped field leaves

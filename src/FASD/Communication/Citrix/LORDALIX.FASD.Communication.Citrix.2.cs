@@ -251,7 +251,7 @@ namespace LORDALIX.FASD.Communication.Citrix
 			this.baseUri = new Uri(new Uri(HttpApi.RequestBaseUrl), baseUrl);
 		}
 
-		public async Task<cCitrixApiResultBase> RequestAsync(string Request, eHttpMethod httpMethod, object JsonData, string nameProperty = null, bool retryForbidden = false, bool noAutoRelogon = false, CancellationToken token = default(CancellationToken))
+		public async Task<cCitrixApiResultBase> RequestAsync(string Request, eHttpMethod httpMethod = eHttpMethod.get, object JsonData = null, string nameProperty = null, bool retryForbidden = false, bool noAutoRelogon = false, CancellationToken token = default(CancellationToken))
 		{
 			System.Reflection.MethodBase CM = null;
 			if (cLogManager.DefaultLogger.IsDebug)
@@ -296,13 +296,13 @@ namespace LORDALIX.FASD.Communication.Citrix
 			return null;
 		}
 
-		public async Task<cCitrixApiResultList> RequestListAsync(string Request, bool loadPaged, bool retryForbidden, CancellationToken token = default(CancellationToken))
+		public async Task<cCitrixApiResultList> RequestListAsync(string Request, bool loadPaged = false, bool retryForbidden = false, CancellationToken token = default(CancellationToken))
 		{
 			try
 			{
 				Uri uriRequest = new Uri(baseUri, Request);
 
-				dynamic res = await HttpApi.privRequestAsync(uriRequest.OriginalString, eHttpMethod.get, null, retryForbidden: retryForbidden, token: token);
+				dynamic res = await HttpApi.privRequestAsync(uriRequest.OriginalString, eHttpMethod.get, null, autoRetry: retryForbidden, token: token);
 				if (res != null)
 				{
 					cCitrixApiResultList RetVal = new cCitrixApiResultList(retryForbidden);
@@ -335,7 +335,7 @@ namespace LORDALIX.FASD.Communication.Citrix
 			{
 				// The next page reuses the retryForbidden setting captured when the list was
 				// created.
-				dynamic res = await HttpApi.privRequestAsync(List.NextResultUrl, eHttpMethod.get, null, retryForbidden: List.retryForbidden, token: token);
+				dynamic res = await HttpApi.privRequestAsync(List.NextResultUrl, eHttpMethod.get, null, autoRetry: List.retryForbidden, token: token);
 				if (res != null)
 				{
 					List.AddResult(res);

@@ -11,7 +11,6 @@ using LORDALIX.Logging;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 using Newtonsoft.Json;
 using System.IdentityModel.Tokens.Jwt;
-using LORDALIX.FASD.Base.Exceptions;
 using System.DirectoryServices.AccountManagement;
 
 namespace LORDALIX.FASD.Communication.Citrix
@@ -20,6 +19,16 @@ namespace LORDALIX.FASD.Communication.Citrix
 	{
 		public cCitrixCommunicationBase Request { get; private set; } = null;
 		public int MaxPageSize { get; set; } = 100;
+		/// <summary>
+		/// The users of the last completed user scan, each with the site it was read from.
+		/// </summary>
+		public List<cCitrixUserInfo> UserList { get; set; } = new List<cCitrixUserInfo>();
+
+		public class cCitrixUserInfo
+		{
+			public int UserId { get; set; }
+			public cCitrixSiteInfo SiteInformation { get; set; }
+		}
 
 		public const string constCitrixCloudUrl = "monitorodata/";
 		public const string constCitrixMachineNames = @"Machines/?$select=DnsName&$filter=DesktopGroupId+ne+null+and+Name+ne+null";
@@ -96,8 +105,10 @@ namespace LORDALIX.FASD.Communication.Citrix
 					if (_entries == null)
 						return -1;
 
+					int _numPage = 0;
 					foreach (dynamic _entry in _entries)
 					{
+						_numPage++;
 						try
 						{
 							var _isOk = await ProcessScanEntry(_entry, token);
@@ -118,8 +129,8 @@ namespace LORDALIX.FASD.Communication.Citrix
 					}
 
 					// Next Block of Entries, but only if page is full (otherwise we have the last block)
-					_numEntries += _numOk;
-					if (_numOk < MaxPageSize)
+					_numEntries += _numPage;
+					if (_numPage < MaxPageSize)
 						break;
 				}
 				// Counts only accepted entries across all pages; -1 means a failed request or an

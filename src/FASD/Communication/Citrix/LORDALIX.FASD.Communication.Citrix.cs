@@ -18,6 +18,19 @@ namespace LORDALIX.FASD.Communication.Citrix
             this.retryForbidden = retryForbidden;
         }
         public bool hasRemaining => !String.IsNullOrEmpty(NextResultUrl);
+        /// <summary>
+        /// The JSON objects of the first Count results (all of them when Count is not positive).
+        /// </summary>
+        public List<JObject> FromTop(int Count)
+        {
+            var _res = new List<JObject>();
+            foreach (var _entry in this)
+            {
+                if (Count > 0 && _res.Count >= Count) break;
+                _res.Add(_entry.Result as JObject);
+            }
+            return _res;
+        }
         public void AddResult( dynamic Result)
         {
             try

@@ -3,14 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using LORDALIX.CitrixApi;
-using LORDALIX.Localisation;
 using LORDALIX.Logging;
-using LORDALIX.Storage;
 using Newtonsoft.Json;
-using static LORDALIX.FASD.Base.Citrix.cCitrixCommunication;
-using LORDALIX.FASD.Utils;
-using LORDALIX.F4SD.SupportCaseProtocoll.Citrix;
 using LORDALIX.HTTP;
 
 namespace LORDALIX.FASD.Communication.Citrix

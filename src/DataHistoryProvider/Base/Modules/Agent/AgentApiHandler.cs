@@ -1,4 +1,3 @@
-using LORDALIX.FASD.AgentApiHandling;
 using LORDALIX.HTTP;
 using Newtonsoft.Json;
 using System;
@@ -103,7 +102,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Agent
         token: token
       );
 
-      requestResult.ToObject<T>();
+      (requestResult as Newtonsoft.Json.Linq.JToken)?.ToObject<T>();
       var serialized = JsonConvert.SerializeObject(requestResult);
       var deserialized = JsonConvert.DeserializeObject<T>(serialized);
       return deserialized;

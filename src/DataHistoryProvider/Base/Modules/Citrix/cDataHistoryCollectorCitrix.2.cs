@@ -1,6 +1,5 @@
 using SysaRo.DataSources;
 using LORDALIX.Logging;
-using LORDALIX.F4SD.DisplayFormatting;
 using LORDALIX.FASD.Base;
 using LORDALIX.FASD.Communication.Citrix;
 using LORDALIX.HTTP;
@@ -13,8 +12,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
-using static LORDALIX.FASD.Communication.Citrix.cCitrixMonitorLocalconfig;
-using static LORDALIX.DataHistoryProvider.Base.Modules.cDataHistoryDataSourceModuleCitrix;
 
 namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 {
@@ -93,7 +90,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     int _CitrixId;
                     // Ids that are not integers are skipped, so they cannot match any monitor
                     // user.
-                    if (!int.TryParse(userId.citrixUserId, out _CitrixId)) continue;
+                    if (!int.TryParse(userId.citrixUserId?.ToString(), out _CitrixId)) continue;
 
                     foreach (var _anyConnection in cachedConnections.Values)
                     {
@@ -102,7 +99,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             if (_anyUserInfo.UserId != _CitrixId) continue;
 
 
-                            ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_anyConnection.Monitor, userId.internalId, _anyUserInfo.SiteInformation.SiteId, _anyConnection.Name);
+                            ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_anyConnection.Monitor, userId.Id, _anyUserInfo.SiteInformation.Id, _anyConnection.Name);
                             await _anyConnection.Monitor.ScanSessionsAsync(scanProcessor, -age, Token);
 
                             double _maxDuration = 0.0;
@@ -234,7 +231,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 // No data for this date -> NoData
                                 if (valuesOfDay == null)
                                 {
-                                    AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
+                                    AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
                                     continue;
                                 }
 
@@ -247,16 +244,16 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 // column.
                                 if (!valuesOfColumn.Any())
                                 {
-                                    AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
+                                    AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
                                     continue;
                                 }
 
                                 // Apply aggregation if configured on cDataHistoryConfigColumn
                                 if (colInfo is cDataHistoryConfigColumn configColumn &&
-                                    configColumn.AggregationType != cDataHistoryConfigColumn.enumAggregationType.None)
+                                    configColumn.AggregationType != eDataHistoryAggregationType.Unknown)
                                 {
                                     object aggregatedValue = GetAggregationValue(valuesOfColumn, configColumn.AggregationType, colInfo.ValueType);
-                                    AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType));
+                                    AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType));
                                 }
                             }
                             catch (Exception E)
@@ -384,7 +381,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                     // No data for this date -> NoData
                                     if (valuesOfDay == null)
                                     {
-                                        AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
+                                        AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
                                         continue;
                                     }
 
@@ -394,16 +391,16 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                                     if (!valuesOfColumn.Any())
                                     {
-                                        AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
+                                        AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(null, colInfo.ValueType));
                                         continue;
                                     }
 
                                     // Apply aggregation if configured on cDataHistoryConfigColumn
                                     if (colInfo is cDataHistoryConfigColumn configColumn &&
-                                        configColumn.AggregationType != cDataHistoryConfigColumn.enumAggregationType.None)
+                                        configColumn.AggregationType != eDataHistoryAggregationType.Unknown)
                                     {
                                         object aggregatedValue = GetAggregationValue(valuesOfColumn, configColumn.AggregationType, colInfo.ValueType);
-                                        AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType));
+                                        AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType));
                                     }
                                     // no aggregation -> value of first entry
                                     else
@@ -412,7 +409,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                         // used, so for a day with several states the value comes
                                         // from the earliest state group.
                                         var value = valuesOfColumn.FirstOrDefault();
-                                        AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(value, colInfo.ValueType));
+                                        AddValueToColumn(retVal, colInfo.SourceName, ConvertToF4sdType(value, colInfo.ValueType));
                                     }
                                 }
                                 catch (Exception E)
@@ -547,7 +544,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 // static tables there is no NoData entry here.
                                 if (values.Count == 0) continue;
 
-                                if (colInfo is cDataHistoryConfigColumn && ((cDataHistoryConfigColumn)colInfo).AggregationType != cDataHistoryConfigColumn.enumAggregationType.None)
+                                if (colInfo is cDataHistoryConfigColumn && ((cDataHistoryConfigColumn)colInfo).AggregationType != eDataHistoryAggregationType.Unknown)
                                 {
                                     object aggregatedValue = GetAggregationValue(values, ((cDataHistoryConfigColumn)colInfo).AggregationType, colInfo.ValueType);
                                     AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType), dayData.Key);
@@ -693,7 +690,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
            
                                 if (values.Count == 0) continue;
 
-                                if (colInfo is cDataHistoryConfigColumn && ((cDataHistoryConfigColumn)colInfo).AggregationType != cDataHistoryConfigColumn.enumAggregationType.None)
+                                if (colInfo is cDataHistoryConfigColumn && ((cDataHistoryConfigColumn)colInfo).AggregationType != eDataHistoryAggregationType.Unknown)
                                 {
                                     object aggregatedValue = GetAggregationValue(values, ((cDataHistoryConfigColumn)colInfo).AggregationType, colInfo.ValueType);
                                     AddProperty(retVal, colInfo.SourceName, ConvertToF4sdType(aggregatedValue, colInfo.ValueType), dayData.Key);

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
 using System.Net.Http;
-using LORDALIX.F4SD.SupportCaseProtocoll;
 using System.IO;
 
 
@@ -334,9 +333,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             // table stores them under the cloned ColumnName, which may differ from
                             // the lookup key.
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             // Rows are taken from the head of the result. Because of the
                             // descending order, those are the newest samples.
@@ -443,9 +440,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -539,9 +534,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -633,9 +626,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -727,9 +718,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -820,9 +809,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -916,9 +903,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -1009,9 +994,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -1100,9 +1083,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -1195,9 +1176,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            tbl.Columns[colTime.ColumnName] = colTime;
                             var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
-                            tbl.Columns[colValue.ColumnName] = colValue;
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)

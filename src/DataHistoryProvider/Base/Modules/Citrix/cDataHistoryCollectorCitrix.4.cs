@@ -1,9 +1,6 @@
 using LORDALIX.FASD.Base;
 using LORDALIX.FASD.Communication.Citrix;
 using LORDALIX.Logging;
-using LORDALIX.MaterialIcons;
-using LORDALIX.XmlReport;
-using LORDALIX.XmlReport.LORDALIXChart;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

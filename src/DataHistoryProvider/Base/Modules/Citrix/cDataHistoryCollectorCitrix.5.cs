@@ -1,7 +1,6 @@
 using LORDALIX.DataHistoryProvider.Base.Modules.Citrix;
-using LORDALIX.DataHistoryProvider.Base.Modules.Microsoft365;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Base.cF4SDHealthCardRawData;
+using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
 using LORDALIX.FASD.Communication;
 using LORDALIX.FASD.Communication.Citrix;
 using LORDALIX.HTTP;
@@ -21,11 +20,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.Hosting;
-using static LORDALIX.FASD.Base.cF4SDStd;
-using static LORDALIX.FASD.Base.cF4SDWeb;
 using static LORDALIX.Logging.cPerformanceLogger;
-using static MaterialIcons.cMaterialIcon;
 using static System.Net.WebRequestMethods;
 
 namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
@@ -398,7 +393,6 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     return null;
                 }
 
-                // The tenant id is checked here but not passed to the table tasks below.
                 if (Identities.TryGetValue(enumFasdInformationClass.User, out cF4sdConnectorIds userIds) && userIds?.citrixTenantId != null)
                 {
                 }
@@ -422,22 +416,24 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                 List<cHealthCardTable> retVal = new List<cHealthCardTable>();
 
-                // The capacity is only a starting size; up to six tasks may be added.
+                // The capacity is only a starting size; up to seven tasks may be added.
                 List<Task<List<cHealthCardTable>>> listTasks = new List<Task<List<cHealthCardTable>>>(2);
                 if (_sessionExists)
-                    listTasks.Add(Task.Run(GetSessionTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionAsync(session.Id, userIds.citrixTenantId, requestInfo, LogDeep + 1, Token)));
                 if (_sessionMetricsExists)
                 {
-                    listTasks.Add(Task.Run(GetSessionMetricsTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionMetricsAsync(session.Id, userIds.citrixTenantId, requestInfo, MaxAge, LogDeep + 1, Token)));
                 }
                 if (_machineExists)
-                    listTasks.Add(Task.Run(GetSessionMachineTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionMachineAsync(session.Id, userIds.citrixTenantId, requestInfo, LogDeep + 1, Token)));
                 if (_connectionExists)
-                    listTasks.Add(Task.Run(GetSessionConnectionTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionConnectionsAsync(session.Id, userIds.citrixTenantId, requestInfo, LogDeep + 1, Token)));
                 if (_currentConnectionExists)
-                    listTasks.Add(Task.Run(GetSessionCurrentConnectionTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionCurrentConnectionAsync(session.Id, userIds.citrixTenantId, requestInfo, LogDeep + 1, Token)));
                 if (_userExists)
-                    listTasks.Add(Task.Run(GetSessionUserTableAsync));
+                    listTasks.Add(Task.Run(() => GetSessionUserAsync(session.Id, userIds.citrixTenantId, requestInfo, LogDeep + 1, Token)));
+                if (citrixTableNames.Contains(constTableNameSessionStateMetrics))
+                    listTasks.Add(Task.Run(() => GetSessionStateMetricsAsync(userIds, userIds.citrixTenantId, requestInfo, MaxAge, LogDeep + 1, Token)));
 
                 // If any table task fails, WhenAll rethrows, the catch logs the exception, and the
                 // whole call returns null even when other tables succeeded.

@@ -4,7 +4,6 @@ using LORDALIX.HTTP;
 using LORDALIX.Logging;
 using LORDALIX.XML;
 using SysaRo.DataSources;
-using F4SDAccessControl;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -185,6 +184,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             // users still counts as success.
                             if (_n >= 0)
                             {
+                                CitrixSystem.Monitor.UserList = _processor.Users;
                                 // The summary is skipped when the total equals the page size
                                 // constant, so a scan that counts exactly one page reports nothing
                                 // here.
@@ -343,7 +343,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
         {
             try
             {
-                List<cF4sdApiSearchResultRelation> relations = await GetUserSessionsAsync(ids, age, token);
+                List<cF4sdApiSearchResultRelation> relations = await GetUserSessionsAsync(ids, age, token, null);
 
 
                 return new cF4sdStagedSearchResultRelations()
@@ -367,9 +367,9 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
         private object GetAggregationValue(IEnumerable<object> objVal, eDataHistoryAggregationType AggregationType, enumFasdValueType ValueType)
         {
-            // Only INT, ULONG and LONG columns are aggregated; every other value type returns null
+            // Only INT and BIGINT columns are aggregated; every other value type returns null
             // no matter which aggregation is asked for.
-            if (ValueType != enumFasdValueType.INT && ValueType != enumFasdValueType.ULONG && ValueType != enumFasdValueType.LONG)
+            if (ValueType != enumFasdValueType.INT && ValueType != enumFasdValueType.BIGINT)
                 return null;
 
             switch (AggregationType)
@@ -475,6 +475,34 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     ColumnName = columnName,
                     Values = new List<object>() { value }
                 });
+        }
+        /// <summary>
+        /// Puts a value of the column into the details table rows of the given day (Values is keyed
+        /// by the days back from today): into the first row of that day without a value for the
+        /// column, else into a new row. A new column widens the rows already there.
+        /// </summary>
+        internal static void AddProperty(cF4SDHealthCardRawData.cHealthCardDetailsTable table, string columnName, object value, DateTime day)
+        {
+            table.Columns ??= new List<string>();
+            table.Values ??= new Dictionary<int, List<object[]>>();
+            int col = table.Columns.IndexOf(columnName);
+            if (col < 0)
+            {
+                table.Columns.Add(columnName);
+                col = table.Columns.Count - 1;
+                foreach (var dayRows in table.Values.Values)
+                    for (int i = 0; i < dayRows.Count; i++)
+                    {
+                        var row = dayRows[i];
+                        Array.Resize(ref row, table.Columns.Count);
+                        dayRows[i] = row;
+                    }
+            }
+            int dayIndex = (DateTime.Now.Date - day.Date).Days;
+            if (!table.Values.TryGetValue(dayIndex, out var rows)) table.Values[dayIndex] = rows = new List<object[]>();
+            object[] target = rows.FirstOrDefault(r => r[col] == null);
+            if (target == null) rows.Add(target = new object[table.Columns.Count]);
+            target[col] = value;
         }
         /// <summary>
         /// Behaves exactly like AddValueToColumn.

@@ -7,7 +7,6 @@ using System.Web;
 using LORDALIX.FASD.Base;
 using LORDALIX.Logging;
 using LORDALIX.DataHistoryProvider.Base;
-using LORDALIX.FASD.Messaging;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using System.DirectoryServices.AccountManagement;
@@ -19,7 +18,6 @@ using System.DirectoryServices.Protocols;
 
 using LORDALIX.FASD.Communication.Citrix;
 using LORDALIX.DataHistoryProvider.Base.Modules.Citrix;
-using LORDALIX.Asd.DatalayerProxy;
 using SysaRo.DataSources;
 
 namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix

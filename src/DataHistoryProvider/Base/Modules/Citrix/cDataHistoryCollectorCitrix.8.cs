@@ -26,6 +26,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             public int UpdatedCount { get; private set; } = 0;
             public int UnknownCount { get; private set; } = 0;
             public int TotalCount { get; private set; } = 0;
+            public readonly List<cCitrixCommunicationMonitor.cCitrixUserInfo> Users = new List<cCitrixCommunicationMonitor.cCitrixUserInfo>();
             #endregion
             #region Parameter
             private cDataHistoryCollector Collector = null;
@@ -35,6 +36,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             private cF4sdWebRequestInfo requestInfo = null;
             private int LogDeep = 0;
             private string SiteId = null;
+            private cCitrixSiteInfo Site = null;
             private CancellationToken token;
             #endregion
             #region Constructor
@@ -48,6 +50,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                 this.LogDeep = LogDeep;
                 this.token = token;
                 this.SiteId = SiteId;
+                this.Site = new cCitrixSiteInfo() { Id = Guid.TryParse(SiteId, out Guid _siteId) ? _siteId : Guid.Empty };
             }
             #endregion
 
@@ -63,6 +66,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     // Assigning a null dynamic to int throws, so a node without Id lands in the
                     // catch and counts as unknown.
                     int Id = _node?.Id;
+                    Users.Add(new cCitrixCommunicationMonitor.cCitrixUserInfo() { UserId = Id, SiteInformation = Site });
                     string strSid = _node?.Sid;
                     string Upn = _node?.Upn;
                     string Domain = _node?.Domain;

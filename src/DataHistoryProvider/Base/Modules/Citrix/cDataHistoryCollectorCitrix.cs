@@ -5,30 +5,17 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.Remoting.Contexts;
 using System.Threading;
 using System.Threading.Tasks;
 using LORDALIX.FASD.Base;
-using LORDALIX.FASD.Communication.Base;
 using LORDALIX.FASD.Communication.Citrix;
-using LORDALIX.FASD.Communication.Graph;
-using LORDALIX.FASD.Core.Base;
 using LORDALIX.HTTP;
 using LORDALIX.Logging;
-using MelneNo.Base;
-using LORDALIX_MaterialIcons;
-using LORDALIX_MaterialIcons.MaterialDesignIcons;
-using MelneNo.Base.Modules.Citrix;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MelneNo.Base.DataSources;
 using SysaRo.DataSources;
-using static MelneNo.Base.GenericDataHistoryDb;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
-using MelneNo.Base.Active_Directory;
-using LORDALIX_DataHistoryBase.Modules.Citrix.Tools;
-using LORDALIX.FASD.Helpers;
 
 namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 {
@@ -122,7 +109,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
       }
 
       [Obsolete]
-      public async Task<cCitrixCommunicationSystem> GetCitrixCommunicationForSystemAsync(string tenant, bool force = false)
+      public async Task<cCitrixCommunicationSystem> GetCitrixCommunicationForSystemAsync(string tenant, bool NoCache = false)
       {
          MethodBase CM = null;
          if (cLogManager.DefaultLogger.IsDebug) { CM = MethodBase.GetCurrentMethod(); cLogManager.LogMethodBegin(CM); }
@@ -148,7 +135,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                if (_CitrixTenant != null && tenantCitrixCache.TryGetValue(_CitrixTenant.TenantID, out cCitrixCommunicationSystem cachedGraph))
                   return cachedGraph;
 
-               cCitrixCommunicationSystem logon = await LogonCitrixTenantAsync(_CitrixTenant, force);
+               cCitrixCommunicationSystem logon = await LogonCitrixTenantAsync(_CitrixTenant, NoCache);
                if (logon != null)
                   tenantCitrixCache[_CitrixTenant.TenantID] = logon; // Cache Citrix.
                return logon;

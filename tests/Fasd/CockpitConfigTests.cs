@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using LORDALIX.FASD.Base;
+using LORDALIX.XML;
+using Xunit;
+using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
+
+namespace LORDALIX.DataHistoryProvider.Tests.Fasd
+{
+    public class CockpitConfigTests
+    {
+        [Fact]
+        public void ShippedCockpitConfigurationsLoad()
+        {
+            var Icons = (cFasdIconConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.commonIcons, ReadOnly: true);
+            Assert.True(Icons.IsValid);
+            Assert.Equal(new[] { "company_logo", "support_team" }, Icons.IconDefinitions.IconDefinitionsImage.Keys);
+            Assert.Equal(1, Icons.IconDefinitions.IconDefinitionsImage["company_logo"].IconImages[0].SizeX);
+
+            var Sections = (cFasdMenuSectionConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.menuSections, ReadOnly: true);
+            Assert.True(Sections.IsValid);
+            Assert.Equal(enumIconType.material, Sections.Sections.MenuSections["ActiveDirectory"].Icon.IconType);
+            Assert.Equal("misc_ticket", Sections.Sections.MenuSections["Ticket"].Icon.Name);
+
+            var QuickActions = (cFasdQuickActionConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.quickActions, ReadOnly: true);
+            Assert.True(QuickActions.IsValid);
+            var Server = Assert.IsType<cF4sdQuickActionServer>(QuickActions.F4SDQuickActions.QuickActions["Update ComplianceState"]);
+            Assert.Equal("UpdateComplianceState", Server.Action);
+            Assert.IsType<cF4sdQuickActionLocalWebRequest>(QuickActions.F4SDQuickActions.QuickActions["Open ticket"]);
+
+            var Templates = (cFasdCopyTemplateConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.copyTemplates, ReadOnly: true);
+            Assert.True(Templates.IsValid);
+            Assert.Equal("User summary", Templates.CopyTemplates.DefaultTemplate.Name);
+            Assert.Equal(2, Templates.CopyTemplates.CopyTemplates["User summary"].CopyContentList.Count);
+
+            var HealthCards = (cF4SDHealthCardConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, ReadOnly: true);
+            Assert.True(HealthCards.IsValid);
+            Assert.Equal(new[] { "User", "Computer" }, HealthCards.HealthCards.Keys);
+            Assert.Equal(14, HealthCards.HealthCards["User"].MaxAgeInDays);
+        }
+
+        [Fact]
+        public void HarmlessMistakeGivesAMessageAndTheRestLoads()
+        {
+            string Xml = "<F4SD-MenuSection-Configuration><Sections>\n"
+                + "<Section TechName=\"A\" Name=\"A\"><Icon IconType=\"material\" Name=\"ic_no_such_icon\"/></Section>\n"
+                + "<Section TechName=\"B\" Name=\"B\"/></Sections></F4SD-MenuSection-Configuration>";
+            var Messages = new List<cXmlParserNodeMessage>();
+            var Config = (cFasdMenuSectionConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.menuSections, Xml, Messages);
+
+            Assert.True(Config.IsValid);
+            Assert.Equal(2, Config.Sections.MenuSections.Count);
+            Assert.Equal("misc_functionBolt", Config.Sections.MenuSections["A"].Icon.Name);
+            Assert.All(Messages, M => Assert.Equal(LORDALIX.Logging.LogLevels.Warning, M.Level));
+            Assert.Contains(Messages, M => M.Message.Contains("'ic_no_such_icon' is no valid icon") && M.Line == 2);
+
+            // a root element the schema does not know is refused
+            Config = (cFasdMenuSectionConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.menuSections, "<Menu/>", Messages);
+            Assert.False(Config.IsValid);
+        }
+
+        private static cHealthCardTable Table(string Name, bool IsStatic, string Column, params object[] Values)
+        {
+            var T = new cHealthCardTable() { Name = Name, IsStatic = IsStatic };
+            T.Columns[Column] = new cHealthCardTableColumn(T) { ColumnName = Column, Values = Values.ToList() };
+            return T;
+        }
+
+        [Fact]
+        public void HealthCardComputesAndFormatsValues()
+        {
+            var Config = (cF4SDHealthCardConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, ReadOnly: true);
+            var Card = Config.HealthCards["Computer"];
+
+            var Tables = cHealthCard.GetRequiredTables(Card);
+            Assert.Superset(new HashSet<string> { "ad-computer", "agnt-computer-disk", "agnt-computer", "agnt-computer-perf" }, Tables);
+            Assert.DoesNotContain(Tables, T => T.StartsWith("Computation_"));
+
+            var Disk = Table("agnt-computer-disk", true, "used", 50.0);
+            Disk.Columns["size"] = new cHealthCardTableColumn(Disk) { ColumnName = "size", Values = new List<object> { 200.0 } };
+            var Raw = new cF4SDHealthCardRawData();
+            Raw.Tables[Disk.Name] = Disk;
+            Raw.Tables["agnt-computer"] = Table("agnt-computer", true, "memTotal", 8192.0);
+            Raw.Tables["agnt-computer-perf"] = Table("agnt-computer-perf", false, "memUsed", 2048.0, 3072.0, 1024.0);
+            Card.DoComputations(Raw);
+
+            Assert.Equal(new object[] { 0.25 }, Raw.Tables["Computation_DiskUsage"].Columns["default"].Values);
+            var Free = Raw.Tables["Computation_MemoryFree"];
+            Assert.False(Free.IsStatic);
+            Assert.Equal(new object[] { 6144.0, 5120.0, 7168.0 }, Free.Columns["default"].Values);
+
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal("25 %", cHealthCardStateBase.GetDisplayValue(0.25, RawValueType.Percent));
+            Assert.Equal("7.3 %", cHealthCardStateBase.GetDisplayValue(7.25, RawValueType.RoundedPercent));
+            Assert.Equal("6.0 kB", cHealthCardStateBase.GetDisplayValue(6144.0, RawValueType.Bytes));
+            Assert.Equal("3.0 GB", cHealthCardStateBase.GetDisplayValue(3221225472.0, RawValueType.Bytes));
+            Assert.Equal("1.5 ms", cHealthCardStateBase.GetDisplayValue(1500, RawValueType.Microseconds));
+            Assert.Equal("2d", cHealthCardStateBase.GetDisplayValue(48, RawValueType.Hour));
+            Assert.Equal("1d 6h", cHealthCardStateBase.GetDisplayValue(30, RawValueType.Hour));
+            Assert.Equal("", cHealthCardStateBase.GetDisplayValue(null, RawValueType.Integer));
+        }
+    }
+}
