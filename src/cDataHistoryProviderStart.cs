@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using LORDALIX.FASD.Licensing;
 using LORDALIX.FASD.Security;
 using LORDALIX.Logging;
 
@@ -24,6 +25,9 @@ namespace LORDALIX.DataHistoryProvider
 
             cLogManager.DefaultLogger.LogAssemblyInfo();
             FasdSecurity.Init();
+            cF4SDLicense.CheckLicense(null, null);
+            foreach (var Line in cF4SDLicense.LogLicenseState())
+                Console.WriteLine(Line);
             Console.WriteLine("LORDALIX DataHistoryProvider started, log: " + LogFile);
 
             cLogManager.Instance.Close();

@@ -1600,5 +1600,21 @@ namespace LORDALIX.DataHistoryProvider
             }
             return null;
         }
+
+        /// <summary>
+        /// Prefix of the statements a customer adds to DataHistorySql.xml for its own tables.
+        /// </summary>
+        public const string strWellKnownQueryCustom = "Custom-";
+
+        /// <summary>
+        /// Runs a statement that writes one set of values (Info names it in the log) and returns
+        /// the rows affected, null on failure.
+        /// </summary>
+        public static async Task<int?> DoInsertTableAsync(cDbConnection Connection, string Info, cDbQuery Query, Dictionary<string, object> Parameters, cF4sdWebRequestInfo requestInfo, int LogDeep, CancellationToken Token)
+        {
+            var Res = await ExecuteAsync(Connection, Query, Parameters, requestInfo, Token);
+            if (cLogManager.DefaultLogger.IsDebug) cLogManager.LogEntry($"{Info}: {Res?.ToString() ?? "error"} rows written by '{Query?.Name}'", LogLevels.Debug);
+            return Res;
+        }
     }
 }

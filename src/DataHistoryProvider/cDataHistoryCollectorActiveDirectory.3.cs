@@ -148,7 +148,7 @@ namespace LORDALIX.DataHistoryProvider
 							if (!String.IsNullOrEmpty(Tenant.ScanFilterUser))
 								strUrl += " and (" + Tenant.ScanFilterUser + ")";
 
-							cMsGraphResultList Result = await MsGraph.RequestListAsync(strUrl, Tenant.UseBetaUserFilter, true, consistencyLevel: Tenant.ConsistencyLevelEventualUserFilter);
+							cMsGraphResultList Result = await MsGraph.RequestListAsync(strUrl, Tenant.UseBetaUserFilter, true, ConsistencyLevelEventual: Tenant.ConsistencyLevelEventualUserFilter);
 
 							Int32 Count = 0;
 							Int32 Updated = 0;

@@ -166,7 +166,7 @@ namespace LORDALIX.DataHistoryProvider
 
             string strUrl = string.Format(constMsGraphDeviceBitlockerRecoveryKey, _ids.azureDeviceId);
 
-            cMsGraphBase MsGraph = await GetGraphForTenantAsync(_ids.tenantId, useBeta: true);
+            cMsGraphBase MsGraph = await GetGraphForTenantAsync(_ids.tenantId, true);
             if (MsGraph == null)
                 return null;
 

@@ -216,6 +216,16 @@ namespace LORDALIX.DataHistoryProvider
             }
         }
         private List<(string sql, int duration)> privSqlDurations {get; set; } = null;
+
+        /// <summary>
+        /// The support case log the connectors write the steps of this request to.
+        /// </summary>
+        public ISupportCaseLogWriter SupportCaseLogger { get; private set; } = null;
+
+        public void AssignSupportCaseLogger(ISupportCaseLogWriter Logger)
+        {
+            SupportCaseLogger = Logger;
+        }
     
 
         public cF4sdWebRequestInfo(String requestName, String id, cF4sdUserInfo userInfo = null)

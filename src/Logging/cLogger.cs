@@ -575,6 +575,15 @@ namespace LORDALIX.Logging
                 DefaultLogger.LogMethodBegin(mb);
         }
 
+        /// <summary>
+        /// The calling method when debug logging is on, otherwise null.
+        /// </summary>
+        public static MethodBase MethodBaseIfDebug
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return DefaultLogger.IsDebug ? new System.Diagnostics.StackFrame(1).GetMethod() : null; }
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static void LogMethodEnd(MethodBase mb)
         {

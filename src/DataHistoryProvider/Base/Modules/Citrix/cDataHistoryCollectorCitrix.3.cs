@@ -315,7 +315,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                         // The table definition must exist in the configuration. When it is absent,
                         // a successful query is discarded and an empty list is returned with no
                         // log entry.
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-L7Latency", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsClientL7Latency, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -326,14 +326,14 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 TableType = eDataHistoryTableType.SessionBased
                             };
 
-                            // The configured columns must be keyed "time" and "value"; a missing
+                            // The configured columns must be keyed "time" and "Value"; a missing
                             // key throws and the whole table is lost to the catch. Clone(tbl)
                             // gives the new table its own column objects, so the values added
                             // below go into the clone and not into the shared configuration. The
                             // table stores them under the cloned ColumnName, which may differ from
                             // the lookup key.
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             // Rows are taken from the head of the result. Because of the
                             // descending order, those are the newest samples.
@@ -392,8 +392,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
         }
 
         /// <summary>
-        /// Same shape as the client latency variant, but it reads ServerLinkLatency and uses the
-        /// same table definition name as that variant.
+        /// Same shape as the client latency variant, but it reads ServerLinkLatency.
         /// </summary>
         private async Task<List<cHealthCardDetailsTable>> GetSessionMetricsDetailsServerL7LatencyAsync(Guid Sessionid, string TenantId, cF4sdWebRequestInfo RequestInfo, int MaxAge, DateTime RefTime, int LogDeep, CancellationToken Token)
         {
@@ -426,9 +425,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        // The lookup key is the same one the client latency method uses, so both
-                        // produce tables with the same configured Name and columns.
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-L7Latency", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsServerL7Latency, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -440,7 +437,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -522,7 +519,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     {
                         // Each metric has its own table definition. Removing this entry from the
                         // configuration silently disables the metric.
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-inputBandwidthUsed", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsInputBandwidthUsed, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -534,7 +531,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -614,7 +611,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-outputBandwidthUsed", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsOutputBandwidthUsed, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -626,7 +623,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -706,7 +703,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-outputBandwidthAvailable", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsOutputBandwidthAvailable, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -718,7 +715,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -797,7 +794,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-Fps", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsFps, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -809,7 +806,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -891,7 +888,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     {
                         // When the configuration lacks this table, the query result is fetched and
                         // then discarded without any log entry.
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-inputFps", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsInputFps, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -903,7 +900,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -982,7 +979,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-outputFps", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsOutputFps, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -994,7 +991,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -1071,7 +1068,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                     if (res != null)
                     {
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-wanLatency", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsWanLatency, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -1083,7 +1080,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)
@@ -1164,7 +1161,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     {
                         // The table definition name and the selected field must stay in step.
                         // Changing one without the other leaves either no table or throwing casts.
-                        if (Collector.ClusterConfig.Tables.TryGetValue("citrix-session-metrics-details-dcLatency", out var cfg))
+                        if (Collector.ClusterConfig.Tables.TryGetValue(constTableNameSessionDetailsDcLatency, out var cfg))
                         {
                             var tbl = new cHealthCardDetailsTable()
                             {
@@ -1176,7 +1173,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             };
 
                             var colTime = (cHealthCardDetailsTableColumn)cfg.Columns["time"].Clone(tbl);
-                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["value"].Clone(tbl);
+                            var colValue = (cHealthCardDetailsTableColumn)cfg.Columns["Value"].Clone(tbl);
 
                             var lstRes = res.FromTop(cfg.MaxRows);
                             foreach (var item in lstRes)

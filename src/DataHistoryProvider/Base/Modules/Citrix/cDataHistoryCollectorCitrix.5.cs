@@ -51,8 +51,6 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
             try
             {
-                // This flag is set by the session-duration table name, not by a separate RTT table
-                // name.
                 bool bIcaRttMSDetailExists = Tables.Exists(t => t.Name == cTablenames.c_cHealthCardDetailsTable_SessionDurationTimeInMilliseconds);
                 bool bIcaLatencyDetailExists = Tables.Exists(t => t.Name == cTablenames.c_cHealthCardDetailsTable_ICALatencyValue);
                 bool bClientL7LatencyDetailExists = Tables.Exists(t => t.Name == cTablenames.c_cHealthCardDetailsTable_ICAClientLatencyValue);
