@@ -472,7 +472,7 @@ namespace LORDALIX.DataHistoryProvider
                         // The results directory sits beside the log file location. Its contents
                         // are cleared at every construction, so only the files of the latest scan
                         // remain.
-                        path = Path.Combine(path, @"..\NxqlQueryResults");
+                        path = Path.GetFullPath(Path.Combine(path, "..", "NxqlQueryResults"));
                         if (Directory.Exists(path))
                         {
                             var di = new DirectoryInfo(path);

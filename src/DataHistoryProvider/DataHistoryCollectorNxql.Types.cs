@@ -109,6 +109,9 @@ namespace LORDALIX.DataHistoryProvider
                 // a table that is not cached is only saved to the result files
                 if (Table.Cached == eDataHistoryTableCached.No) return;
 
+                // the rows of the sub-tables are matched by the key columns (and the event time of an event table)
+                var MatchColumns = Table.KeyColumns.ToList();
+                if (Table.EventTimeColumn != null && !MatchColumns.Contains(Table.EventTimeColumn)) MatchColumns.Add(Table.EventTimeColumn);
                 var Rows = new Dictionary<string, Dictionary<string, object>>();
                 foreach (cNxqlDataCollectorSubTable SubTableResult in SubTableCollectors.Values)
                 {
@@ -126,8 +129,10 @@ namespace LORDALIX.DataHistoryProvider
                             ColInfos.Add(new cNxqlColumnInfo() { Column = Col, StaticValue = Engine.Name });
 
                     var Aggs = new Dictionary<string, Dictionary<string, cNxqlAggregationEntry>>();
+                    int RowIndex = 0;
                     foreach (string[] DataRecord in SubTableResult.Result.Data)
                     {
+                        RowIndex++;
                         var Values = new Dictionary<string, object>();
                         foreach (cNxqlColumnInfo ColInfo in ColInfos)
                         {
@@ -137,7 +142,7 @@ namespace LORDALIX.DataHistoryProvider
                             Values[ColInfo.Column.Name] = sqlVals[0];
                             if (sqlVals.Length > 1) Values[ColInfo.Column.Name + "_bin"] = sqlVals[1];
                         }
-                        string Key = string.Join("|", Table.KeyColumns.Select(K => Values.TryGetValue(K.Name, out var V) ? V?.ToString() : ""));
+                        string Key = MatchColumns.Count == 0 ? SubTableResult.SubTable.Name + "|" + RowIndex : string.Join("|", MatchColumns.Select(K => Values.TryGetValue(K.Name, out var V) ? V?.ToString() : ""));
                         if (!Rows.TryGetValue(Key, out var Row)) Rows[Key] = Row = new Dictionary<string, object>();
 
                         if (!SubTableResult.SubTable.Aggregation)
@@ -146,11 +151,11 @@ namespace LORDALIX.DataHistoryProvider
                             continue;
                         }
                         // aggregated sub-tables: the key columns as read, the other columns aggregated per key
-                        foreach (var K in Table.KeyColumns) if (Values.TryGetValue(K.Name, out var V)) Row[K.Name] = V;
+                        foreach (var K in MatchColumns) if (Values.TryGetValue(K.Name, out var V)) Row[K.Name] = V;
                         if (!Aggs.TryGetValue(Key, out var KeyAggs)) Aggs[Key] = KeyAggs = new Dictionary<string, cNxqlAggregationEntry>();
                         foreach (cNxqlColumnInfo ColInfo in ColInfos)
                         {
-                            if (!(ColInfo.Column is cDataHistoryConfigColumn _col) || Table.KeyColumns.Contains(ColInfo.Column)) continue;
+                            if (!(ColInfo.Column is cDataHistoryConfigColumn _col) || MatchColumns.Any(K => K.Name == ColInfo.Column.Name)) continue;
                             if (!KeyAggs.TryGetValue(_col.Name, out var Agg)) KeyAggs[_col.Name] = Agg = new cNxqlAggregationEntry(_col);
                             Agg.addValue(ColInfo.ColIndex < 0 ? ColInfo.StaticValue : DataRecord[ColInfo.ColIndex]);
                         }

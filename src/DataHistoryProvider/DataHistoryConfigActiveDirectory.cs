@@ -35,9 +35,7 @@ namespace LORDALIX.DataHistoryProvider
 
         public cDataHistoryAdScan parentScan { get; private set; } = null;
 
-        // read by the LDAP scan (cDataHistoryCollectorActiveDirectory.DoAdScanAsync): taken from the domain, its first server and the path
-        public class cNodeDN { public string strDN; }
-        public cNodeDN NodeDN => new cNodeDN() { strDN = AdDomain == null ? null : (string.IsNullOrWhiteSpace(Path) ? "" : Path + ",") + "DC=" + AdDomain.FQDN.Replace(".", ",DC=") };
+        // read by the LDAP scan (cDataHistoryCollectorActiveDirectory.DoAdScanAsync): taken from the domain, its first server and the scan
         public string AdHost => (AdDomain?.Servers?.Count > 0) ? AdDomain.Servers[0].FQDN + (AdDomain.Servers[0].Port > 0 ? ":" + AdDomain.Servers[0].Port : "") : AdDomain?.FQDN;
         public System.Net.NetworkCredential DomainNetworkCred => AdDomain?.Credential?.NwCredential;
         public string strName => parentScan?.Name + "|" + AdDomain?.Name + "|" + Path;

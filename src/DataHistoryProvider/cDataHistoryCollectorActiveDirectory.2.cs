@@ -139,12 +139,13 @@ namespace LORDALIX.DataHistoryProvider
         /// Turns a binary SID that starts at offset 0 into its "S-1-..." text form. Returns null on
         /// malformed input instead of throwing.
         /// </summary>
-        private static string GetSidFromByteArray(byte[] B, string Name, string ObjectName)
+        internal static string GetSidFromByteArray(byte[] B, string Name, string ObjectName)
         {
             try
             {
-                SecurityIdentifier Sid = new SecurityIdentifier(B, 0);
-                string RetVal = Sid.ToString();
+                // S-<revision>-<authority, 48 bit big endian>-<sub-authorities, 32 bit little endian>
+                // (SecurityIdentifier works on Windows only)
+                string RetVal = "S-" + B[0] + "-" + Enumerable.Range(2, 6).Aggregate(0UL, (A, i) => (A << 8) | B[i]) + string.Concat(Enumerable.Range(0, B[1]).Select(i => "-" + System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(B.AsSpan(8 + 4 * i))));
                 return RetVal;
             }
             catch (Exception Ex)
@@ -165,11 +166,15 @@ namespace LORDALIX.DataHistoryProvider
         {
             try
             {
-                SecurityIdentifier objSid = new SecurityIdentifier(Sid);
-
-                byte[] Binary = new byte[objSid.BinaryLength];
-
-                objSid.GetBinaryForm(Binary, 0);
+                // the binary form of "S-1-5-21-..." as in GetSidFromByteArray (SecurityIdentifier works on Windows only)
+                string[] Parts = Sid.Split('-');
+                if (Parts.Length < 3 || !Parts[0].Equals("S", StringComparison.OrdinalIgnoreCase)) throw new FormatException("invalid SID");
+                ulong Authority = ulong.Parse(Parts[2]);
+                byte[] Binary = new byte[8 + 4 * (Parts.Length - 3)];
+                Binary[0] = byte.Parse(Parts[1]);
+                Binary[1] = (byte)(Parts.Length - 3);
+                for (int i = 0; i < 6; i++) Binary[2 + i] = (byte)(Authority >> (8 * (5 - i)));
+                for (int i = 3; i < Parts.Length; i++) System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(Binary.AsSpan(8 + 4 * (i - 3)), uint.Parse(Parts[i]));
 
                 byte[] RetVal = Binary;
 
@@ -302,7 +307,7 @@ namespace LORDALIX.DataHistoryProvider
             {
 
                 string NodeDN;
-                NodeDN = Node.NodeDN.strDN;
+                NodeDN = GetBaseDN(Node);
                 // With no DN configured, the first domain's FQDN becomes the base DN, so
                 // "corp.example.com" turns into "DC=corp,DC=example,DC=com".
                 if (string.IsNullOrWhiteSpace(NodeDN))
@@ -319,7 +324,7 @@ namespace LORDALIX.DataHistoryProvider
 
                 LdapDirectoryIdentifier ldapDI = new LdapDirectoryIdentifier(Node.AdHost);
 
-                LC = new LdapConnection(ldapDI, Node.DomainNetworkCred, OperatingSystem.IsWindows() ? System.DirectoryServices.Protocols.AuthType.Negotiate : System.DirectoryServices.Protocols.AuthType.Basic);
+                LC = new LdapConnection(ldapDI, Node.DomainNetworkCred, System.DirectoryServices.Protocols.AuthType.Negotiate);
 
                 LC.SessionOptions.HostName = Node.AdHost;
                 LC.Credential = Node.DomainNetworkCred;
@@ -331,6 +336,7 @@ namespace LORDALIX.DataHistoryProvider
                 LC.SessionOptions.SecureSocketLayer = Node.bUseGlobalCatalog;
 
                 LC.Bind(Node.DomainNetworkCred);
+                ulong HighestCommittedUsn = ReadDomainInfo(LC, Scan, Node, NodeInfo, GeneralInfo, Rescan);
 
                 List<string> SubNodes = new List<string>();
 
@@ -398,6 +404,8 @@ namespace LORDALIX.DataHistoryProvider
                             Filter += "(objectclass=computer)";
                             break;
                     }
+                    // the node's own LDAP filter (LDAP-Filter) is ANDed in
+                    if (!string.IsNullOrEmpty(Node.LdapFilter)) Filter += (Node.LdapFilter.StartsWith("(") && Node.LdapFilter.EndsWith(")")) ? Node.LdapFilter : "(" + Node.LdapFilter + ")";
                     // The closing parenthesis always completes the "(&" opened at the start of the
                     // filter.
                     Filter += ")";
@@ -514,6 +522,8 @@ namespace LORDALIX.DataHistoryProvider
                     }
                 }
 
+                // entries changed during the scan have a higher USN and come again with the next scan
+                if (strRetVal == null) NodeInfo.LastUSN = HighestCommittedUsn;
                 await UpdateAdScanNodeEntryAsync(NodeInfo, requestInfo, LogDeep + 1, Token);
 
 

@@ -183,9 +183,7 @@ namespace LORDALIX.DataHistoryProvider
 										// because the statement matches on the binary column; a
 										// malformed string throws and only this entry is logged
 										// and skipped.
-										SecurityIdentifier sid = new SecurityIdentifier(_sid);
-										Byte[] arrSid = new Byte[sid.BinaryLength];
-										sid.GetBinaryForm(arrSid, 0);
+										Byte[] arrSid = GetByteArrayFromSid(_sid) ?? throw new ArgumentException("invalid SID " + _sid);
 
 										// The dictionary holds three parameters; the capacity of 2
 										// is only an initial size and grows on the third add.

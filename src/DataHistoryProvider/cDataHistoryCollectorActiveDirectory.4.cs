@@ -100,9 +100,7 @@ namespace LORDALIX.DataHistoryProvider
                                             // The SID string is converted to its binary form
                                             // because the computer match in the database is done
                                             // on the binary SID.
-                                            var sid = new SecurityIdentifier(_sid);
-                                            var arrSid = new byte[sid.BinaryLength];
-                                            sid.GetBinaryForm(arrSid, 0);
+                                            var arrSid = GetByteArrayFromSid(_sid) ?? throw new ArgumentException("invalid SID " + _sid);
                                             // The capacity of 2 is only a hint; all four
                                             // parameters are added.
                                             var SqlParams = new Dictionary<String, Object>(2) { { "sid_bin", arrSid }, { "id", Id }, { "deviceid", deviceId }, { "tenant", Tenant.TenantID} };

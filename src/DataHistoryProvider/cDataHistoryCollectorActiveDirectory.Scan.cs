@@ -2,6 +2,7 @@
 // (.2: NetBIOS lookup, admin account pass, last query/host/port; .5: the Intune table ids).
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -26,6 +27,46 @@ namespace LORDALIX.DataHistoryProvider
         {
             lock (Domains)
                 return Domains.FirstOrDefault(D => string.Equals(D.Key, FQDN, StringComparison.OrdinalIgnoreCase)).Value;
+        }
+
+        /// <summary>
+        /// Reads the domain of the bound directory server into the node info: the DNS name from the
+        /// root DSE's naming context, the NetBIOS name from its crossRef (also into GeneralInfo) and
+        /// the invocation id of the server database. Another server database, another fingerprint
+        /// or a rescan resets LastUSN to 0 (full scan). Returns the highest committed USN, which
+        /// becomes LastUSN once the node is scanned.
+        /// </summary>
+        private ulong ReadDomainInfo(LdapConnection LC, cDataHistoryAdScan Scan, cDataHistoryAdScanNode Node, cDbAdScanNode NodeInfo, cDbAdGeneralInfo GeneralInfo, bool Rescan)
+        {
+            var RootDse = ((SearchResponse)LC.SendRequest(new SearchRequest(null, "(objectclass=*)", SearchScope.Base, "dsServiceName", "highestCommittedUSN", "defaultNamingContext", "configurationNamingContext"))).Entries[0].Attributes;
+            string NamingContext = RootDse["defaultNamingContext"][0].ToString();
+            // "DC=corp,DC=example,DC=com" gives "corp.example.com"
+            NodeInfo.domainDNS = string.Join(".", NamingContext.Split(',').Select(P => P.Split('=')).TakeWhile(P => P.Length == 2 && P[1] != "").Select(P => P[1].ToLowerInvariant()));
+            if (!ulong.TryParse(RootDse["highestCommittedUSN"][0].ToString(), out ulong HighestCommittedUsn)) HighestCommittedUsn = 0;
+
+            var Settings = ((SearchResponse)LC.SendRequest(new SearchRequest(RootDse["dsServiceName"][0].ToString(), "(objectclass=*)", SearchScope.Base, "invocationId"))).Entries[0].Attributes;
+            string InvocationID = Convert.ToHexString((byte[])Settings["invocationId"].GetValues(typeof(byte[]))[0]);
+
+            // the NetBIOS name is optional: without it the domain is not added to GeneralInfo
+            try
+            {
+                var CrossRef = (SearchResponse)LC.SendRequest(new SearchRequest("CN=Partitions," + RootDse["configurationNamingContext"][0], "(&(objectclass=crossRef)(nCName=" + NamingContext + "))", SearchScope.OneLevel, "netbiosname"));
+                NodeInfo.domainNB = CrossRef.Entries[0].Attributes["netbiosname"][0].ToString().ToUpperInvariant();
+                if (!GeneralInfo.Domains.ContainsKey(NodeInfo.domainDNS)) GeneralInfo.Domains[NodeInfo.domainDNS] = NodeInfo.domainNB;
+            }
+            catch (Exception E)
+            {
+                cLogManager.LogException(E, LogLevels.Warning);
+            }
+
+            string FingerPrint = GetHash(string.Format("{0}|{1}|{2}|{3}", Scan.Name, Node.AdDomain, Node.Path, Node.AdHost));
+            if (NodeInfo.Fingerprint != FingerPrint || NodeInfo.InvocationID != InvocationID || Rescan)
+            {
+                NodeInfo.Fingerprint = FingerPrint;
+                NodeInfo.InvocationID = InvocationID;
+                NodeInfo.LastUSN = 0;
+            }
+            return HighestCommittedUsn;
         }
 
         /// <summary>

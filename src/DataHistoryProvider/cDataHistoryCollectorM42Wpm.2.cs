@@ -435,8 +435,8 @@ namespace LORDALIX.DataHistoryProvider
 				if (!Identities.TryGetValue(enumFasdInformationClass.User, out cF4sdConnectorIds idUser))
 					return null;
 				// The user's binary SID is turned into its string form, such as "S-1-5-21-...",
-				// for the query, and a malformed value throws into the catch below.
-				string strSid = new SecurityIdentifier(idUser.sid, 0).ToString();
+				// for the query; a malformed value gives null and an empty sid parameter.
+				string strSid = cDataHistoryCollectorActiveDirectory.GetSidFromByteArray(idUser.sid, "sid", idUser.name);
 
 				Identities.TryGetValue(enumFasdInformationClass.Computer, out cF4sdConnectorIds idComuter);
 				string strOpt = "";

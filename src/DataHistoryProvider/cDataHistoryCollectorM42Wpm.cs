@@ -142,8 +142,7 @@ namespace LORDALIX.DataHistoryProvider
 
                 // The connector id carries the SID in binary form, starting at offset 0; it is
                 // turned into the textual "S-1-..." form that the tickets URL expects.
-                SecurityIdentifier objSid = new SecurityIdentifier(UserId.sid, 0);
-                string strSid = objSid.ToString();
+                string strSid = cDataHistoryCollectorActiveDirectory.GetSidFromByteArray(UserId.sid, "sid", UserId.name);
                 int queueOption = (int)Collector.InfrastructureConfig.M42Wpm.ActivityQueueFilterOption;
                 string strUrl = string.Format(constUrlGetTickets, strSid, Collector.InfrastructureConfig.M42Wpm.ClosedTicketHistory, queueOption);
                 // The queue list is only appended when a filter option is set. If the option is

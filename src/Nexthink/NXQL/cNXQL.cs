@@ -61,7 +61,8 @@ namespace LORDALIX.Nexthink.NXQL
 
     public static string CreateNxqlBaseUrl(string server, string port = "1671")
     {
-      string baseUriString = "https://" + server;
+      // The environment variable LORDALIX_NXQL_SCHEME (e.g. http) replaces the https scheme, for an engine on this machine.
+      string baseUriString = (Environment.GetEnvironmentVariable("LORDALIX_NXQL_SCHEME") ?? "https") + "://" + server;
       if (port != null)
         baseUriString += ":" + port;
       baseUriString += "/2/query";

@@ -165,7 +165,7 @@ namespace LORDALIX.FASD.Communication.Citrix
 
 
         //https://developer-docs.citrix.com/en-us/citrix-cloud/citrix-cloud-api-overview/get-started-with-citrix-cloud-apis.html
-        public cCitrixCommunicationCloudBase(string baseUrlCloud) : base("Citrix customer tenant", baseUrlCloud + "/cctrustoauth2/{Tenant}/tokens/clients", "Citrix API", baseUrlCloud)
+        public cCitrixCommunicationCloudBase(string baseUrlCloud) : base("Citrix customer tenant", GetUrl(baseUrlCloud) + "/cctrustoauth2/{Tenant}/tokens/clients", "Citrix API", GetUrl(baseUrlCloud))
         {
             // One request at a time, with up to 50 retries 200 ms apart on HTTP 429, keeps the
             // scan within the cloud API rate limits.
@@ -175,6 +175,15 @@ namespace LORDALIX.FASD.Communication.Citrix
             autoRetryDelay = 200;
             autoRetryOnKnownErrors = true;
 
+        }
+
+        /// <summary>
+        /// The environment variable LORDALIX_CITRIX_SCHEME (e.g. http) replaces the https scheme of the cloud URL, for a server on this machine.
+        /// </summary>
+        private static string GetUrl(string Url)
+        {
+            string Scheme = Environment.GetEnvironmentVariable("LORDALIX_CITRIX_SCHEME");
+            return string.IsNullOrEmpty(Scheme) || !Url.StartsWith("https://") ? Url : Scheme + "://" + Url.Substring(8);
         }
 
         /// <summary>

@@ -353,7 +353,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
          {
             string _domain = Tenant.Domain;
 
-            cCitrixCommunicationCloudBase CitrixConn = new cCitrixCommunicationCloudBase(_domain);
+            cCitrixCommunicationCloudBase CitrixConn = new cCitrixCommunicationCloudBase($"https://{_domain}");
             if (Tenant == null)
             {
                return null;

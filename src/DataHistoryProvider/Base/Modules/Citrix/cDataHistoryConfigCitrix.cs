@@ -107,6 +107,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 				// the entry invalid without reading further attributes.
 				if (!this.IsValid)
 					return;
+				IsValid = false;
 
 				SiteID = cXmlParser.GetGuidFromXmlAttribute(XNode, "SiteID");
 
@@ -162,6 +163,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 				// Only an entry whose base checks passed reads Domain and TenantID.
 				if (!this.IsValid)
 					return;
+				IsValid = false;
 
 				Domain = cXmlParser.GetStringFromXmlAttribute(XNode, "Domain");
 				if (string.IsNullOrWhiteSpace(Domain))
@@ -299,6 +301,9 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 			{
 				// A blank or missing Server attribute is reported as an error and leaves the entry
 				// invalid.
+				if (!this.IsValid)
+					return;
+				IsValid = false;
 				Server = cXmlParser.GetStringFromXmlAttribute(XNode, "Server");
 				if (string.IsNullOrWhiteSpace(Server))
 				{
