@@ -1,13 +1,17 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using LORDALIX.FASD.Licensing;
 using LORDALIX.FASD.Security;
 using LORDALIX.Logging;
+using LORDALIX.XML;
 
 namespace LORDALIX.DataHistoryProvider
 {
     /// <summary>
-    /// The start of the program: sets up logging and the security helpers, then runs the parts that are built.
+    /// The start of the program: sets up logging, the security helpers and the licence, loads the
+    /// collector configuration from the Config folder and scans whenever a scan is due, until Ctrl+C.
     /// </summary>
     public static class cDataHistoryProviderStart
     {
@@ -30,7 +34,51 @@ namespace LORDALIX.DataHistoryProvider
                 Console.WriteLine(Line);
             Console.WriteLine("LORDALIX DataHistoryProvider started, log: " + LogFile);
 
-            cLogManager.Instance.Close();
+            using (var Cancel = new CancellationTokenSource())
+            {
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; Cancel.Cancel(); };
+                int Result = RunAsync(Cancel.Token).GetAwaiter().GetResult();
+                cLogManager.Instance.Close();
+                return Result;
+            }
+        }
+
+        private static async Task<int> RunAsync(CancellationToken Token)
+        {
+            var Assembly = typeof(cDataHistoryProviderStart).Assembly;
+            DataHistorySqlHelper.Initialize(Assembly);
+            cXmlParser.XsdAssembly = Assembly;
+
+            var Collector = new cDataHistoryCollector(Message => Console.WriteLine(new string(' ', 2 * Message.Indent) + Message.Message));
+            if (!await Collector.LoadConfigurationAsync(true, false, Token, null, 0, Assembly))
+            {
+                Console.WriteLine("the collector configuration could not be loaded.");
+                return 1;
+            }
+
+            using (var Conn = new cDbConnection(Collector.mainDbConnection))
+            {
+                if (Conn.IsOpen)
+                    await Collector.TokenCache.LoadAsync(Conn, Token, null, 0);
+            }
+
+            while (!Token.IsCancellationRequested)
+            {
+                var ScanInfo = await Collector.GetScanTimeInfoAsync(null, 0, Token);
+                DateTime Now = DateTime.UtcNow;
+                if (ScanInfo?.NextScan != null && ScanInfo.NextScan <= Now)
+                {
+                    Console.WriteLine("scan started at " + Now.ToString("u"));
+                    bool Ok = await Collector.DoScanAsync(false, false, null, 0, Token);
+                    Console.WriteLine("scan finished " + (Ok ? "successfully" : "with errors") + " at " + DateTime.UtcNow.ToString("u"));
+                    continue;
+                }
+                TimeSpan Wait = TimeSpan.FromMinutes(1);
+                if (ScanInfo?.NextScan != null && ScanInfo.NextScan - Now < Wait)
+                    Wait = ScanInfo.NextScan.Value - Now;
+                try { await Task.Delay(Wait, Token); } catch (TaskCanceledException) { }
+            }
+            Console.WriteLine("stopped.");
             return 0;
         }
     }

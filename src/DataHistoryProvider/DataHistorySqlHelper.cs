@@ -595,8 +595,8 @@ namespace LORDALIX.DataHistoryProvider
             return new object[2];
         }
         /// <summary>
-        /// Builds the { SDDL text, binary SID } pair. Text such as "S-1-5-32-544" is parsed by
-        /// SecurityIdentifier, and malformed input throws, is logged, and yields two nulls.
+        /// Builds the { SDDL text, binary SID } pair. Text such as "S-1-5-32-544" is converted by
+        /// the AD module's SID helpers; malformed input yields two nulls.
         /// </summary>
         internal static object[] _GetSqlValuesSID(object val)
         {
@@ -607,15 +607,14 @@ namespace LORDALIX.DataHistoryProvider
                 {
                     // Binary input is parsed from offset 0 only to produce the text, and the
                     // caller's array is stored unchanged as the binary part.
-                    var f = new SecurityIdentifier((byte[])val, 0);
-                    string s = f.ToString();
+                    string s = cDataHistoryCollectorActiveDirectory.GetSidFromByteArray((byte[])val, "sid", null);
+                    if (s == null) return new object[2];
                     return new object[] { s, (byte[])val};
                 }
 
-                var sid = new SecurityIdentifier(val.ToString());
-                var d = new byte[sid.BinaryLength];
-                sid.GetBinaryForm(d, 0);
-                return new object[] { sid.ToString(), d };
+                var d = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid(val.ToString());
+                if (d == null) return new object[2];
+                return new object[] { val.ToString(), d };
             }
             catch (Exception E)
             {

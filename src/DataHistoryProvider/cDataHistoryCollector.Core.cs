@@ -395,6 +395,9 @@ namespace LORDALIX.DataHistoryProvider
                         {
                             DoProcessUiMessage(2, "creating table '" + Table.SourceName + "'...");
                             var Cmd = DataHistorySqlHelper.GetSqlCreateStatement(Table, cDataHistoryConfigClusters.confUseBinValuesAsPrimaryKey, true);
+                            // the rows of the main tables get their id from the database
+                            if (Cmd != null && Table.IsBuildInTable)
+                                Cmd += $" ALTER TABLE [{Table.SourceName}] ADD CONSTRAINT [DF_{Table.SourceName}_id] DEFAULT (newid()) FOR [id];";
                             if (Cmd == null || await DataHistorySqlHelper.ExecuteAsync(Conn.Connection, Cmd, null, Token) == null)
                             {
                                 DoProcessUiMessage(2, "error on creating table '" + Table.SourceName + "'.", LogLevels.Error);
@@ -424,6 +427,10 @@ namespace LORDALIX.DataHistoryProvider
 
                     await TokenCache.LoadAsync(Conn, Token, requestInfo, LogDeep + 1);
                 }
+
+                // the agent database: organization code and event tables of the agent queries
+                if (InfrastructureConfig.ClientAgent != null)
+                    await F4sdAgent.CheckAndInitializeDbAccess(requestInfo, LogDeep + 1, Token);
 
                 DoProcessUiMessage(1, "the server environment is valid.");
                 return true;

@@ -939,7 +939,9 @@ def m42_route(h, method, path, q, body):
             user = next(u for u in m["users"] if u["Id"] == tok["UserId"])
             raw, exp = m42_jwt(user)
             return 200, {"RawToken": raw, "LifeTime": iso(datetime.fromtimestamp(exp, timezone.utc))}
-        if path.lower().endswith("/api/2/createapitoken") or pl == "apitoken/generateapitokenforme":
+        if pl == "login/win":   # Windows sign-in (Negotiate) is not rebuilt: the challenge a server sends, no more
+            return 401, {"Message": "Windows authentication required"}, {"WWW-Authenticate": "Negotiate"}
+        if path.lower() == "/api/2/createapitoken" or pl == "apitoken/generateapitokenforme":
             user = m42_user(h)
             name = q.get("name") or (body or {}).get("Name") or "F4SD_" + secrets.token_hex(4)
             days = int(q.get("expires") or (body or {}).get("ExpirationDays") or 30)

@@ -5,7 +5,7 @@
 # parameters, transaction manager requests, attention) and hands each statement to SQLite through
 # tsql.py, which rewrites the T-SQL forms the project uses. Results go back as real result sets.
 #
-#   python3 stubs/sqlserver/tds_server.py --port PORT [--data DIR] [--login USER:PASSWORD]...
+#   python3 stubs/sqlserver/tds_server.py --port PORT [--data DIR] [--login USER:PASSWORD]... [--verbose]
 #
 # Each database name maps to DIR/<name>.sqlite (a temporary folder, removed at exit, without
 # --data). Without --login any user and password are accepted.
@@ -420,10 +420,13 @@ class Session(socketserver.BaseRequestHandler):
         """Runs one batch; returns (tokens, ok). done_tok is 0xFD (batch) or 0xFF (inside an RPC)."""
         out = bytearray()
         err = None
+        if self.server.verbose:
+            print('[%s] %s' % (self.engine.db_name, sql.strip()), flush=True)
         try:
             results = self.engine.execute(sql, params)
         except tsql.SqlError as e:
             results, err = getattr(e, 'results', []), e
+            print('error %d: %s' % (e.number, e.message), flush=True)
         for res in results:
             if res.kind == 'use':
                 out += self.use_db(res.name)
@@ -496,6 +499,7 @@ def main():
     ap.add_argument('--port', type=int, required=True)
     ap.add_argument('--data', help='folder for the database files (default: a temporary folder)')
     ap.add_argument('--login', action='append', default=[], help='USER:PASSWORD accepted (default: any)')
+    ap.add_argument('--verbose', action='store_true', help='print each statement')
     a = ap.parse_args()
     tmp = None
     if not a.data:
@@ -505,6 +509,7 @@ def main():
     srv = Server(('127.0.0.1', a.port), Session)
     srv.data_dir = a.data
     srv.logins = dict(x.split(':', 1) for x in a.login)
+    srv.verbose = a.verbose
     print('sql stand-in listening on 127.0.0.1:%d, data in %s' % (a.port, a.data), flush=True)
     try:
         srv.serve_forever()

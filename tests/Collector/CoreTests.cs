@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using LORDALIX.FASD.Base;
+using LORDALIX.FASD.Security;
+using SysaRo.DataSources;
+using Xunit;
+using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
+
+namespace LORDALIX.DataHistoryProvider.Tests.Collector
+{
+    public class CoreTests
+    {
+        private static async Task<(cDataHistoryCollector Collector, bool Loaded, List<string> Messages)> LoadShippedAsync()
+        {
+            FasdSecurity.Init();
+            var Messages = new List<string>();
+            var Collector = new cDataHistoryCollector(M => { lock (Messages) Messages.Add(M.Message); });
+            bool Loaded = await Collector.LoadConfigurationAsync(false, false, CancellationToken.None);
+            return (Collector, Loaded, Messages);
+        }
+
+        [Fact]
+        public async Task ShippedConfigurationLoadsWithoutMessages()
+        {
+            var (Collector, Loaded, Messages) = await LoadShippedAsync();
+
+            Assert.True(Loaded);
+            Assert.True(Collector.IsValid);
+            Assert.DoesNotContain(Messages, M => M.StartsWith("Warning") || M.StartsWith("Error") || M.StartsWith("Info:"));
+            Assert.Equal("127.0.0.1,14330", Collector.mainDbConnection.Server);
+            Assert.Contains("main-user", Collector.ClusterConfig.Tables.Keys);
+            Assert.Contains("agnt-computer-event-numerical", Collector.ClusterConfig.Tables.Keys);
+            Assert.Equal(enumF4sdHorizontalAlignment.Right, Collector.GetGlobalConfig().SmallViewAlignment);
+        }
+
+        [Fact]
+        public async Task RolesFollowTheMembershipGroups()
+        {
+            var (Collector, _, _) = await LoadShippedAsync();
+            var Groups = Collector.InfrastructureConfig.Authorisation.MembershipGroups;
+
+            var Roles = new List<string>();
+            Collector.AddRolesByMembership(Roles, new List<cF4SDMembershipGroup> { Groups["m42-agents"] }, "anna.berger");
+            Assert.Equal(new[] { "Cockpit.User" }, Roles);
+
+            var User = new cF4sdUserInfo();
+            Collector.AddRolesByMembership(User, new List<cF4SDMembershipGroup>());
+            Assert.Empty(User.Roles);
+        }
+
+        [Fact]
+        public void WellKnownSqlStatementsComeFromTheProgram()
+        {
+            Assert.True(DataHistorySqlHelper.LoadWellKnownSqlStatements(out var Messages));
+            Assert.Empty(Messages);
+            Assert.True(DataHistorySqlHelper.GetWellKnownSqlStatement("UpdateForeignUsernfo", out var Query));
+            Assert.Contains("@id_foreign", Query.Query);
+            Assert.True(DataHistorySqlHelper.GetWellKnownSqlStatement("GetAgentDevicesDaily", out Query));
+            Assert.Contains("[{0}]", Query.Query);
+            Assert.False(DataHistorySqlHelper.GetWellKnownSqlStatement(DataHistorySqlHelper.strWellKnownQueryCustom + "UpdateUserstatWithHandler", out _));
+        }
+
+        [Fact]
+        public void DayIndexAndJsonValueRules()
+        {
+            var RefTime = new DateTime(2024, 5, 10, 15, 0, 0, DateTimeKind.Utc);
+            Assert.Equal(0, cDataHistoryCollector.getDayIndex(new DateTime(2024, 5, 10, 1, 0, 0, DateTimeKind.Utc), RefTime, 7));
+            Assert.Equal(1, cDataHistoryCollector.getDayIndex(new DateTime(2024, 5, 9, 23, 0, 0, DateTimeKind.Utc), RefTime, 7));
+            Assert.Equal(6, cDataHistoryCollector.getDayIndex(new DateTime(2024, 4, 1), RefTime, 7));
+            Assert.Equal(0, cDataHistoryCollector.getDayIndex(new DateTime(2024, 5, 12), RefTime, 7));
+
+            Assert.Equal(42, cDataHistoryCollector.getJsonValueFromString("42", enumFasdValueType.INT));
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), cDataHistoryCollector.getJsonValueFromString("\"2024-01-02T03:04:05Z\"", enumFasdValueType.DATETIME));
+            Assert.Equal("[1,2]", cDataHistoryCollector.getJsonValueFromString("[1, 2]", enumFasdValueType.STRING));
+            Assert.Null(cDataHistoryCollector.getJsonValueFromString("no json", enumFasdValueType.INT));
+
+            Assert.False(cDataHistoryCollector.CheckIfNotEmpty(""));
+            Assert.True(cDataHistoryCollector.CheckIfNotEmpty(0));
+            Assert.Equal("1.0, 2.0", cDataHistoryCollector.getStingList(new List<string> { "1.0", "2.0" }));
+        }
+
+        [Fact]
+        public async Task ComputedDetailColumnIsAppended()
+        {
+            var (Collector, _, _) = await LoadShippedAsync();
+            var Table = Collector.ClusterConfig.Tables["agnt-computer-event-details-processorUsage"];
+            var Details = new cHealthCardDetailsTable
+            {
+                Name = Table.Name,
+                Columns = new List<string> { "id", "time", "Duration", "Value" },
+                Values = new Dictionary<int, List<object[]>> { { 0, new List<object[]> { new object[] { 7, DateTime.UtcNow, 60L, 50.0 } } } }
+            };
+
+            cDataHistoryCollector.ComputeEventDetailColumns(Table, Details);
+
+            Assert.Equal("Load", Details.Columns.Last());
+            Assert.Equal(0.5, (double)Details.Values[0][0][4], 6);
+        }
+
+        private class cRelationProvider : ISearchResultRelationProvider
+        {
+            private readonly enumFasdInformationClass InfoClass;
+            private readonly string Name;
+            public cRelationProvider(enumFasdInformationClass InfoClass, string Name) { this.InfoClass = InfoClass; this.Name = Name; }
+            public HashSet<enumFasdInformationClass> GetSupportedInformationClasses() => new HashSet<enumFasdInformationClass> { InfoClass };
+            public Task<cF4sdStagedSearchResultRelations> GetRelationsAsync(IEnumerable<cF4sdConnectorIds> ids, enumFasdInformationClass informationClass, int ageInDays, CancellationToken token = default)
+                => Task.FromResult(new cF4sdStagedSearchResultRelations { Relations = new List<cF4sdApiSearchResultRelation> { new cF4sdApiSearchResultRelation { DisplayName = Name } } });
+        }
+
+        [Fact]
+        public async Task RelationsComeFromTheProvidersOfTheClass()
+        {
+            var Collector = new cDataHistoryCollector();
+            Collector.RegisterSearchRelationProvider(new cRelationProvider(enumFasdInformationClass.User, "sessions"));
+            Collector.RegisterSearchRelationProvider(new cRelationProvider(enumFasdInformationClass.Computer, "devices"));
+            Collector.RegisterSearchRelationProvider(Collector);
+
+            Assert.Equal(new[] { enumFasdInformationClass.Computer, enumFasdInformationClass.User }, Collector.GetSupportedInformationClasses().OrderBy(C => C));
+            var Result = await Collector.GetRelationsAsync(new List<cF4sdConnectorIds>(), enumFasdInformationClass.User, 7);
+            Assert.Equal("sessions", Assert.Single(Result.Relations).DisplayName);
+        }
+    }
+}
