@@ -65,18 +65,17 @@ namespace LORDALIX.DataHistoryProvider
             while (!Token.IsCancellationRequested)
             {
                 var ScanInfo = await Collector.GetScanTimeInfoAsync(null, 0, Token);
-                DateTime Now = DateTime.UtcNow;
-                if (ScanInfo?.NextScan != null && ScanInfo.NextScan <= Now)
+                // A scan is due when the last scan lies before the current scan slot. Without any
+                // scan time (a new database) the modules wait for a first scan that is started by hand:
+                // the start runs it once with Always.
+                bool FirstScan = ScanInfo == null;
+                if (FirstScan || (ScanInfo.NextScan != null && ScanInfo.LastScan < ScanInfo.NextScan))
                 {
-                    Console.WriteLine("scan started at " + Now.ToString("u"));
-                    bool Ok = await Collector.DoScanAsync(false, false, null, 0, Token);
+                    Console.WriteLine("scan started at " + DateTime.UtcNow.ToString("u"));
+                    bool Ok = await Collector.DoScanAsync(FirstScan, false, null, 0, Token);
                     Console.WriteLine("scan finished " + (Ok ? "successfully" : "with errors") + " at " + DateTime.UtcNow.ToString("u"));
-                    continue;
                 }
-                TimeSpan Wait = TimeSpan.FromMinutes(1);
-                if (ScanInfo?.NextScan != null && ScanInfo.NextScan - Now < Wait)
-                    Wait = ScanInfo.NextScan.Value - Now;
-                try { await Task.Delay(Wait, Token); } catch (TaskCanceledException) { }
+                try { await Task.Delay(TimeSpan.FromMinutes(1), Token); } catch (TaskCanceledException) { }
             }
             Console.WriteLine("stopped.");
             return 0;

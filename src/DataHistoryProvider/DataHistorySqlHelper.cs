@@ -458,7 +458,7 @@ namespace LORDALIX.DataHistoryProvider
 
                 str += strCF;
                 var t = Table.SourceName;
-                var tForeign = Ref.ForeignTableName;
+                var tForeign = Ref.ForeignTable.SourceName;
                 var tFKName = GetReferencingName(Table, Ref);
                 string str2 = "", str3 = "";
                 var x = Ref.ReferencedColumns.GetEnumerator();
@@ -476,7 +476,7 @@ namespace LORDALIX.DataHistoryProvider
                     str3 += strCF + strTab + "[" + cr.Name + strBin + "]";
                 }
 
-                var add = $"ALTER TABLE [{t}]{strCF}WITH CHECK ADD CONSTRAINT [{tFKName}]{strCF}FOREIGN KEY ({str3}){strCF}REFERENCES [{tForeign}] ({str2})";
+                var add = $"ALTER TABLE [{t}]{strCF}WITH CHECK ADD CONSTRAINT [{tFKName}]{strCF}FOREIGN KEY ({str2}){strCF}REFERENCES [{tForeign}] ({str3})";
                 str += add;
                 return str;
             }

@@ -213,7 +213,8 @@ namespace LORDALIX.DataHistoryProvider
         }
 
         /// <summary>
-        /// The scan time info of the connector whose next scan is due first.
+        /// The scan time info of a connector whose scan is due (the earliest slot among them), else
+        /// that of the connector with the earliest slot.
         /// </summary>
         public override async Task<cScanTimeInfo> GetScanTimeInfoAsync(cF4sdWebRequestInfo requestInfo, int LogDeep, CancellationToken Token)
         {
@@ -224,7 +225,9 @@ namespace LORDALIX.DataHistoryProvider
                 {
                     var Info = await Module.GetScanTimeInfoAsync(requestInfo, LogDeep + 1, Token);
                     if (Info == null) continue;
-                    if (RetVal == null || (Info.NextScan ?? DateTime.MaxValue) < (RetVal.NextScan ?? DateTime.MaxValue))
+                    // a connector whose scan is due (last scan before its current slot) comes first
+                    bool Due = Info.NextScan > Info.LastScan, RetDue = RetVal?.NextScan > RetVal?.LastScan;
+                    if (RetVal == null || (Due && !RetDue) || (Due == RetDue && (Info.NextScan ?? DateTime.MaxValue) < (RetVal.NextScan ?? DateTime.MaxValue)))
                         RetVal = Info;
                 }
                 catch (Exception E)
@@ -553,12 +556,13 @@ namespace LORDALIX.DataHistoryProvider
                                 Ids.tenantId = GetReaderValue<Guid>(Reader, "tenantId");
                                 Ids.agentId = GetReaderValue<int?>(Reader, "agentId");
                                 Ids.lastSeenByAgent = GetReaderValue<DateTime?>(Reader, "lastSeenByAgent");
+                                // for users the Entra object id, for computers the Intune device id
+                                Ids.intuneId = GetReaderValue<Guid>(Reader, "intuneId");
                                 if (Identity.Class == enumFasdInformationClass.User)
                                     Ids.accountType = cXmlParser.GetEnumFromString(GetReaderValue<string>(Reader, "accountType"), enumAccountType.unknow);
                                 else
                                 {
                                     Ids.agentId2 = GetReaderValue<int?>(Reader, "agentId2");
-                                    Ids.intuneId = GetReaderValue<Guid>(Reader, "intuneId");
                                     Ids.azureDeviceId = GetReaderValue<Guid>(Reader, "azureDeviceId");
                                 }
                             }
@@ -566,6 +570,14 @@ namespace LORDALIX.DataHistoryProvider
 
                         if (Identity.Class == enumFasdInformationClass.User && GetConnectorModules().Any(M => M.UseForeignUserIds()))
                             Ids.ForeignUserInfo = await GetForeignUserInfoAsync(Conn, Identity.Id, requestInfo, Token);
+
+                        // the Citrix module reads the user's Citrix id and tenant from these
+                        var CitrixId = Ids.ForeignUserInfo?.GetValueOrDefault(enumDataHistoryOrigin.Citrix)?.FirstOrDefault();
+                        if (CitrixId != null && int.TryParse(CitrixId.ForeignID, out int CitrixUserId))
+                        {
+                            Ids.citrixUserId = CitrixUserId;
+                            Ids.citrixTenantId = InfrastructureConfig?.Citrix?.Systems?.OfType<cDataHistoryCitrixCloudTenant>().FirstOrDefault(T => T.SiteID.ToString() == CitrixId.InstanceID)?.TenantID;
+                        }
                     }
                 }
             }
@@ -652,16 +664,27 @@ namespace LORDALIX.DataHistoryProvider
                     }
                 }
 
+                // the values start with the newest day that holds any (StartingIndex), int.MaxValue
+                // when there is none
+                var DayValues = Aggregations.ToDictionary(E => E.Key, E => E.Value.getValues() ?? new List<object>());
+                int First = Enumerable.Range(0, MaxAge).FirstOrDefault(i => DayValues.Values.Any(V => i < V.Count && V[i] != null), -1);
                 var Result = new cF4SDHealthCardRawData.cHealthCardTable()
                 {
                     Name = Table.Name,
                     TableType = Table.Type,
                     InformationClass = Table.ParentCluster.InformationClass,
                     Origin = Table.ParentCluster.Origin,
-                    StartingIndex = 0
+                    StartingIndex = First < 0 ? int.MaxValue : First
                 };
-                foreach (var Entry in Aggregations)
-                    Result.Columns[Entry.Key] = new cF4SDHealthCardRawData.cHealthCardTableColumn(Result) { ColumnName = Entry.Key, Values = Entry.Value.getValues() ?? new List<object>() };
+                int Rows = First < 0 ? 0 : MaxAge - First;
+                Result.TimeFrames = new DateTime[Rows, 2];
+                for (int r = 0; r < Rows; r++)
+                {
+                    Result.TimeFrames[r, 0] = RefTime.Date.AddDays(-(First + r));
+                    Result.TimeFrames[r, 1] = RefTime.Date.AddDays(1 - (First + r));
+                }
+                foreach (var Entry in DayValues)
+                    Result.Columns[Entry.Key] = new cF4SDHealthCardRawData.cHealthCardTableColumn(Result) { ColumnName = Entry.Key, Values = Entry.Value.Skip(Math.Max(First, 0)).Take(Rows).ToList() };
                 return new List<cF4SDHealthCardRawData.cHealthCardTable>() { Result };
             }
             catch (Exception E)

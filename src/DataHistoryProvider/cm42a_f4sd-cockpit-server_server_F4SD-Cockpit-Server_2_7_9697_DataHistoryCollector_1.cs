@@ -109,11 +109,11 @@ namespace LORDALIX.DataHistoryProvider
             try
             {
                 // This finds the most recent daily base at or before 'time'. The base is the local
-                // midnight in Timing.Timezone plus Timing.Offset. ToUniversalTime treats
-                // Unspecified values as server-local time, not as Timing.Timezone.
+                // midnight in Timing.Timezone plus Timing.Offset, turned back to UTC with the
+                // offset of Timing.Timezone.
                 DateTime todayBase = TimeZoneInfo.ConvertTimeFromUtc(time, Timing.Timezone);
                 todayBase = todayBase.Date + Timing.Offset;
-                todayBase = todayBase.ToUniversalTime();
+                todayBase = DateTime.SpecifyKind(todayBase - Timing.Timezone.GetUtcOffset(todayBase), DateTimeKind.Utc);
                 while (todayBase > time) todayBase -= TimeSpan.FromDays(1);
 
                 // how many intervals since the daily base
@@ -171,7 +171,7 @@ namespace LORDALIX.DataHistoryProvider
             {
                 DateTime scanTimeUtc = TimeZoneInfo.ConvertTimeFromUtc(time, Timing.Timezone);
                 scanTimeUtc = scanTimeUtc.Date + Timing.Offset;
-                scanTimeUtc = scanTimeUtc.ToUniversalTime();
+                scanTimeUtc = DateTime.SpecifyKind(scanTimeUtc - Timing.Timezone.GetUtcOffset(scanTimeUtc), DateTimeKind.Utc);
                 double db = (time - scanTimeUtc).TotalMilliseconds / Timing.Interval.TotalMilliseconds;
                 // Round, not Floor, so that 'time' snaps to the nearest slot, even a later one.
                 db = Math.Round(db);

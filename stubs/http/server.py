@@ -121,7 +121,8 @@ def norm(a, b):
     if isinstance(a, datetime) or isinstance(b, datetime):
         return parse_dt(a) if not isinstance(a, datetime) else a, parse_dt(b) if not isinstance(b, datetime) else b
     if isinstance(a, str) and isinstance(b, str):
-        return a.lower(), b.lower()
+        da, db = parse_dt(a), parse_dt(b)
+        return (da, db) if da and db else (a.lower(), b.lower())
     if isinstance(a, bool) or isinstance(b, bool):
         return a, b
     if isinstance(a, (int, float)) and isinstance(b, str):
@@ -836,11 +837,13 @@ def m42_where(expr):
         conds = []
         for c in re.split(r"\s+and\s+(?=(?:[^']*'[^']*')*[^']*$)", o.strip(), flags=re.I):
             c = c.strip().strip("()").strip()
-            m = re.match(r"^(.+?)\s*(<>|<=|>=|=|<|>|\s+like\s+)\s*('(?:[^']|'')*'|\S+)$", c, re.I)
+            m = re.match(r"^(.+?)\s+(is(?:\s+not)?)\s+(null)$", c, re.I) or \
+                re.match(r"^(.+?)\s*(<>|<=|>=|=|<|>|\s+like\s+)\s*('(?:[^']|'')*'|\S+)$", c, re.I)
             if not m:
                 raise HttpError(400, {"Message": "Invalid where expression: " + c})
             path, op, val = m.group(1).strip(), m.group(2).strip().lower(), m.group(3)
-            val = val[1:-1].replace("''", "'") if val.startswith("'") else (int(val) if re.match(r"^-?\d+$", val) else val)
+            op = re.sub(r"\s+", " ", op)
+            val = None if op.startswith("is") else val[1:-1].replace("''", "'") if val.startswith("'") else (int(val) if re.match(r"^-?\d+$", val) else val)
             conds.append((path, op, val))
         groups.append(conds)
 
@@ -848,6 +851,8 @@ def m42_where(expr):
         v = get_key(r, path)
         if op == "like":
             return v is not None and re.match("^" + re.escape(str(val)).replace("%", ".*").replace("_", ".") + "$", str(v), re.I) is not None
+        if op.startswith("is"):
+            return (v is None) == (op == "is")
         return compare({"=": "eq", "<>": "ne", "<": "lt", ">": "gt", "<=": "le", ">=": "ge"}[op], v, val)
     return lambda r: any(all(test(r, *c) for c in g) for g in groups)
 
@@ -900,9 +905,22 @@ def m42_summary(t):
             "Sid": b.get("InitiatorSid"), "IsPrimaryAccount": True}
 
 
+JOURNAL_KINDS = {1: "Created", 2: "Updated", 3: "Closed", 4: "Transformed", 5: "Paused", 6: "Forwarded", 7: "Reopened", 8: "Working time"}
+
+
 def m42_journal(t, user, text, kind):
-    t["journal"].append({"CreatedDate": iso(now()), "Creator": user["LoginName"] if user else None, "Comments": text, "EntryType": kind,
-                         "State": t["base"]["State"]})
+    t["journal"].append({"ActivityObjectId": t["id"], "CreationDate": iso(now()), "CreatedBy": user["LoginName"] if user else None,
+                         "Header": JOURNAL_KINDS.get(kind, "Journal entry"), "Description": re.sub(r"<[^>]+>", "", text or ""),
+                         "DescriptionHtml": text, "IsVisibleForUser": kind != 8, "EntryType": kind})
+
+
+def m42_detail(t):
+    b, m = t["base"], DATA["m42"]
+    user = next((u for u in m["fragments"].get("SPSUserClassBase", []) if u["ID"] == b.get("Initiator")), {})
+    return dict(m42_summary(t), CreationDate=b.get("CreatedDate"), ClosingDate=b.get("ClosedDate"), AffectedUserId=b.get("Initiator"),
+                AffectedUser=user.get("Name"), AssetId=b.get("Asset"), Description=re.sub(r"<[^>]+>", "", b.get("DescriptionHTML") or ""),
+                DescriptionHtml=b.get("DescriptionHTML"), Solution=re.sub(r"<[^>]+>", "", b.get("SolutionHTML") or ""), SolutionHtml=b.get("SolutionHTML"),
+                PriorityId=b.get("Priority"), ImpactId=b.get("Impact"), UrgencyId=b.get("Urgency"), CategoryId=b.get("Category"))
 
 
 def m42_new_ticket(user, body, activitytype):
@@ -973,7 +991,7 @@ def m42_route(h, method, path, q, body):
         if mm:
             t = m42_ticket(mm.group(1))
             if not mm.group(2) and method == "GET":
-                return 200, dict(m42_summary(t), **{k: v for k, v in t["base"].items() if not isinstance(v, (dict, list))})
+                return 200, m42_detail(t)
             if mm.group(2) == "/history" and method == "GET":
                 return 200, t["journal"]
             if mm.group(2) == "/solution" and method == "POST":
@@ -1019,7 +1037,8 @@ def m42_route(h, method, path, q, body):
             size, page = int(body.get("pageSize") or 0), int(body.get("page") or 0)
             if size > 0:
                 rows = rows[page * size:(page + 1) * size]
-            return 200, m42_select(rows, body.get("columns"))
+            cols = [c.strip() for c in (body.get("columns") or "").split(",") if c.strip()]
+            return 200, [dict({k: v for k, v in r.items() if not k.startswith(("T(", "@", "Accounts."))}, **{c: get_key(r, c) for c in cols}) for r in rows]
         mm = re.match(r"^data/fragments/([^/]+)$", p, re.I)
         if mm and method == "GET":
             rows = [r for r in m42_rows(mm.group(1)) if m42_where(q.get("where"))(r)]
@@ -1223,6 +1242,7 @@ def main():
     STATE["m42"]["seq"] = len(STATE["m42"]["tickets"])
     STATE["m42"]["apiTokens"] = copy.deepcopy(DATA.get("m42", {}).get("apiTokens", []))
     sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
+    ThreadingHTTPServer.request_queue_size = 64   # many short connections: the clients open one per request
     srv = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     srv.daemon_threads = True
     print("stand-in listening on http://127.0.0.1:%d" % port, flush=True)

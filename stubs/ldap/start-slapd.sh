@@ -10,7 +10,11 @@ PATH="$PATH:/usr/sbin"
 here="$(cd "$(dirname "$0")" && pwd)"
 port="${1:-3389}"
 run="/tmp/ldap-stub-$port"
-[ -f "$run/slapd.pid" ] && kill "$(cat "$run/slapd.pid")" 2>/dev/null && sleep 1
+if [ -f "$run/slapd.pid" ]; then
+  old="$(cat "$run/slapd.pid")"
+  kill "$old" 2>/dev/null || true
+  for _ in $(seq 50); do kill -0 "$old" 2>/dev/null || break; sleep 0.1; done
+fi
 rm -rf "$run" && mkdir -p "$run/db"
 cat > "$run/slapd.conf" <<CONF
 include /etc/ldap/schema/core.schema

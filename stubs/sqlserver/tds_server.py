@@ -20,7 +20,7 @@ import socketserver
 import struct
 import sys
 import tempfile
-import threading
+import traceback
 import uuid
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
@@ -427,6 +427,9 @@ class Session(socketserver.BaseRequestHandler):
         except tsql.SqlError as e:
             results, err = getattr(e, 'results', []), e
             print('error %d: %s' % (e.number, e.message), flush=True)
+        except Exception as e:  # a statement form the stand-in does not know: a SQL error, not a lost connection
+            traceback.print_exc()
+            results, err = [], tsql.SqlError(50000, 'The SQL Server stand-in could not run the statement: %r' % e)
         for res in results:
             if res.kind == 'use':
                 out += self.use_db(res.name)

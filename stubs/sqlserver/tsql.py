@@ -5,9 +5,11 @@
 # MERGE, OUTPUT) and types each result column the way SQL Server would.
 import datetime
 import decimal
+import json
 import os
 import re
 import sqlite3
+import time
 import uuid
 
 
@@ -269,7 +271,7 @@ def parse_statement(toks, i):
             els, k = parse_statement(toks, m + 1)
         return (t.up.lower(), toks[i + 1:j], body, els), k
     if t.up == 'BEGIN' and nxt not in ('TRAN', 'TRANSACTION', 'DISTRIBUTED'):
-        k = i + (2 if nxt == 'TRY' else 1)
+        k = i + (2 if nxt in ('TRY', 'CATCH') else 1)
         body = []
         while True:
             while k < len(toks) and toks[k].text == ';':
@@ -283,12 +285,11 @@ def parse_statement(toks, i):
         k += 1
         if nxt == 'TRY':
             k += 1  # END TRY
-            while toks[k].text == ';':
+            while k < len(toks) and toks[k].text == ';':
                 k += 1
-            catch, k = parse_statement(toks, k + 1) if toks[k + 1].up == 'CATCH' else (None, k)
-            if catch is not None:
-                catch = catch
-                k += 0
+            catch = None
+            if k + 1 < len(toks) and toks[k].up == 'BEGIN' and toks[k + 1].up == 'CATCH':
+                catch, k = parse_statement(toks, k)
             return ('try', body, catch), k
         if nxt == 'CATCH':
             return ('block', body), k + 1
@@ -546,6 +547,7 @@ class Engine:
         self.conn = None
         self.tx_id = 0
         self.tx_depth = 0
+        self.nocount = False
         self.use(db_name)
 
     # ------------------------------------------------------------ databases and transactions
@@ -621,6 +623,7 @@ class Engine:
         return 'rollback'
 
     def reset(self):
+        self.nocount = False
         return self.rollback() if self.tx_depth else None
 
     # ------------------------------------------------------------ errors
@@ -648,12 +651,18 @@ class Engine:
         return SqlError(50000, msg)
 
     def sql(self, text, args=(), fetch=False):
-        try:
-            cur = self.conn.execute(text, args)
-            rows = cur.fetchall() if cur.description is not None or fetch else None
-            return cur, rows
-        except sqlite3.Error as e:
-            raise self.error(e) from None
+        for attempt in range(200):
+            try:
+                cur = self.conn.execute(text, args)
+                rows = cur.fetchall() if cur.description is not None or fetch else None
+                return cur, rows
+            except sqlite3.OperationalError as e:
+                # another connection writes: a statement outside a transaction waits and retries
+                if 'locked' not in str(e) or self.tx_depth or self.conn.in_transaction or attempt == 199:
+                    raise self.error(e) from None
+                time.sleep(0.05)
+            except sqlite3.Error as e:
+                raise self.error(e) from None
 
     # ------------------------------------------------------------ batches
     def execute(self, sql, params):
@@ -666,7 +675,6 @@ class Engine:
         except SqlError as e:
             if self.tx_depth and e.number in (1205,):
                 e.tx_change = self.rollback()
-            self.results_done = self.results
             raise SqlErrorWithResults.wrap(e, self.results)
         return self.results
 
@@ -704,6 +712,8 @@ class Engine:
         return rows[0][0] == 1
 
     def emit(self, r):
+        if r.kind == 'count' and self.nocount:
+            r.count = None
         self.results.append(r)
 
     # ------------------------------------------------------------ one statement
@@ -735,8 +745,10 @@ class Engine:
             return self.declare(toks[1:])
         if u == 'SET':
             if toks[1].kind == 'var':
-                return self.set_var(toks[1], toks[3:], toks[2].text)
-            return  # SET NOCOUNT / ANSI options / isolation level
+                return self.set_var(toks[1], toks[2:])
+            if toks[1].up == 'NOCOUNT':
+                self.nocount = toks[2].up == 'ON'
+            return  # other SET options (ANSI, isolation level) change nothing here
         if u == 'CREATE':
             return self.create(toks)
         if u == 'ALTER' and nxt == 'TABLE':
@@ -779,14 +791,16 @@ class Engine:
             eq = next((k for k, t in enumerate(part) if t.text == '='), None)
             self.vars[name] = None if eq is None else py_to_sqlite(self.value(part[eq + 1:]))
 
-    def set_var(self, var, toks, op):
+    def set_var(self, var, toks):
+        """SET @v = expr, or SET @v += expr (and -=, *=, /=)."""
         name = var.text[1:].lower()
         if name not in self.vars:
             raise SqlError(137, 'Must declare the scalar variable "%s".' % var.text)
-        v = py_to_sqlite(self.value(toks))
-        if op != '=':
-            v = self.value(tokenize('@%s %s (%s)' % (name, op[0], '?'))) if False else (self.vars[name] or 0) + v
-        self.vars[name] = v
+        if toks[0].text != '=':
+            toks = [var, toks[0], Tok('op', '(')] + toks[2:] + [Tok('op', ')')]
+        else:
+            toks = toks[1:]
+        self.vars[name] = py_to_sqlite(self.value(toks))
 
     # ------------------------------------------------------------ SELECT / INSERT / UPDATE / DELETE
     def dml(self, toks):
@@ -833,7 +847,7 @@ class Engine:
         k = find_top(toks, ('INTO',))
         name = toks[self.name_end(toks, k + 1)].val
         row = self.conn.execute('SELECT model FROM __tds_tables WHERE name = ?', (name,)).fetchone()
-        col = next((c['name'] for c in __import__('json').loads(row[0])['cols'] if c.get('identity')), None) if row else None
+        col = next((c['name'] for c in json.loads(row[0])['cols'] if c.get('identity')), None) if row else None
         if col:
             self.identity = untag(self.conn.execute('SELECT %s FROM %s WHERE rowid = last_insert_rowid()' % (q(col), q(name))).fetchone()[0])[1]
 
@@ -863,13 +877,14 @@ class Engine:
         return toks[:k] + toks[end:], text
 
     def select_hints(self, toks):
-        """Types of computed result columns (MAX/MIN/SUM/ISNULL of a column, COUNT, CAST)."""
+        """Types of the result columns as the statement names them (for NULL-only and computed
+        columns, which SQLite reports without a declared type)."""
         hints = {}
         try:
             end = find_top(toks, ('FROM',), 1)
             if end < 0:
                 return hints
-            tables = {}
+            tables, order = {}, []
             j = end
             while j < len(toks):
                 if toks[j].up in ('FROM', 'JOIN') and j + 1 < len(toks) and is_name(toks[j + 1]):
@@ -881,14 +896,18 @@ class Engine:
                     if alias is not None and alias.up == 'AS':
                         alias = toks[k + 2] if k + 2 < len(toks) else None
                     tables[name.lower()] = name
+                    order.append(name)
                     if is_name(alias) and alias.up not in ('WHERE', 'JOIN', 'INNER', 'LEFT', 'RIGHT', 'ON', 'ORDER', 'GROUP', 'CROSS', 'OUTER', 'WITH'):
                         tables[alias.val.lower()] = name
                 j += 1
-            coltypes = {}
+            coltypes, columns = {}, {}
             for alias, name in tables.items():
+                columns[name] = []
                 for c in self.conn.execute('SELECT name, type FROM pragma_table_info(?)', (name,)).fetchall():
                     base = re.split(r'[ (]', c[1].lower())[0]
-                    coltypes[(alias, c[0].lower())] = coltypes.setdefault((None, c[0].lower()), TYPE_MAP.get(base, 'nvarchar' if base in TEXT_TYPES else None))
+                    ty = TYPE_MAP.get(base, 'nvarchar' if base in TEXT_TYPES else None)
+                    columns[name].append(ty)
+                    coltypes[(alias, c[0].lower())] = coltypes.setdefault((None, c[0].lower()), ty)
             start = 1
             while toks[start].up in ('DISTINCT', 'ALL', 'TOP'):
                 if toks[start].up == 'TOP':
@@ -898,10 +917,11 @@ class Engine:
             pos = 0
             for item in split_top(toks[start:end]):
                 if item and item[-1].text == '*':
-                    if len(item) == 1:
-                        pos += sum(len(self.conn.execute('SELECT 1 FROM pragma_table_info(?)', (n,)).fetchall()) for n in set(tables.values()))
-                    else:
-                        pos += len(self.conn.execute('SELECT 1 FROM pragma_table_info(?)', (tables.get(item[0].val.lower(), item[0].val),)).fetchall())
+                    for name in (order if len(item) == 1 else [tables.get(item[0].val.lower(), item[0].val)]):
+                        for ty in columns.get(name, []):
+                            if ty:
+                                hints[pos] = ty
+                            pos += 1
                     continue
                 ty = self.expr_type(item, coltypes)
                 if ty:
@@ -1093,13 +1113,16 @@ class Engine:
             if it[0].up in ('PRIMARY', 'UNIQUE', 'FOREIGN', 'CHECK'):
                 self.table_constraint(model, cname, it, fks)
             else:
-                model['cols'].append(self.column_def(it, model))
+                model['cols'].append(self.column_def(it, model, fks))
         self.save_model(model, create=True)
         for fk in fks:
             self.add_fk(name, *fk)
 
-    def column_def(self, it, model):
+    def column_def(self, it, model, fks=None):
+        """A column definition; a table constraint written after it without a comma (T-SQL takes
+        that) goes to the model as well."""
         col = {'name': it[0].val, 'type': '', 'null': True, 'default': None, 'identity': None}
+        cname = None
         k = 1
         if k < len(it) and is_name(it[k]):
             ty = it[k].val.lower()
@@ -1127,8 +1150,14 @@ class Engine:
                     e = match_paren(it, e if it[e].text == '(' else e + 1)
                 col['default'] = self.xl(it[k + 1:e + 1])[0]
                 k = e
+            elif t.up == 'CONSTRAINT' and k + 1 < len(it):
+                cname = it[k + 1].val
+                k += 1
+            elif t.up in ('PRIMARY', 'UNIQUE', 'FOREIGN') and any(x.text == '(' for x in it[k + 1:k + 4]) and (t.up != 'FOREIGN' or fks is not None):
+                self.table_constraint(model, cname, it[k:], fks if fks is not None else [])
+                break
             elif t.up == 'PRIMARY':
-                model['pk'] = {'name': None, 'cols': [col['name']]}
+                model['pk'] = {'name': cname, 'cols': [col['name']]}
                 col['null'] = False
                 k += 1
             elif t.up == 'UNIQUE':
@@ -1159,7 +1188,6 @@ class Engine:
             fks.append((cname or 'FK_%s_%s' % (model['name'], it[e].val), [c.split(' ')[0] for c in cols], it[e].val, refcols, ondel))
 
     def load_model(self, name):
-        import json
         row = self.conn.execute('SELECT model FROM __tds_tables WHERE name = ?', (name,)).fetchone()
         if row is None:
             raise SqlError(4902, "Cannot find the object \"%s\" because it does not exist or you do not have permissions." % name)
@@ -1188,7 +1216,6 @@ class Engine:
         return 'CREATE TABLE %s (%s)' % (q(name or model['name']), ', '.join(defs))
 
     def save_model(self, model, create=False):
-        import json
         if create:
             self.sql(self.ddl(model))
         else:
@@ -1221,13 +1248,11 @@ class Engine:
         self.make_triggers()
 
     def add_fk(self, table, name, cols, reftbl, refcols, ondelete):
-        import json
         self.sql('INSERT INTO __tds_fk (name, tbl, cols, reftbl, refcols, ondelete) VALUES (?, ?, ?, ?, ?, ?)',
                  (name, table, json.dumps(cols), reftbl, json.dumps(refcols), ondelete))
         self.make_triggers()
 
     def make_triggers(self):
-        import json
         for (tname,) in self.conn.execute("SELECT name FROM sqlite_master WHERE type = 'trigger' AND name LIKE '__tds_cascade_%'").fetchall():
             self.sql('DROP TRIGGER %s' % q(tname))
         for rowid, tbl, cols, reftbl, refcols in self.conn.execute("SELECT rowid, tbl, cols, reftbl, refcols FROM __tds_fk WHERE ondelete = 'CASCADE'").fetchall():
@@ -1264,14 +1289,14 @@ class Engine:
                     self.table_constraint(model, cname, it, fks)
                     changed = changed or it[0].up in ('PRIMARY', 'UNIQUE')
                 else:
-                    col = self.column_def(it, model)
+                    col = self.column_def(it, model, fks)
                     if any(c['name'].lower() == col['name'].lower() for c in model['cols']):
                         raise SqlError(2705, 'Column names in each table must be unique. Column name \'%s\' in table \'%s\' is specified more than once.' % (col['name'], name))
                     model['cols'].append(col)
                     if col['null'] and not col.get('identity') and not changed:
                         tmp = dict(model, cols=[col])
                         self.sql('ALTER TABLE %s ADD COLUMN %s' % (q(name), self.ddl(tmp).split('(', 1)[1].rsplit(')', 1)[0].split(', PRIMARY KEY')[0].split(', UNIQUE')[0]))
-                        self.sql('INSERT OR REPLACE INTO __tds_tables (name, model) VALUES (?, ?)', (name, __import__('json').dumps(model)))
+                        self.sql('INSERT OR REPLACE INTO __tds_tables (name, model) VALUES (?, ?)', (name, json.dumps(model)))
                     else:
                         changed = True
             if changed:

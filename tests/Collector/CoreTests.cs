@@ -11,6 +11,7 @@ using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
 
 namespace LORDALIX.DataHistoryProvider.Tests.Collector
 {
+    [Collection("integ-start")]
     public class CoreTests
     {
         private static async Task<(cDataHistoryCollector Collector, bool Loaded, List<string> Messages)> LoadShippedAsync()
@@ -121,6 +122,57 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal(new[] { enumFasdInformationClass.Computer, enumFasdInformationClass.User }, Collector.GetSupportedInformationClasses().OrderBy(C => C));
             var Result = await Collector.GetRelationsAsync(new List<cF4sdConnectorIds>(), enumFasdInformationClass.User, 7);
             Assert.Equal("sessions", Assert.Single(Result.Relations).DisplayName);
+        }
+    }
+}
+
+namespace LORDALIX.DataHistoryProvider.Tests.Collector
+{
+    /// <summary>Against the SQL Server stand-in that .ci/run starts (127.0.0.1,14330).</summary>
+    [Collection("integ-start")]
+    public class CoreConnectorIdTests
+    {
+        [Fact]
+        public async Task ConnectorIdsComeFromTheMainTables()
+        {
+            FasdSecurity.Init();
+            var Collector = new cDataHistoryCollector();
+            Assert.True(await Collector.LoadConfigurationAsync(true, false, CancellationToken.None));
+
+            // a user as the directory scan writes it, and the Citrix id of that user
+            var Sid = new byte[] { 1, 2, 0, 0, 0, 0, 0, 5, 32, 0, 0, 0, (byte)new Random().Next(256), 2, 0, 0 };
+            int AgentId = new Random().Next(1000, 1000000);
+            using (var Conn = new cDbConnection(Collector.mainDbConnection))
+            {
+                var Row = new Dictionary<string, object> { { "sid", "S-1-5-32-" + BitConverter.ToUInt32(Sid, 12) }, { "sid_bin", Sid }, { "account", "anna.berger" }, { "id_agent", AgentId } };
+                Assert.True(await DataHistorySqlHelper.DoUpdateOrInsertAsync(Conn, "main-user", Row, new List<string> { "sid_bin" }, null, 0, CancellationToken.None));
+            }
+            Guid UserId;
+            const string Site = "00000000-0000-4000-8000-000000000002";
+            using (var Conn = new cDbConnection(Collector.mainDbConnection))
+            {
+                DataHistorySqlHelper.GetWellKnownSqlStatement("GetUserBySidOrUpn", out var GetUser);
+                UserId = (await DataHistorySqlHelper.GetScalarResultAsync<Guid?>(Conn, GetUser, new Dictionary<string, object> { { "SID", Sid }, { "UPN", DBNull.Value } }, null, CancellationToken.None)).Value;
+                DataHistorySqlHelper.GetWellKnownSqlStatement("UpdateForeignUsernfo", out var SetForeign);
+                var Foreign = new Dictionary<string, object> { { "id", UserId }, { "origin", (int)enumDataHistoryOrigin.Citrix }, { "instance", Site }, { "id_foreign", "17" } };
+                Assert.Equal(1, await DataHistorySqlHelper.ExecuteAsync(Conn, SetForeign, Foreign, null, CancellationToken.None));
+            }
+
+            var Identities = new List<cF4sdIdentityEntry> { new cF4sdIdentityEntry { Class = enumFasdInformationClass.User, Id = UserId } };
+            var Ids = (await Collector.getConntectorIds(Identities, CancellationToken.None, null))[enumFasdInformationClass.User];
+            Assert.Equal(Sid, Ids.sid);
+            Assert.Equal("anna.berger", Ids.name);
+            Assert.Equal(AgentId, Ids.agentId);
+            Assert.Null(Ids.ForeignUserInfo);
+
+            // a connector that works with foreign user ids gets them too
+            Collector.Connectors[enumDataHistoryOrigin.Citrix] = new LORDALIX.DataHistoryProvider.Base.Modules.Citrix.cDataHistoryCollectorCitrix(Collector);
+            Ids = (await Collector.getConntectorIds(Identities, CancellationToken.None, null))[enumFasdInformationClass.User];
+            var Entry = Assert.Single(Ids.ForeignUserInfo[enumDataHistoryOrigin.Citrix]);
+            Assert.Equal((Site, "17", UserId), (Entry.InstanceID, Entry.ForeignID, Entry.MainID));
+#pragma warning disable CS0612
+            Assert.Equal((17, "corp"), (Ids.citrixUserId, Ids.citrixTenantId));
+#pragma warning restore CS0612
         }
     }
 }

@@ -12,6 +12,8 @@ using Xunit;
 
 namespace LORDALIX.DataHistoryProvider.Tests.Foundation
 {
+    // not in parallel with the jobs that use LORDALIX_MSGRAPH_URL (it points the variable at its own server)
+    [Collection("integ-start")]
     public class HttpAndGraphTests
     {
         [Fact]

@@ -115,7 +115,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Agent
     )
     {
       await privRequestAsync(
-        url,
+        new Uri(_baseUrl, url).ToString(),
         httpMethod,
         bodyData
       );

@@ -135,7 +135,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                if (_CitrixTenant != null && tenantCitrixCache.TryGetValue(_CitrixTenant.TenantID, out cCitrixCommunicationSystem cachedGraph))
                   return cachedGraph;
 
-               cCitrixCommunicationSystem logon = await LogonCitrixTenantAsync(_CitrixTenant, NoCache);
+               cCitrixCommunicationSystem logon = await LogonToCloudTenantAsync(_CitrixTenant, CancellationToken.None);
                if (logon != null)
                   tenantCitrixCache[_CitrixTenant.TenantID] = logon; // Cache Citrix.
                return logon;
@@ -353,7 +353,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
          {
             string _domain = Tenant.Domain;
 
-            cCitrixCommunicationCloudBase CitrixConn = new cCitrixCommunicationCloudBase($"https://{_domain}");
+            cCitrixCommunicationCloudBase CitrixConn = new cCitrixCommunicationCloudBase(_domain);
             if (Tenant == null)
             {
                return null;

@@ -1,0 +1,101 @@
+// The Citrix connector's jobs on the collector as the start loads it (cAdScanFixture: Config/, the
+// AD scan into the SQL Server stand-in); the Citrix Cloud stand-in is stubs/http on 127.0.0.1:18080
+// (.ci/run starts it; LORDALIX_CITRIX_SCHEME=http points the module's https URLs at it). The
+// licence keeps the connector off, so the tests construct the module themselves.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using LORDALIX.DataHistoryProvider.Base.Modules.Citrix;
+using LORDALIX.FASD.Base;
+using Xunit;
+using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
+
+namespace LORDALIX.DataHistoryProvider.Tests.Collector
+{
+    [Collection("AD scan")]
+    public class CitrixJobTests
+    {
+        private const string SiteId = "00000000-0000-4000-8000-000000000002";
+        private readonly cAdScanFixture F;
+        public CitrixJobTests(cAdScanFixture Fixture) { F = Fixture; }
+
+        private cDataHistoryCollectorCitrix NewModule()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LORDALIX_CITRIX_SCHEME")))
+                Environment.SetEnvironmentVariable("LORDALIX_CITRIX_SCHEME", "http");
+            return new cDataHistoryCollectorCitrix(F.Collector);
+        }
+
+        [Fact]
+        public async Task ScanLogsOnToTheTenantAndStoresTheCitrixIdsOfTheKnownUsers()
+        {
+            Assert.True(F.Scanned);
+            var Citrix = NewModule();
+
+            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
+                Assert.True(await Citrix.DoScanAsync(true, false, null, 0, Cancel.Token));
+
+            // the monitor's users matched to the main users by their UPN, stored per site
+            var Rows = await F.QueryAsync("SELECT u.[account], f.[id_foreign] FROM [main-user-foreign] f JOIN [main-user] u ON u.[id] = f.[id] WHERE f.[origin] = 8 AND f.[instance] = @site",
+                new Dictionary<string, object> { { "site", SiteId } });
+            Assert.Equal(new[] { "anna.berger=1", "bernd.koch=2" }, Rows.Select(R => R[0] + "=" + R[1]).OrderBy(S => S));
+
+            // the connection of the site stays cached with the scanned users
+            var Connection = await Citrix.GetConnection(new Guid(SiteId));
+            Assert.Equal(new[] { 1, 2 }, Connection.Monitor.UserList.Select(U => U.UserId).OrderBy(I => I));
+            Assert.All(Connection.Monitor.UserList, U => Assert.Equal(new Guid(SiteId), U.SiteInformation.Id));
+        }
+
+        // the session of anna.berger (monitor user 1) on the tenant "corp"
+        private static readonly Dictionary<enumFasdInformationClass, cF4sdConnectorIds> Identities = new Dictionary<enumFasdInformationClass, cF4sdConnectorIds>
+        {
+            { enumFasdInformationClass.VirtualSession, new cF4sdConnectorIds { Id = new Guid("5e000000-0000-4000-8000-000000000001") } },
+            { enumFasdInformationClass.User, new cF4sdConnectorIds { citrixTenantId = "corp", citrixUserId = 1 } },
+        };
+
+        [Fact]
+        public async Task SessionTablesComeFromTheMonitorOfTheUsersTenant()
+        {
+            Assert.True(F.Loaded);
+            var Citrix = NewModule();
+            var Tables = F.Collector.ClusterConfig.Tables.Values.Where(T => T.ParentCluster?.Origin == enumDataHistoryOrigin.Citrix).Distinct().ToList();
+
+            List<cHealthCardTable> Result;
+            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
+                Result = await Citrix.GetTableResultsVirtualAsync(Tables, Identities, DateTime.UtcNow, 7, false, null, Cancel.Token, null, 0);
+
+            var ByName = Result.ToDictionary(T => T.Name);
+            Assert.Equal(5, ByName["citrix-session"].Columns["ConnectionState"].Values.Single());
+            Assert.Equal("CORP\\VDA-01", ByName["citrix-session-machine"].Columns["Name"].Values.Single());
+            Assert.Equal(18, ByName["citrix-session-machine"].Columns["Cpu"].Values.Single());
+            Assert.Equal("anna.berger", ByName["citrix-session-user"].Columns["UserName"].Values.Single());
+            // the current connection joined with the newest logon metric
+            Assert.Equal("ANNA-LAPTOP", ByName["citrix-session-currentConnection"].Columns["ClientName"].Values.Single());
+            Assert.Equal(new DateTime(2026, 12, 15, 7, 58, 12, DateTimeKind.Utc), ((DateTime)ByName["citrix-session-currentConnection"].Columns["GpoStartDate"].Values.Single()).ToUniversalTime());
+            // one value per day of the last 7 days, today first
+            Assert.Equal(7, ByName["citrix-session-metrics"].Columns["IcaLatency"].Values.Count);
+        }
+
+        [Fact]
+        public async Task DetailsTableHoldsTheLatencySamplesOfTheSession()
+        {
+            Assert.True(F.Loaded);
+            var Citrix = NewModule();
+            var Tables = new List<cDataHistoryConfigTable> { F.Collector.ClusterConfig.Tables[cTablenames.c_cHealthCardDetailsTable_ICAClientLatencyValue] };
+
+            List<cHealthCardDetailsTable> Result;
+            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
+                Result = await Citrix.GetDetailsTableResultsVirtualAsync(Tables, Identities, DateTime.UtcNow, 7, Cancel.Token, null, 0);
+
+            var Table = Assert.Single(Result);
+            Assert.Equal("citrix-session-details-clientL7Latency", Table.Name);
+            Assert.Equal(eDataHistoryTableType.SessionBased, Table.TableType);
+            Assert.Equal(new[] { "time", "Value" }, Table.Columns);
+            var Row = Assert.Single(Table.Values[0]);
+            Assert.Equal(new DateTime(2026, 12, 15, 8, 5, 0, DateTimeKind.Utc), ((DateTime)Row[0]).ToUniversalTime());
+            Assert.Equal(35, Row[1]);
+        }
+    }
+}
