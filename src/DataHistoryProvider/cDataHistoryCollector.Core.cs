@@ -427,8 +427,6 @@ namespace LORDALIX.DataHistoryProvider
                         if (ColumnsAdded || NewTables.Count > 0)
                             await Module.ColumnUpatePostProcessingAsync(Conn, requestInfo, LogDeep + 1, Token);
                     }
-
-                    await TokenCache.LoadAsync(Conn, Token, requestInfo, LogDeep + 1);
                 }
 
                 // the agent database: organization code and event tables of the agent queries

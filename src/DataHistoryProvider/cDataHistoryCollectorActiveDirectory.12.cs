@@ -204,7 +204,11 @@ namespace LORDALIX.DataHistoryProvider
         // Do Azure scan
 
         if ( Collector.InfrastructureConfig.AzureTenants != null )
+        {
           await DoAzureScanAsync( requestInfo, LogDeep + 1, Token );
+          // the devices of the tenants that scan Intune get their Entra device id, which the Intune scan joins on
+          await DoDeviceScanAzureAsync( requestInfo, LogDeep + 1, Token );
+        }
 
 
         ///////////////////

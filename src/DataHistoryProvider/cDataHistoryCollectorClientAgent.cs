@@ -290,6 +290,12 @@ namespace LORDALIX.DataHistoryProvider
         Collector.DoProcessUiMessage(0, "", LogLevels.Info);
 
         var scanInfo = await Collector.F4sdAgent.GetScanTimeInfoAsync(requestInfo, LogDeep + 1, Token).ConfigureAwait(false);
+        if (scanInfo == null && Always)
+        {
+          // no agent scan yet: the first one (started by hand) takes all since the never-scanned time
+          scanInfo = new cScanTimeInfo(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+          scanInfo.GetFirstScanTime(Collector.InfrastructureConfig.ClientAgent.ScanTiming);
+        }
         if (scanInfo == null)
         {
           Collector.DoProcessUiMessage(0, $"could not get valid scan times info for F4SD agent", LogLevels.Info);

@@ -101,7 +101,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         public async Task SecondScanTakesOnlyTheEntryWhoseUsnChanged()
         {
             Assert.True(F.Scanned);
-            const string Seen = "SELECT [last_seen], [phone] FROM [main-user] WHERE [account] = @account";
+            const string Seen = "SELECT [last_seen], [phone] FROM [main-user] WHERE [account] = @account AND [domainDns] = 'corp.example.com'";
             var BerndBefore = (await F.QueryAsync(Seen, new Dictionary<string, object> { { "account", "bernd.koch" } })).Single();
 
             // change one entry as a domain controller would: new value, uSNChanged above highestCommittedUSN (5400)
@@ -140,7 +140,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.True(F.Scanned);
             byte[] AnnaSid = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid("S-1-5-21-2847361904-1593472581-3917645328-1110");
             byte[] PcSid = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid("S-1-5-21-2847361904-1593472581-3917645328-1201");
-            var UserId = (Guid)(await F.QueryAsync("SELECT [id] FROM [main-user] WHERE [account] = @name", new Dictionary<string, object> { { "name", "anna.berger" } })).Single()[0];
+            var UserId = (Guid)(await F.QueryAsync("SELECT [id] FROM [main-user] WHERE [account] = @name AND [domainDns] = 'corp.example.com'", new Dictionary<string, object> { { "name", "anna.berger" } })).Single()[0];
             var ComputerId = (Guid)(await F.QueryAsync("SELECT [id] FROM [main-computer] WHERE [sid_bin] = @sid", new Dictionary<string, object> { { "sid", PcSid } })).Single()[0];
 
             var Ids = await F.Collector.getConntectorIds(new List<cF4sdIdentityEntry>

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LORDALIX.DataHistoryProvider.Base.Modules.Citrix;
 using LORDALIX.FASD.Base;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static LORDALIX.FASD.Base.cF4SDHealthCardRawData;
 
@@ -37,8 +38,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
                 Assert.True(await Citrix.DoScanAsync(true, false, null, 0, Cancel.Token));
 
-            // the monitor's users matched to the main users by their UPN, stored per site
-            var Rows = await F.QueryAsync("SELECT u.[account], f.[id_foreign] FROM [main-user-foreign] f JOIN [main-user] u ON u.[id] = f.[id] WHERE f.[origin] = 8 AND f.[instance] = @site",
+            // the monitor's users matched to the directory's main users by their UPN, stored per site
+            var Rows = await F.QueryAsync("SELECT u.[account], f.[id_foreign] FROM [main-user-foreign] f JOIN [main-user] u ON u.[id] = f.[id] WHERE f.[origin] = 8 AND f.[instance] = @site AND u.[domainDns] = 'corp.example.com'",
                 new Dictionary<string, object> { { "site", SiteId } });
             Assert.Equal(new[] { "anna.berger=1", "bernd.koch=2" }, Rows.Select(R => R[0] + "=" + R[1]).OrderBy(S => S));
 
@@ -96,6 +97,75 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             var Row = Assert.Single(Table.Values[0]);
             Assert.Equal(new DateTime(2026, 12, 15, 8, 5, 0, DateTimeKind.Utc), ((DateTime)Row[0]).ToUniversalTime());
             Assert.Equal(35, Row[1]);
+        }
+
+        // The sessions of a main user as the program relates them: the module scanned (connections
+        // and monitor users cached) and registered as the licensed collector does, the ids through
+        // getConntectorIds (its Citrix foreign id), the relations from the module.
+        private async Task<cDataHistoryCollectorCitrix> RegisteredModuleAsync()
+        {
+            var Citrix = NewModule();
+            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
+                Assert.True(await Citrix.DoScanAsync(true, false, null, 0, Cancel.Token));
+            F.Collector.Connectors[enumDataHistoryOrigin.Citrix] = Citrix;
+            return Citrix;
+        }
+
+        private async Task<List<cF4sdApiSearchResultRelation>> SessionsOfAsync(cDataHistoryCollectorCitrix Citrix, string Account)
+        {
+            var UserId = (Guid)(await F.QueryAsync("SELECT [id] FROM [main-user] WHERE [account] = @a AND [domainDns] = 'corp.example.com'", new Dictionary<string, object> { { "a", Account } })).First()[0];
+            var Ids = await F.Collector.getConntectorIds(new List<cF4sdIdentityEntry> { new cF4sdIdentityEntry { Class = enumFasdInformationClass.User, Id = UserId } }, CancellationToken.None, null);
+            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
+                return (await Citrix.GetRelationsAsync(Ids.Values, enumFasdInformationClass.VirtualSession, 30, Cancel.Token)).Relations.ToList();
+        }
+
+        [Fact]
+        public async Task UserGetsHisOwnSessionsAsRelations()
+        {
+            Assert.True(F.Scanned);
+            var Citrix = await RegisteredModuleAsync();
+            try
+            {
+                var Sessions = await SessionsOfAsync(Citrix, "anna.berger");
+                // anna's running session and the one that ended within the age; not bernd's session
+                Assert.Equal(new[] { "5e000000-0000-4000-8000-000000000001", "5e000000-0000-4000-8000-000000000002" }, Sessions.Select(S => S.id.ToString()).OrderBy(S => S));
+                var Running = Sessions.Single(S => S.Name == "VDA-01");
+                Assert.Equal("Active", Running.Infos["Status"]);
+                Assert.Equal(new Guid(SiteId), Running.Identities.Single(I => I.Class == enumFasdInformationClass.VirtualSession).Instance);
+            }
+            finally { F.Collector.Connectors.Remove(enumDataHistoryOrigin.Citrix); }
+        }
+
+        [Fact]
+        public async Task QuickActionsHideLogOffAndMessageTheSessionsOfTheUsers()
+        {
+            Assert.True(F.Scanned);
+            var Citrix = await RegisteredModuleAsync();
+            try
+            {
+                // the identities of a session relation, handed to the module's quick action dispatch
+                async Task<object> RunAsync(string Action, cF4sdApiSearchResultRelation Session) =>
+                    await Citrix.QuickActionRun(new cF4SDServerQuickActionParameters { Action = Action, Identities = Session.Identities }, null, CancellationToken.None);
+
+                var Anna = (await SessionsOfAsync(Citrix, "anna.berger")).Single(S => S.Name == "VDA-01");
+                var Hidden = Assert.IsType<JObject>(await RunAsync("SessionHidden", Anna));
+                Assert.True((bool)Hidden["Hidden"]);
+
+                // bernd's disconnected session is logged off: a following read shows it terminated
+                var Bernd = Assert.Single(await SessionsOfAsync(Citrix, "bernd.koch"));
+                await RunAsync("SessionLogoff", Bernd);
+                Assert.Equal("Terminated", Assert.Single(await SessionsOfAsync(Citrix, "bernd.koch")).Infos["Status"]);
+
+                // a message to the ended session is refused, one to anna's running session accepted
+#pragma warning disable CS0612
+                var Cvad = (await Citrix.GetCitrixCommunicationForSystemAsync("corp")).CVAD.Request;
+#pragma warning restore CS0612
+                await RunAsync("SendMessageToSession", Bernd);
+                Assert.Contains(Bernd.id + "/$sendMessage", Cvad.LastErrorMessage);
+                await RunAsync("SendMessageToSession", Anna);
+                Assert.Null(Cvad.LastErrorMessage);
+            }
+            finally { F.Collector.Connectors.Remove(enumDataHistoryOrigin.Citrix); }
         }
     }
 }

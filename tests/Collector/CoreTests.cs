@@ -144,7 +144,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             int AgentId = new Random().Next(1000, 1000000);
             using (var Conn = new cDbConnection(Collector.mainDbConnection))
             {
-                var Row = new Dictionary<string, object> { { "sid", "S-1-5-32-" + BitConverter.ToUInt32(Sid, 12) }, { "sid_bin", Sid }, { "account", "anna.berger" }, { "id_agent", AgentId } };
+                var Row = new Dictionary<string, object> { { "sid", "S-1-5-32-" + BitConverter.ToUInt32(Sid, 12) }, { "sid_bin", Sid }, { "account", "core.test.user" }, { "id_agent", AgentId } };
                 Assert.True(await DataHistorySqlHelper.DoUpdateOrInsertAsync(Conn, "main-user", Row, new List<string> { "sid_bin" }, null, 0, CancellationToken.None));
             }
             Guid UserId;
@@ -161,7 +161,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             var Identities = new List<cF4sdIdentityEntry> { new cF4sdIdentityEntry { Class = enumFasdInformationClass.User, Id = UserId } };
             var Ids = (await Collector.getConntectorIds(Identities, CancellationToken.None, null))[enumFasdInformationClass.User];
             Assert.Equal(Sid, Ids.sid);
-            Assert.Equal("anna.berger", Ids.name);
+            Assert.Equal("core.test.user", Ids.name);
             Assert.Equal(AgentId, Ids.agentId);
             Assert.Null(Ids.ForeignUserInfo);
 

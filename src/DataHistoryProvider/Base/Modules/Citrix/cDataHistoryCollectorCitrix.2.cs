@@ -42,7 +42,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
                 if (!cachedConnections.TryGetValue(_SiteId, out _comm)) return null;
 
-                ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_comm.Monitor, UserInfo.MainID, _SiteId, _comm.Name);
+                ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_comm.Monitor, UserInfo.MainID, _SiteId, _comm.Name, _CitrixId);
                 // The age is passed negated, so a call with age 7 asks the monitor for sessions
                 // from the last 7 days.
                 await _comm.Monitor.ScanSessionsAsync(scanProcessor, -age, Token);
@@ -99,7 +99,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                             if (_anyUserInfo.UserId != _CitrixId) continue;
 
 
-                            ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_anyConnection.Monitor, userId.Id, _anyUserInfo.SiteInformation.Id, _anyConnection.Name);
+                            ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_anyConnection.Monitor, userId.Id, _anyUserInfo.SiteInformation.Id, _anyConnection.Name, _CitrixId);
                             await _anyConnection.Monitor.ScanSessionsAsync(scanProcessor, -age, Token);
 
                             double _maxDuration = 0.0;

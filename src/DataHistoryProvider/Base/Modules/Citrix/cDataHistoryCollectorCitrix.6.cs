@@ -285,11 +285,13 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             private Guid userId;
             private Guid instanceId;
             private string instanceName;
+            private int citrixUserId;
 
             public readonly List<cF4sdApiSearchResultRelation> sessionResult = new List<cF4sdApiSearchResultRelation>();
-            public ScanSessionEntryProcessor(cCitrixCommunicationMonitor _comm, Guid userId, Guid instanceId, string instandName)
+            public ScanSessionEntryProcessor(cCitrixCommunicationMonitor _comm, Guid userId, Guid instanceId, string instandName, int citrixUserId)
             {
                 this._comm = _comm;
+                this.citrixUserId = citrixUserId;
 
                 this.userId = userId;
                 this.instanceId = instanceId;

@@ -32,6 +32,9 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             {
                 try
                 {
+                    // the site's session list holds every user's sessions: only the user's own count
+                    if ((_node.UserId)?.ToString() != citrixUserId.ToString()) return false;
+
                     var endDate = DateTime.MinValue;
                     // A missing or unparsable end date is treated as now, so a session without an
                     // end counts as still running up to the scan time.
