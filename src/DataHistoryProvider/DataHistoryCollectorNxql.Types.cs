@@ -180,7 +180,8 @@ namespace LORDALIX.DataHistoryProvider
                     foreach (var Row in Rows.Values)
                     {
                         if (Token.IsCancellationRequested) return;
-                        if (Table.HasScanId) Row["ScanId"] = DataCollector.ScanId;
+                        // every history table has the ScanId column (GetSqlCreateStatement); HasScanId is set by nothing
+                        Row["ScanId"] = DataCollector.ScanId;
                         await DataHistorySqlHelper.DoInsertAsync(Conn, Table.Name, Row, Token, requestInfo, LogDeep + 1);
                     }
                 }

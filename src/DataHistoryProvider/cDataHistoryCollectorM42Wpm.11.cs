@@ -164,7 +164,7 @@ namespace LORDALIX.DataHistoryProvider
         // The name combines the server machine and the user id, so each machine and user pair gets
         // its own token name.
         string apiName = System.Environment.MachineName + "-" + TokenRegistration.UserId.ToString("D");
-        string query = ApiWebClient.Server + "/api/2/CreateApiToken?name=" + apiName + "&tokenType=Api&expires=" + expiryDays.ToString();
+        string query = "/api/2/CreateApiToken?name=" + apiName + "&tokenType=Api&expires=" + expiryDays.ToString();
 
         // The expiry is sent in the JSON body as well as in the query string.
         string getApiKeyBodyJson = JsonConvert.SerializeObject(new cApiTokenRequestModelBase() { ExpirationDays = (int)expiryDays }, Formatting.None);

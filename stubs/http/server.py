@@ -9,6 +9,7 @@ import base64, copy, csv, io, json, os, re, secrets, sys, threading, time, uuid
 from datetime import datetime, timezone, timedelta
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qsl, urlencode, quote, unquote
+import socket, ssl, subprocess, tempfile
 
 LOCK = threading.RLock()
 DATA = {}
@@ -630,11 +631,11 @@ def nxql(h, q):
                     raise HttpError(400, "Error: unsupported operator " + op)
                 rows = [r for r in rows if r.get(tbl) is not None and compare(op, r[tbl].get(field), val)]
         elif cond[0] == "between":
-            lo = None if cond[1] == "now" else parse_dt(cond[1])
+            lo = now() if cond[1] == "now" else parse_dt(cond[1])
             hi = now() if cond[2] == "now" else parse_dt(cond[2])
             tf = nx.get("timeFields", {}).get(main)
             if tf:
-                rows = [r for r in rows if (lo is None or (parse_dt(r[main].get(tf)) or lo) >= lo) and (parse_dt(r[main].get(tf)) or hi) <= hi]
+                rows = [r for r in rows if parse_dt(r[main].get(tf)) and lo <= parse_dt(r[main].get(tf)) <= hi]
     specs = cols_spec if isinstance(cols_spec, list) else [cols_spec]
     cols = []
     for s in specs:
@@ -1230,6 +1231,36 @@ def route(h, method, path, q, form, body):
     raise HttpError(404, {"error": "not found", "path": path})
 
 
+class TlsOrPlainServer(ThreadingHTTPServer):
+    """Plain HTTP and, on the same port, TLS: a connection that opens with a TLS ClientHello (byte 0x16)
+    is wrapped with the self-signed certificate made at start (the Matrix42 client uses https for its
+    API-token calls whatever the setting)."""
+    tls = None
+
+    def finish_request(self, request, client_address):
+        if self.tls is None or request.recv(1, socket.MSG_PEEK) != b"\x16":
+            return super().finish_request(request, client_address)
+        with self.tls.wrap_socket(request, server_side=True) as conn:
+            super().finish_request(conn, client_address)
+
+
+def make_cert(port):
+    """Self-signed certificate for 127.0.0.1/localhost by Debian's openssl, in <tmp>/http-stub-PORT/cert.pem."""
+    folder = os.path.join(tempfile.gettempdir(), "http-stub-%d" % port)
+    os.makedirs(folder, exist_ok=True)
+    cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
+    try:
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", cert, "-days", "30",
+                        "-subj", "/CN=127.0.0.1", "-addext", "subjectAltName=IP:127.0.0.1,DNS:localhost"], check=True, capture_output=True)
+    except (OSError, subprocess.CalledProcessError) as e:
+        print("no TLS (openssl failed: %s)" % e, flush=True)
+        return None
+    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    ctx.load_cert_chain(cert, key)
+    print("TLS on the same port, certificate: " + cert, flush=True)
+    return ctx
+
+
 def main():
     if len(sys.argv) < 2:
         sys.exit("usage: server.py PORT [DATA_FILE]")
@@ -1243,7 +1274,9 @@ def main():
     STATE["m42"]["apiTokens"] = copy.deepcopy(DATA.get("m42", {}).get("apiTokens", []))
     sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
     ThreadingHTTPServer.request_queue_size = 64   # many short connections: the clients open one per request
-    srv = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    tls = make_cert(port)   # before the port opens: the certificate is there once it accepts
+    srv = TlsOrPlainServer(("127.0.0.1", port), Handler)
+    srv.tls = tls
     srv.daemon_threads = True
     print("stand-in listening on http://127.0.0.1:%d" % port, flush=True)
     try:

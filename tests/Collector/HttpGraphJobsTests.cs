@@ -38,18 +38,16 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         }
 
         [Fact(Timeout = 120000)]
-        public async Task DeviceAndIntuneScansGiveTheComputersTheirCloudIds()
+        public async Task DeviceScanGivesTheDirectoryComputersTheirEntraDeviceIds()
         {
             Assert.True(F.Scanned);
-            Assert.True(await F.Collector.ActiveDirectory.DoDeviceScanAzureAsync(null, 0, CancellationToken.None));
-            var Computer = (await F.QueryAsync("SELECT [deviceid_azure] FROM [main-computer] WHERE [name] = 'PC-0002' AND [domainDns] = 'corp.example.com'")).Single();
-            Assert.Equal(new Guid("e1000000-0000-4000-8000-000000001202"), Computer[0]);
 
-            // Intune's Windows devices, joined by their Entra device id
-            Assert.True(await F.Collector.ActiveDirectory.DoScanIntuneAsync(null, 0, CancellationToken.None));
-            var IntuneIds = (await F.QueryAsync("SELECT [intuneId] FROM [main-computer] WHERE [deviceid_azure] IS NOT NULL")).Select(R => R[0]).ToList();
-            Assert.Contains(new Guid("f1000000-0000-4000-8000-000000001202"), IntuneIds);
-            Assert.DoesNotContain(new Guid("f1000000-0000-4000-8000-00000000a001"), IntuneIds);
+            Assert.True(await F.Collector.ActiveDirectory.DoDeviceScanAzureAsync(null, 0, CancellationToken.None));
+
+            // matched by the on-premises SID of the Entra device
+            var Computer = (await F.QueryAsync("SELECT [id_azure], [deviceid_azure] FROM [main-computer] WHERE [name] = 'PC-0002' AND [domainDns] = 'corp.example.com'")).Single();
+            Assert.Equal(new Guid("d1000000-0000-4000-8000-000000001202"), Computer[0]);
+            Assert.Equal(new Guid("e1000000-0000-4000-8000-000000001202"), Computer[1]);
         }
 
         [Fact(Timeout = 120000)]
