@@ -483,7 +483,7 @@ namespace LORDALIX.DataHistoryProvider
 		}
 
 		/// <summary>
-		/// The caller only sees the work finish. The return value is false on every path.
+		/// True when a scan ran and each of its intervals was confirmed; false when no scan was due or it failed.
 		/// </summary>
 		public override async Task<bool> DoScanAsync(bool Always, bool Rescan, cF4sdWebRequestInfo requestInfo, int LogDeep, CancellationToken Token, bool EnhancedDebug = false)
 		{
@@ -494,7 +494,7 @@ namespace LORDALIX.DataHistoryProvider
 			bool ShowFinished = false;
 			try
 			{
-				await Task.Run(async () =>
+				return await Task.Run(async () =>
 				{
 					try
 					{
@@ -562,13 +562,15 @@ namespace LORDALIX.DataHistoryProvider
 
 						// Intervals are scanned one after another, and cancellation is checked
 						// between intervals only.
+						bool Ok = true;
 						foreach (KeyValuePair<DateTime, DateTime> ScanInterval in scanInfo.Intervals)
 						{
 							if (Token.IsCancellationRequested)
 								return false;
 
-							await DoScanIntervalAsync("NxqlScan-all", ScanInterval.Key, ScanInterval.Value, requestInfo, LogDeep + 1, Token, EnhancedDebug);
+							Ok &= await DoScanIntervalAsync("NxqlScan-all", ScanInterval.Key, ScanInterval.Value, requestInfo, LogDeep + 1, Token, EnhancedDebug);
 						}
+						return Ok;
 					}
 					catch (Exception E)
 					{

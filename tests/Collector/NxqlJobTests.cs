@@ -19,7 +19,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         // 9001 of PC-0001 inside it and 9002/9003 after it
         private static readonly DateTime ScanFrom = new DateTime(2026, 12, 14, 0, 15, 0, DateTimeKind.Utc);
         private static readonly object ScanLock = new object();
-        private static Task<(cDataHistoryCollectorNxql Module, string ScanName, bool Done)> Scan;
+        private static Task<(cDataHistoryCollectorNxql Module, string ScanName, bool First, bool Done)> Scan;
         private readonly cAdScanFixture F;
 
         public NxqlJobTests(cAdScanFixture Fixture)
@@ -29,8 +29,11 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
                 Environment.SetEnvironmentVariable("LORDALIX_NXQL_SCHEME", "http");
         }
 
-        /// <summary>The column validation and the scan of one interval, as DoScanAsync runs them, once for the class.</summary>
-        private Task<(cDataHistoryCollectorNxql Module, string ScanName, bool Done)> ScanOnceAsync()
+        /// <summary>
+        /// The connector's first scan (column validation, then the last slot), then the fixed interval
+        /// with that validation, once for the class.
+        /// </summary>
+        private Task<(cDataHistoryCollectorNxql Module, string ScanName, bool First, bool Done)> ScanOnceAsync()
         {
             lock (ScanLock)
                 return Scan ??= Task.Run(async () =>
@@ -38,12 +41,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
                     var Module = new cDataHistoryCollectorNxql(F.Collector);
                     foreach (var Table in F.Collector.ClusterConfig.Tables.Values.Where(T => T.ParentCluster.Origin == enumDataHistoryOrigin.NexthinkNxql))
                         Module.TablePostConfig(Table);
-                    var Validator = new cNxqlColumnValidator(F.Collector);
-                    await Validator.DoValidationAsync(null, 0, CancellationToken.None);
-                    Module.LastValidationResults = Validator.ValidationResults;
+                    // a first scan of the connector on this database, so that one is due
+                    await F.QueryAsync("DELETE FROM [main-scan-history] WHERE [Name] = 'NxqlScan-all'");
+                    bool First = await Module.DoScanAsync(true, false, null, 0, CancellationToken.None);
                     string ScanName = "NxqlScan-" + Guid.NewGuid().ToString("N");
                     bool Done = await Module.DoScanIntervalAsync(ScanName, ScanFrom, ScanFrom.AddDays(1), null, 0, CancellationToken.None, false);
-                    return (Module, ScanName, Done);
+                    return (Module, ScanName, First, Done);
                 });
         }
 
@@ -55,7 +58,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         public async Task ScanWritesTheEngineRowsOfTheIntervalIntoTheHistoryTables()
         {
             Assert.True(F.Loaded);
-            var (_, ScanName, Done) = await ScanOnceAsync();
+            var (_, ScanName, First, Done) = await ScanOnceAsync();
+            Assert.True(First);
             Assert.True(Done);
 
             var Devices = await ScanRowsAsync("t.[engine], t.[id_int], t.[name], t.[total_ram]", "nxt-computer", ScanName);
@@ -80,7 +84,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         [Fact(Timeout = 120000)]
         public async Task HealthCardGetsTodaysValuesOfTheDeviceLiveFromTheEngine()
         {
-            var (Module, _, Done) = await ScanOnceAsync();
+            var (Module, _, _, Done) = await ScanOnceAsync();
             Assert.True(Done);
             var Tables = F.Collector.ClusterConfig.Tables.Values.Where(T => T.ParentCluster.Origin == enumDataHistoryOrigin.NexthinkNxql
                 && T.ParentCluster.InformationClass == enumFasdInformationClass.Computer).Distinct().ToList();
