@@ -1237,6 +1237,10 @@ class TlsOrPlainServer(ThreadingHTTPServer):
     API-token calls whatever the setting)."""
     tls = None
 
+    def handle_error(self, request, client_address):
+        if not isinstance(sys.exc_info()[1], (ConnectionError, ssl.SSLError)):   # not a client that connects and goes (CheckOnline)
+            super().handle_error(request, client_address)
+
     def finish_request(self, request, client_address):
         if self.tls is None or request.recv(1, socket.MSG_PEEK) != b"\x16":
             return super().finish_request(request, client_address)
@@ -1274,9 +1278,10 @@ def main():
     STATE["m42"]["apiTokens"] = copy.deepcopy(DATA.get("m42", {}).get("apiTokens", []))
     sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
     ThreadingHTTPServer.request_queue_size = 64   # many short connections: the clients open one per request
-    tls = make_cert(port)   # before the port opens: the certificate is there once it accepts
-    srv = TlsOrPlainServer(("127.0.0.1", port), Handler)
-    srv.tls = tls
+    srv = TlsOrPlainServer(("127.0.0.1", port), Handler, bind_and_activate=False)
+    srv.server_bind()        # a port in use ends here, before the running server's certificate is replaced
+    srv.tls = make_cert(port)   # before the port opens: the certificate is there once it accepts
+    srv.server_activate()
     srv.daemon_threads = True
     print("stand-in listening on http://127.0.0.1:%d" % port, flush=True)
     try:
