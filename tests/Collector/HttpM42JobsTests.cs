@@ -67,6 +67,10 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal("PC-0001", Created.AssetName);
 
             Ticket.Ticket = Id;
+            Ticket.Summary = "Printer jams on tray 2";
+            Assert.Equal("", await Module.UpdateM42TicketAsync(Ticket, Request, 0, CancellationToken.None));
+            Assert.Equal("Printer jams on tray 2", (await TicketAsync(Module, Id)).Summary);
+
             Ticket.Comment = "waiting for the part";
             Ticket.ReminderDate = DateTime.UtcNow.AddDays(2);
             Ticket.DoNotEscalateWhilePaused = true;
