@@ -1167,11 +1167,6 @@ namespace LORDALIX.Logging
     /// </summary>
     public class cF4sdPerformanceCounter
     {
-        public int Deep;
-        public string Name;
-        public string CaseName;
-        public DateTime CaseStart;
-        public DateTime StartTime = DateTime.UtcNow;
     }
 
     public static class cPerformanceLogger
@@ -1219,14 +1214,12 @@ namespace LORDALIX.Logging
         }
 
         /// <summary>
-        /// Form for a request that may be missing (CaseStart null: now) with an optional info text; the returned
-        /// counter holds what the matching end entry needs.
+        /// Form for a request that may be missing (CaseStart null: now) with an optional info text.
         /// </summary>
         public static cF4sdPerformanceCounter LogPerformanceStart(int Deep, MethodBase mb, string CaseName, DateTime? CaseStart, string Info = null)
         {
-            var Counter = new cF4sdPerformanceCounter() { Deep = Deep, Name = cLogger.GetMethodInfo(mb) + (Info == null ? "" : " " + Info), CaseName = CaseName, CaseStart = CaseStart ?? DateTime.UtcNow };
-            LogPerformanceStart(Deep, Counter.Name, CaseName, Counter.CaseStart);
-            return Counter;
+            LogPerformanceStart(Deep, cLogger.GetMethodInfo(mb) + (Info == null ? "" : " " + Info), CaseName, CaseStart ?? DateTime.UtcNow);
+            return new cF4sdPerformanceCounter();
         }
 
         public static void LogPerformanceEnd(int Deep, MethodBase mb, string CaseName, DateTime? CaseStart, DateTime StartTime, string Result = null, int ErrorCode = 0)
