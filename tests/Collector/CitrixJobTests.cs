@@ -19,6 +19,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
     public class CitrixJobTests
     {
         private const string SiteId = "00000000-0000-4000-8000-000000000002";
+        // the second tenant ("branch"), whose monitor user ids overlap those of the first
+        private const string BranchSiteId = "00000000-0000-4000-8000-000000000003";
         private readonly cAdScanFixture F;
         public CitrixJobTests(cAdScanFixture Fixture) { F = Fixture; }
 
@@ -38,10 +40,10 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
                 Assert.True(await Citrix.DoScanAsync(true, false, null, 0, Cancel.Token));
 
-            // the monitor's users matched to the directory's main users by their UPN, stored per site
-            var Rows = await F.QueryAsync("SELECT u.[account], f.[id_foreign] FROM [main-user-foreign] f JOIN [main-user] u ON u.[id] = f.[id] WHERE f.[origin] = 8 AND f.[instance] = @site AND u.[domainDns] = 'corp.example.com'",
-                new Dictionary<string, object> { { "site", SiteId } });
-            Assert.Equal(new[] { "anna.berger=1", "bernd.koch=2" }, Rows.Select(R => R[0] + "=" + R[1]).OrderBy(S => S));
+            // the monitor's users matched to the directory's main users by their UPN or (carla, known
+            // to the branch site by her SID alone) their SID, stored per site
+            var Rows = await F.QueryAsync("SELECT u.[account], f.[id_foreign], f.[instance] FROM [main-user-foreign] f JOIN [main-user] u ON u.[id] = f.[id] WHERE f.[origin] = 8 AND u.[domainDns] = 'corp.example.com'");
+            Assert.Equal(new[] { "anna.berger=1@" + SiteId, "bernd.koch=2@" + SiteId, "carla.diaz=1@" + BranchSiteId }, Rows.Select(R => R[0] + "=" + R[1] + "@" + R[2]).OrderBy(S => S));
 
             // the connection of the site stays cached with the scanned users
             var Connection = await Citrix.GetConnection(new Guid(SiteId));
@@ -132,6 +134,10 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
                 var Running = Sessions.Single(S => S.Name == "VDA-01");
                 Assert.Equal("Active", Running.Infos["Status"]);
                 Assert.Equal(new Guid(SiteId), Running.Identities.Single(I => I.Class == enumFasdInformationClass.VirtualSession).Instance);
+
+                // carla is user 1 of the branch site, as anna is of the main site: her own session only
+                var Carla = Assert.Single(await SessionsOfAsync(Citrix, "carla.diaz"));
+                Assert.Equal(("VDA-11", new Guid(BranchSiteId)), (Carla.Name, Carla.Identities.Single(I => I.Class == enumFasdInformationClass.VirtualSession).Instance));
             }
             finally { F.Collector.Connectors.Remove(enumDataHistoryOrigin.Citrix); }
         }

@@ -70,8 +70,8 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
         }
 
         /// <summary>
-        /// Searches every cached connection for the first user whose Citrix id matches, and returns
-        /// the sessions found on that site. Later ids and connections are not searched once a match
+        /// Searches every cached connection for the first user whose Citrix id and site match a
+        /// Citrix foreign id of the ids, and returns the sessions found on that site. Later ids and connections are not searched once a match
         /// has been scanned. Returns null when nothing matches or the scan throws.
         /// </summary>
         public async Task<List<cF4sdApiSearchResultRelation>> GetUserSessionsAsync(IEnumerable<cF4sdConnectorIds> UserIds, int age, CancellationToken Token, cF4sdWebRequestInfo requestInfo)
@@ -97,6 +97,8 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                         foreach (var _anyUserInfo in _anyConnection.Monitor.UserList)
                         {
                             if (_anyUserInfo.UserId != _CitrixId) continue;
+                            // monitor user ids are per site: only the site that the user's Citrix id names
+                            if (userId.ForeignUserInfo?.GetValueOrDefault(enumDataHistoryOrigin.Citrix)?.Any(E => E.ForeignID == _CitrixId.ToString() && E.InstanceID == _anyUserInfo.SiteInformation.Id.ToString()) != true) continue;
 
 
                             ScanSessionEntryProcessor scanProcessor = new ScanSessionEntryProcessor(_anyConnection.Monitor, userId.Id, _anyUserInfo.SiteInformation.Id, _anyConnection.Name, _CitrixId);

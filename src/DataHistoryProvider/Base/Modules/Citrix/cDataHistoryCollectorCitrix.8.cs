@@ -84,9 +84,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                     {
                         try
                         {
-                            SecurityIdentifier sid = new SecurityIdentifier(strSid);
-                            arrSid = new byte[sid.BinaryLength];
-                            sid.GetBinaryForm(arrSid, 0);
+                            arrSid = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid(strSid) ?? throw new ArgumentException("invalid SID " + strSid);
                         }
                         catch (Exception exp)
                         {
