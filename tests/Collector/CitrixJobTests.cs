@@ -74,6 +74,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal("CORP\\VDA-01", ByName["citrix-session-machine"].Columns["Name"].Values.Single());
             Assert.Equal(18, ByName["citrix-session-machine"].Columns["Cpu"].Values.Single());
             Assert.Equal("anna.berger", ByName["citrix-session-user"].Columns["UserName"].Values.Single());
+            Assert.Equal(1200, ByName["citrix-session-connection"].Columns["BrokeringDuration"].Values.Single());
             // the current connection joined with the newest logon metric
             Assert.Equal("ANNA-LAPTOP", ByName["citrix-session-currentConnection"].Columns["ClientName"].Values.Single());
             Assert.Equal(new DateTime(2026, 12, 15, 7, 58, 12, DateTimeKind.Utc), ((DateTime)ByName["citrix-session-currentConnection"].Columns["GpoStartDate"].Values.Single()).ToUniversalTime());
