@@ -247,6 +247,10 @@ namespace LORDALIX.DataHistoryProvider
 							}
 							return newD;
 
+						case enumFasdValueType.SID:
+							// a binary SID goes on in its text form ("S-1-5-21-..."), as the other modules hand it on
+							return objVal is byte[] Sid ? cDataHistoryCollectorActiveDirectory.GetSidFromByteArray(Sid, "sid", null) : objVal.ToString();
+
 						default:
 							// Every other value type, including text, becomes the string form of
 							// the raw value, so a number stored in a text column arrives as its
@@ -489,7 +493,7 @@ namespace LORDALIX.DataHistoryProvider
 							try
 							{
 								object objVal = null;
-								// The "id" column always holds the caller's SID bytes, whatever
+								// The "id" column always holds the caller's SID, whatever
 								// the reply contains, so the row can be matched to the user.
 								if (colInfo.Name == "id")
 									objVal = idUser.sid;

@@ -1003,9 +1003,10 @@ def m42_route(h, method, path, q, body):
             if u is None:
                 raise HttpError(404, {"Message": "user not found"})
             a = next((x for x in m["fragments"].get("SPSAssetClassBase", []) if q.get("assetname") and (get_key(x, "T(SPSComputerClassBase).Name") or "").lower() == q["assetname"].lower()), None)
-            return 200, {"UserId": u["ID"], "UserName": u.get("Name"), "UserMail": u.get("Mail"), "AssetId": a["ID"] if a else None,
-                         "AssetName": get_key(a, "T(SPSComputerClassBase).Name") if a else None,
-                         "OpenTickets": sum(1 for t in st["tickets"].values() if t["base"].get("Initiator") == u["ID"] and t["base"]["State"] != 204)}
+            # the columns of M42Wpm-User-NewTicket: the link that opens a new ticket of the user (and asset), and the
+            # names of its parameters that take the subject and the description
+            return 200, {"Link": "%s/newticket?user=%s%s" % (h.base_url(), u["ID"], "&asset=" + a["ID"] if a else ""),
+                         "SubjectParameter": "subject", "DescriptionParameter": "description"}
         if pl == "f4sd/rolememberships":
             u = next((x for x in m["users"] if (x.get("Sid") or "").lower() == q.get("sid", "").lower()), None)
             if u is None:
@@ -1058,10 +1059,15 @@ def m42_route(h, method, path, q, body):
         mm = re.match(r"^data/objects/([^/]+)$", pl)
         if mm and method == "PUT":
             t = m42_ticket(body.get("ID") or body.get("SPSActivityClassBase", {}).get("ID"))
-            for k, v in (body.get("SPSActivityClassBase") or {}).items():
+            base, incident = body.get("SPSActivityClassBase") or {}, body.get("SPSActivityClassIncident") or {}
+            for k, v in base.items():
                 if k != "ID":
                     t["base"][k] = v
-            t.setdefault("incident", {}).update(body.get("SPSActivityClassIncident") or {})
+            if "AffectedAsset" in base or "Asset" in incident:   # the ticket's asset: set by AffectedAsset, removed by the incident's Asset null
+                aid = str(t["base"].pop("AffectedAsset", None) or incident.pop("Asset", None) or "").lower()
+                a = next((x for x in m["fragments"].get("SPSAssetClassBase", []) if str(x["ID"]).lower() == aid), None)
+                t["base"].update(Asset=a["ID"] if a else None, AssetName=get_key(a, "T(SPSComputerClassBase).Name") if a else None)
+            t.setdefault("incident", {}).update(incident)
             m42_journal(t, user, "Ticket updated", 2)
             return 200, t["id"]
         mm = re.match(r"^ticket/create$", pl)

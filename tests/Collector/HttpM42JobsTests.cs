@@ -68,8 +68,14 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
 
             Ticket.Ticket = Id;
             Ticket.Summary = "Printer jams on tray 2";
+            Ticket.AffectedAsset = "PC-0002";
             Assert.Equal("", await Module.UpdateM42TicketAsync(Ticket, Request, 0, CancellationToken.None));
-            Assert.Equal("Printer jams on tray 2", (await TicketAsync(Module, Id)).Summary);
+            var Updated = await TicketAsync(Module, Id);
+            Assert.Equal("Printer jams on tray 2", Updated.Summary);
+            Assert.Equal("PC-0002", Updated.AssetName);
+            Ticket.AffectedAsset = "RemoveAffectedAssetEntry";
+            Assert.Equal("", await Module.UpdateM42TicketAsync(Ticket, Request, 0, CancellationToken.None));
+            Assert.Null((await TicketAsync(Module, Id)).AssetName);
 
             Ticket.Comment = "waiting for the part";
             Ticket.ReminderDate = DateTime.UtcNow.AddDays(2);
@@ -98,8 +104,10 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         {
             var (Module, Request) = await ModuleAsync();
             var Collector = F.Collector;
-            var Tables = new[] { "M42Wpm-Tickets", "M42Wpm-Ticket-History", "M42Wpm-Pickup-TicketStatus" }.Select(N => Collector.ClusterConfig.Tables[N]).ToList();
-            var Ids = new Dictionary<enumFasdInformationClass, cF4sdConnectorIds> { { enumFasdInformationClass.Ticket, new cF4sdConnectorIds { Id = new Guid("b7000000-0000-4000-8000-000000000001") } } };
+            var Tables = new[] { "M42Wpm-Tickets", "M42Wpm-Ticket-History", "M42Wpm-Pickup-TicketStatus", "M42Wpm-User-NewTicket" }.Select(N => Collector.ClusterConfig.Tables[N]).ToList();
+            var Ids = new Dictionary<enumFasdInformationClass, cF4sdConnectorIds> { { enumFasdInformationClass.Ticket, new cF4sdConnectorIds { Id = new Guid("b7000000-0000-4000-8000-000000000001") } },
+                { enumFasdInformationClass.User, new cF4sdConnectorIds { sid = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid(AnnaSid) } },
+                { enumFasdInformationClass.Computer, new cF4sdConnectorIds { name = "PC-0001" } } };
 
             var Result = (await Module.GetTableResultsVirtualAsync(Tables, Ids, DateTime.UtcNow, 14, true, null, CancellationToken.None, Request, 0)).ToDictionary(T => T.Name);
 
@@ -107,6 +115,11 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal("Created", Result["M42Wpm-Ticket-History"].Columns["Header"].Values.First());
             // the status pick list of state group 7, by position
             Assert.Equal(new object[] { "New", "In Progress", "Paused", "Closed" }, Result["M42Wpm-Pickup-TicketStatus"].Columns["name"].Values);
+            // the user's new-ticket row: the user's SID and the link with its parameters
+            var NewTicket = Result["M42Wpm-User-NewTicket"].Columns;
+            Assert.Equal(AnnaSid, NewTicket["id"].Values.Single());
+            Assert.EndsWith("/newticket?user=c5000000-0000-4000-8000-000000000002&asset=a5000000-0000-4000-8000-000000001201", (string)NewTicket["Link"].Values.Single());
+            Assert.Equal(new object[] { "subject", "description" }, new[] { NewTicket["SubjectParameter"].Values.Single(), NewTicket["DescriptionParameter"].Values.Single() });
 
             // roles to forward to: shown for forwarding and in no queue
             var Roles = await Module.GetSelectionTableResultAsync(Collector.ClusterConfig.Tables["M42Wpm-Ticket-Roles"], new List<cF4sdIdentityEntry>(), "", 10, 0, Request, CancellationToken.None);
