@@ -637,7 +637,14 @@ namespace LORDALIX.DataHistoryProvider
             {
                 var Aggregations = new Dictionary<string, cHistoricAggregationEntry>();
                 foreach (var Col in Table.Columns.Values.OfType<cDataHistoryConfigColumn>())
-                    Aggregations[Col.Name] = new cHistoricAggregationEntry(Col, MaxAge, null);
+                {
+                    // a stored row holds its slot's aggregate: stored counts add up, and a column
+                    // without aggregation gives the stored value of the day
+                    var Stored = Col.AggregationType == eDataHistoryAggregationType.count ? eDataHistoryAggregationType.sum
+                        : Col.AggregationType == eDataHistoryAggregationType.Unknown ? eDataHistoryAggregationType.latestValue : Col.AggregationType;
+                    Aggregations[Col.Name] = new cHistoricAggregationEntry(Stored == Col.AggregationType ? Col
+                        : new cDataHistoryConfigColumn(Col.Name, Col.ParentTable, Col.ValueType, Col.Cardinal) { AggregationType = Stored }, MaxAge, null);
+                }
 
                 using (var Conn = new cDbConnection(mainDbConnection))
                 {
@@ -656,7 +663,9 @@ namespace LORDALIX.DataHistoryProvider
                                 int Idx;
                                 try { Idx = Reader.GetOrdinal(Entry.Key); } catch { continue; }
                                 var Value = Reader.IsDBNull(Idx) ? null : Reader.GetValue(Idx);
-                                Entry.Value.addValue(Value, TimeTo, RefTime, Duration);
+                                // dated by the middle of the time the row covers (a slot ending
+                                // shortly after midnight covers the day before)
+                                Entry.Value.addValue(Value, TimeFrom.AddSeconds(Duration / 2), RefTime, Duration);
                             }
                         }
                     }

@@ -137,10 +137,11 @@ namespace LORDALIX.DataHistoryProvider
                     this.aggBoolean = new bool?[HistorySize];
                     break;
 
-                // A string or IPv4 sum is likewise a list of distinct texts. Other aggregations
-                // keep a single string per day.
+                // A string, IPv4 or other text (such as a SID) sum is likewise a list of distinct
+                // texts. Other aggregations keep a single string per day.
                 case LORDALIX.FASD.Base.enumFasdValueType.STRING:
                 case LORDALIX.FASD.Base.enumFasdValueType.IPV4:
+                default:
                     switch (Column.AggregationType)
                     {
                         case eDataHistoryAggregationType.sum:

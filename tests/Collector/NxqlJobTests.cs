@@ -84,14 +84,21 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         [Fact(Timeout = 120000)]
         public async Task HealthCardGetsTodaysValuesOfTheDeviceLiveFromTheEngine()
         {
-            var (Module, _, _, Done) = await ScanOnceAsync();
+            var (Module, ScanName, _, Done) = await ScanOnceAsync();
             Assert.True(Done);
-            var Tables = F.Collector.ClusterConfig.Tables.Values.Where(T => T.ParentCluster.Origin == enumDataHistoryOrigin.NexthinkNxql
-                && T.ParentCluster.InformationClass == enumFasdInformationClass.Computer).Distinct().ToList();
-            // the engine id comes from the scanned rows by the (upper-cased) computer name
-            var Ids = new Dictionary<enumFasdInformationClass, cF4sdConnectorIds> { { enumFasdInformationClass.Computer, new cF4sdConnectorIds { name = "pc-0001" } } };
+            // stored besides the class's slot: a two-day scan whose one row holds executions 9001 and 9002 of
+            // PC-0001; the connector's other scans are left out of the history
+            string TwoDays = "NxqlScan-" + Guid.NewGuid().ToString("N");
+            Assert.True(await Module.DoScanIntervalAsync(TwoDays, ScanFrom, ScanFrom.AddDays(2), null, 0, CancellationToken.None, false));
+            await F.QueryAsync("DELETE FROM [main-scan-history] WHERE [Name] LIKE 'NxqlScan-%' AND [Name] <> @A AND [Name] <> @B",
+                new Dictionary<string, object> { { "A", ScanName }, { "B", TwoDays } });
+            var Tables = F.Collector.ClusterConfig.Tables.Values.Where(T => T.ParentCluster.Origin == enumDataHistoryOrigin.NexthinkNxql).Distinct().ToList();
+            // the engine ids come from the scanned rows by the (upper-cased) computer name and the user's SID
+            var Ids = new Dictionary<enumFasdInformationClass, cF4sdConnectorIds> { { enumFasdInformationClass.Computer, new cF4sdConnectorIds { name = "pc-0001" } },
+                { enumFasdInformationClass.User, new cF4sdConnectorIds { sid = cDataHistoryCollectorActiveDirectory.GetByteArrayFromSid("S-1-5-21-2847361904-1593472581-3917645328-1110") } } };
 
-            var Result = await Module.GetTableResultsVirtualAsync(Tables, Ids, DateTime.UtcNow, 7, true, null, CancellationToken.None, null, 0);
+            // the history as of the day after the two-day scan: that scan is yesterday, the class's slot the day before
+            var Result = await Module.GetTableResultsVirtualAsync(Tables, Ids, ScanFrom.AddDays(2).AddHours(12), 7, true, null, CancellationToken.None, null, 0);
 
             var Device = Assert.Single(Result, T => T.Name == "nxt-computer");
             Assert.Equal(0, Device.StartingIndex);
@@ -99,7 +106,10 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal("PC-0001", Device.Columns["name"].Values[0]);
             Assert.Equal(17179869184L, Device.Columns["total_ram"].Values[0]);
             Assert.Equal("engine1", Device.Columns["engine"].Values[0]);
-            Assert.Contains(Result, T => T.Name == "nxt-computer-execution");
+            // the stored days after today's live values: the stored value of a day, stored counts added up
+            Assert.Equal(new object[] { "PC-0001", "PC-0001" }, Device.Columns["name"].Values.Skip(1).Take(2));
+            Assert.Equal(new object[] { 2L, 1L }, Assert.Single(Result, T => T.Name == "nxt-computer-execution").Columns["executions"].Values.Skip(1).Take(2));
+            Assert.Equal("S-1-5-21-2847361904-1593472581-3917645328-1110", Assert.Single(Result, T => T.Name == "nxt-user").Columns["sid"].Values[1]);
         }
 
         [Fact(Timeout = 120000)]
