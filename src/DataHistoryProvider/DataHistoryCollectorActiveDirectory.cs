@@ -182,53 +182,6 @@ namespace LORDALIX.DataHistoryProvider
                 if (CM != null) cLogManager.LogMethodEnd(CM);
             }
         }
-
-        /// <summary>
-        /// Dispatches a helpdesk quick action by its exact action name. An unknown name returns
-        /// null instead of throwing.
-        /// </summary>
-        public async Task<object> DataHistoryQuickAction(cF4SDServerQuickActionParameters jsonRequest, cF4sdWebRequestInfo requestInfo, CancellationToken Token)
-        {
-            object Result = null;
-            switch (jsonRequest.Action)
-            {
-                case "ChangeManagedStatus":
-                    // Only the first adjustable parameter value is used. A missing or null value
-                    // is passed on as an empty string.
-                    Result = await ChangeManagedStatus(jsonRequest.Identities, requestInfo, jsonRequest.AdjustableParameter?.Values?.FirstOrDefault()?.ToString() ?? string.Empty);
-                    break;
-
-                case "GetManagedApps":
-                    Result = await GetManagedApps(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "GetBitlockerKey":
-                    Result = await GetBitlockerKey(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "GetLAPS":
-                    Result = await GetLAPS(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "GetTAP":
-                    Result = await GetTAP(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "GetBitlockerKeyTest":
-                    Result = await GetBitlockerKeyTest(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "GetLapsKeyTest":
-                    Result = await GetLapsKeyTest(jsonRequest.Identities, requestInfo);
-                    break;
-
-                case "UpdateComplianceState":
-                    Result = await UpdateComplianceState(jsonRequest.Identities, requestInfo);
-                    break;
-
-            }
-            return Result;
-        }
     }
 
     public class cDbAdScanInfo

@@ -354,10 +354,54 @@ namespace LORDALIX.DataHistoryProvider
 
         public async Task<object> QuickActionRun(cF4SDServerQuickActionParameters jsonRequest, cF4sdWebRequestInfo requestInfo, CancellationToken Token)
         {
-            // Returns an empty updateResult object whatever the parameters are.
-            var result = new { updateResult = new { } };
+            return await DataHistoryQuickAction(jsonRequest, requestInfo, Token);
+        }
 
-            return result;
+        /// <summary>
+        /// Dispatches a helpdesk quick action by its exact action name. An unknown name returns
+        /// null instead of throwing.
+        /// </summary>
+        public async Task<object> DataHistoryQuickAction(cF4SDServerQuickActionParameters jsonRequest, cF4sdWebRequestInfo requestInfo, CancellationToken Token)
+        {
+            object Result = null;
+            switch (jsonRequest.Action)
+            {
+                case "ChangeManagedStatus":
+                    // Only the first adjustable parameter value is used. A missing or null value
+                    // is passed on as an empty string.
+                    Result = await ChangeManagedStatus(jsonRequest.Identities, requestInfo, jsonRequest.AdjustableParameter?.Values?.FirstOrDefault()?.ToString() ?? string.Empty, Token);
+                    break;
+
+                case "GetManagedApps":
+                    Result = await GetManagedApps(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "GetBitlockerKey":
+                    Result = await GetBitlockerKey(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "GetLAPS":
+                    Result = await GetLAPS(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "GetTAP":
+                    Result = await GetTAP(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "GetBitlockerKeyTest":
+                    Result = await GetBitlockerKeyTest(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "GetLapsKeyTest":
+                    Result = await GetLapsKeyTest(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+                case "UpdateComplianceState":
+                    Result = await UpdateComplianceState(jsonRequest.Identities, requestInfo, Token);
+                    break;
+
+            }
+            return Result;
         }
 
         public override async Task<List<string>> GetQuickActionList()

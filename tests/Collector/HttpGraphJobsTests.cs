@@ -58,10 +58,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.True(await Collector.ActiveDirectory.DoDeviceScanAzureAsync(null, 0, CancellationToken.None));
             Assert.True(await Collector.ActiveDirectory.DoScanIntuneAsync(null, 0, CancellationToken.None));
             var Id = (Guid)(await F.QueryAsync("SELECT [id] FROM [main-computer] WHERE [name] = 'PC-0001' AND [domainDns] = 'corp.example.com'")).Single()[0];
-            var Computer = new List<cF4sdIdentityEntry> { new cF4sdIdentityEntry { Class = enumFasdInformationClass.Computer, Id = Id } };
+            var Computer = new cF4sdIdentityList { new cF4sdIdentityEntry { Class = enumFasdInformationClass.Computer, Id = Id } };
 
-            var Keys = JToken.FromObject(await Collector.ActiveDirectory.GetBitlockerKey(Computer, null, CancellationToken.None));
+            // a host's quick action, run by its name; an unknown name gives null
+            var Keys = JToken.FromObject(await Collector.ActiveDirectory.QuickActionRun(new cF4SDServerQuickActionParameters { Action = "GetBitlockerKey", Identities = Computer }, null, CancellationToken.None));
             Assert.Equal("111111-222222-333333-444444-555555-666666-777777-888888", (string)Assert.Single(Keys)["key"]);
+            Assert.Null(await Collector.ActiveDirectory.QuickActionRun(new cF4SDServerQuickActionParameters { Action = "NoSuchAction", Identities = Computer }, null, CancellationToken.None));
 
             // two backups of one account: the newest one, its password decoded
             var Laps = JToken.FromObject(await Collector.ActiveDirectory.GetLAPS(Computer, null, CancellationToken.None));
