@@ -8,7 +8,9 @@
 #   python3 stubs/sqlserver/tds_server.py --port PORT [--data DIR] [--login USER:PASSWORD]... [--verbose]
 #
 # Each database name maps to DIR/<name>.sqlite (a temporary folder, removed at exit, without
-# --data). Without --login any user and password are accepted.
+# --data). Without --login any user and password are accepted. On a new (empty) data folder each
+# <name>.sql beside this file (the client agent's database, F4SDClientAgent.sql) is loaded into
+# database <name> first.
 import argparse
 import signal
 import datetime
@@ -508,6 +510,14 @@ def main():
     if not a.data:
         tmp = a.data = tempfile.mkdtemp(prefix='sqlstandin-')
     os.makedirs(a.data, exist_ok=True)
+    if not os.listdir(a.data):
+        # a new data folder: the outside databases the stand-in holds (<name>.sql beside this file) are loaded
+        here = os.path.dirname(os.path.abspath(__file__))
+        for sql in sorted(f for f in os.listdir(here) if f.endswith('.sql')):
+            engine = tsql.Engine(a.data, sql[:-4])
+            with open(os.path.join(here, sql), encoding='utf-8') as fh:
+                engine.execute(fh.read(), {})
+            engine.close()
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     srv = Server(('127.0.0.1', a.port), Session)
     srv.data_dir = a.data
