@@ -57,8 +57,11 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         [Fact]
         public async Task HarmlessMistakeIsReportedWithItsPositionAndTheConfigurationLoads()
         {
-            const string GlobalFile = "F4SD-Global-Configuration.xml";
+            const string GlobalFile = "F4SD-Global-Configuration.xml", ClustersFile = "F4SD-DataClusters-Configuration.xml";
             await WithUserCopyAsync(GlobalFile, Shipped => Shipped.Replace("<InformationClass Type=\"User\" />", "<InformationClass Type=\"Printer\" />\n    <InformationClass Type=\"User\" />"), async UserCopy =>
+            // a table named twice, late in the clusters file (after the Matrix42 templates without type names)
+            await WithUserCopyAsync(ClustersFile, Shipped => Shipped.Replace("<Table Name=\"agnt-computer-event-numerical\"",
+                "<Table Key=\"id\" Name=\"agnt-computer\" Type=\"Static\"><Table-Columns><Table-Column Name=\"id\" Type=\"int\" /></Table-Columns></Table>\n    <Table Name=\"agnt-computer-event-numerical\""), async ClustersCopy =>
             {
                 var (Collector, Loaded, Messages) = await cIntegrationStart.StartAsync();
 
@@ -69,8 +72,9 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
                 Assert.Equal(new[] { "User", "Computer", "VirtualSession", "Ticket" }, Priority.ValueList);
                 // the message names the file and the line of the wrong element as it was read
                 Assert.Contains(Messages, M => M.StartsWith("Warning: file '" + GlobalFile + "' at line " + LineOf(UserCopy, "Printer") + ", column ") && M.EndsWith("Invalid type attribute value (Printer) in entry InformationClass"));
+                Assert.Contains(Messages, M => M.StartsWith("Warning: file '" + ClustersFile + "' at line " + LineOf(ClustersCopy, "<Table Key=") + ", column ") && M.EndsWith("element with Name='agnt-computer'"));
                 Assert.DoesNotContain(Messages, M => M.StartsWith("Error") || M.StartsWith("Fatal"));
-            });
+            }));
         }
 
         [Fact]

@@ -58,6 +58,24 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             // a root element the schema does not know is refused
             Config = (cFasdMenuSectionConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.menuSections, "<Menu/>", Messages);
             Assert.False(Config.IsValid);
+
+            // an unnamed template is dropped; the next duplicate and the unknown Default keep their lines
+            Messages.Clear();
+            var Templates = (cFasdCopyTemplateConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.copyTemplates,
+                "<F4SD-CopyTemplate-Configuration><CopyTemplates Default=\"none\">\n<CopyTemplate><CopyContent Format=\"UNICODE\">x</CopyContent></CopyTemplate>\n"
+                + "<CopyTemplate Name=\"A\"><CopyContent Format=\"UNICODE\">a</CopyContent></CopyTemplate>\n"
+                + "<CopyTemplate Name=\"A\"><CopyContent Format=\"UNICODE\">b</CopyContent></CopyTemplate>\n</CopyTemplates></F4SD-CopyTemplate-Configuration>", Messages);
+            Assert.Equal("a", Templates.CopyTemplates.DefaultTemplate.CopyContentList[enumCopyContentFormat.UNICODE].Content);
+            Assert.Contains(Messages, M => M.Message.Contains("Name='A'") && M.Line == 4);
+            Assert.Contains(Messages, M => M.Message.Contains("'Default'") && M.Line == 1);
+
+            // a category without states is dropped; the next one's message names its line
+            Messages.Clear();
+            cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, "<F4SD-HealthCard-Configuration><Global-NamedParameters>"
+                + "<NamedParameter ParameterName=\"N\" Name=\"N\" ValueTable=\"ad-user\" ValueColumn=\"name\" Display=\"String\" /></Global-NamedParameters><HealthCards>\n"
+                + "<HealthCard Name=\"User\" InformationClass=\"User\"><Header><HeaderValue InformationClass=\"User\" ParameterName=\"N\" /></Header><CategoriesStatic>\n"
+                + "<StateCategory Name=\"A\" />\n<StateCategory Name=\"B\" />\n</CategoriesStatic></HealthCard></HealthCards></F4SD-HealthCard-Configuration>", Messages);
+            Assert.Equal(new[] { 3, 4 }, Messages.Where(M => M.Message.Contains("no valid <State>")).Select(M => M.Line));
         }
 
         private static cHealthCardTable Table(string Name, bool IsStatic, string Column, params object[] Values)

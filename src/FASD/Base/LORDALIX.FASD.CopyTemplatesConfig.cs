@@ -64,8 +64,9 @@ namespace LORDALIX.FASD.Base
           {
             cLogManager.LogException(e, LogLevels.Error);
           }
-          Parser.SelectElementNext();
+          finally { Parser.SelectElementNext(); }
         }
+        Parser.LeaveElement("CopyTemplate");
         // A missing or unknown Default attribute is only a warning. The first template is used
         // instead, or null when there are none.
         var DefaultName = cXmlParser.GetStringFromXmlAttribute(xElementCopyTemplates, "Default");
@@ -76,7 +77,6 @@ namespace LORDALIX.FASD.Base
           Parser.AddInvalidAttribute(xElementCopyTemplates, null, "Default", LogLevels.Warning);
           DefaultTemplate = CopyTemplates.Values.FirstOrDefault<cCopyTemplate>();
         }
-        Parser.LeaveElement("CopyTemplate");
         IsValid = true;
       }
       catch (Exception e)

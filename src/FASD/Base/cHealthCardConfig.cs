@@ -124,9 +124,9 @@ namespace LORDALIX.FASD.Base
                         {
                             cLogManager.LogException(exc);
                         }
-                        // The parser cursor is moved for every StateCategory element except
-                        // non-elements, which skip this step through continue.
-                        Parser.SelectElementNext();
+                        // The parser cursor is moved for every StateCategory element, also for a
+                        // dropped one.
+                        finally { Parser.SelectElementNext(); }
                     }
                     Parser.LeaveElement("StateCategory");
                 }
