@@ -76,6 +76,16 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
                 + "<HealthCard Name=\"User\" InformationClass=\"User\"><Header><HeaderValue InformationClass=\"User\" ParameterName=\"N\" /></Header><CategoriesStatic>\n"
                 + "<StateCategory Name=\"A\" />\n<StateCategory Name=\"B\" />\n</CategoriesStatic></HealthCard></HealthCards></F4SD-HealthCard-Configuration>", Messages);
             Assert.Equal(new[] { 3, 4 }, Messages.Where(M => M.Message.Contains("no valid <State>")).Select(M => M.Line));
+
+            // two adjustable parameters of one name: the second is reported, the first stays
+            Messages.Clear();
+            var QuickActions = (cFasdQuickActionConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.quickActions, "<F4SD-QuickAction-Configuration><QuickActions>\n"
+                + "<QuickAction-Server Action=\"A\" Name=\"A\" Id=\"bc98eabc-353f-4866-bab0-681aafe48d7b\"><AdjustableParameters>\n"
+                + "<AdjustableParameter-Boolean ParameterName=\"p\" Default=\"true\" />\n<AdjustableParameter-Boolean ParameterName=\"p\" />\n"
+                + "</AdjustableParameters></QuickAction-Server></QuickActions></F4SD-QuickAction-Configuration>", Messages);
+            var Parameter = Assert.Single(QuickActions.F4SDQuickActions.QuickActions["A"].AdjustableParameters);
+            Assert.True(((cAdjustableParameterBoolean)Parameter.Value).Default);
+            Assert.Contains(Messages, M => M.Message.Contains("Name='p'") && M.Line == 4);
         }
 
         private static cHealthCardTable Table(string Name, bool IsStatic, string Column, params object[] Values)

@@ -304,12 +304,8 @@ namespace LORDALIX.FASD.Base
                                         // A null return from the factory would throw here and be
                                         // logged by the catch below; the element is then skipped.
                                         if (!adjustableParameter.IsValid) continue;
-                                        // The duplicate check uses the element name while the key
-                                        // added is ParameterName, so several parameters of the
-                                        // same element type are refused unless their names differ
-                                        // from the element name.
-                                        if (this.AdjustableParameters.ContainsKey(elementName))
-                                            Parser.AddDuplicateName(childNode, elementName, LogLevels.Error);
+                                        if (this.AdjustableParameters.ContainsKey(adjustableParameter.ParameterName))
+                                            Parser.AddDuplicateName(childNode, adjustableParameter.ParameterName, LogLevels.Error);
                                         else
                                             this.AdjustableParameters.Add(adjustableParameter.ParameterName, adjustableParameter);
                                     }
