@@ -117,6 +117,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             var Free = Raw.Tables["Computation_MemoryFree"];
             Assert.False(Free.IsStatic);
             Assert.Equal(new object[] { 6144.0, 5120.0, 7168.0 }, Free.Columns["default"].Values);
+            // a series that starts one row later lines up by its own StartingIndex
+            Raw.Tables["agnt-computer"] = Table("agnt-computer", false, "memTotal", 9e11, 8e11, 7e11, 6e11);
+            Raw.Tables["agnt-computer-perf"].StartingIndex = 1;
+            Raw.Tables["agnt-computer-perf"].Columns["memUsed"].Values = new List<object> { 4e11, 3e11, 2e11 };
+            Card.DoComputations(Raw);
+            Assert.Equal(new object[] { 4e11, 4e11, 4e11 }, Raw.Tables["Computation_MemoryFree"].Columns["default"].Values);
 
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal("25 %", cHealthCardStateBase.GetDisplayValue(0.25, RawValueType.Percent));

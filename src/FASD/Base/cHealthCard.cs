@@ -469,10 +469,9 @@ namespace LORDALIX.FASD.Base {
 										columnValues.Add(value);
 								}
 								else {
-									// The values are skipped by the shared starting index, not by
-									// this table's own StartingIndex. A table that already starts
-									// at that index still loses its leading values.
-									columnValues = tablePair.Item2.Values.Skip(startingIndex).ToList();
+									// The values begin at this table's own StartingIndex, so only
+									// those before the shared starting index are skipped.
+									columnValues = tablePair.Item2.Values.Skip(startingIndex - tablePair.Item1.StartingIndex).ToList();
 								}
 								columnList.Add(columnValues);
 							} catch (Exception Exc) { cLogManager.LogException(Exc); }
