@@ -69,7 +69,7 @@ namespace LORDALIX.XML
                         else
                         {
                             Password = cSecurePassword.Instance.DecodeSecure(XNode.InnerText);
-                            if (string.IsNullOrWhiteSpace(S))
+                            if (Password == null)
                             {
                                 Password = new SecureString();
                                 for (int I = 0; I < S.Length; I++)

@@ -54,14 +54,17 @@ namespace LORDALIX.DataHistoryProvider.Tests.Foundation
         {
             FasdSecurity.Init();
             string Encoded = cSecurePassword.Instance.Encode("s3cret!");
-            string Xml = "<Config>\n  <Credentials>\n    <Credential Name=\"svc\" Domain=\"LAB\" User=\"reader\">" + Encoded + "</Credential>\n    <Credential Name=\"broken\" />\n  </Credentials>\n</Config>";
+            string Xml = "<Config>\n  <Credentials>\n    <Credential Name=\"svc\" Domain=\"LAB\" User=\"reader\">" + Encoded + "</Credential>\n    <Credential Name=\"broken\" />\n    <Credential Name=\"plain\" User=\"writer\">clear-text</Credential>\n  </Credentials>\n</Config>";
             var Root = cXmlParser.OpenXmlDocument(new List<cXmlFileLocation> { new cXmlFileLocation { LocationType = cXmlFileLocation.enumXmlLocationType.StringContent, Location = "creds.xml", StringContent = Xml } }, out cXmlParser Parser, "Config");
 
             var List = cCredentialXml.LoadListFromXml(Root, Parser, "Credentials");
 
-            var Cred = Assert.Single(List).Value;
+            Assert.Equal(new[] { "svc", "plain" }, List.Keys);
+            var Cred = List["svc"];
             Assert.Equal("reader", Cred.User);
             Assert.Equal("s3cret!", new NetworkCredential("", Cred.Password).Password);
+            // text that does not decode is the password as written
+            Assert.Equal("clear-text", new NetworkCredential("", List["plain"].Password).Password);
             var Msg = Assert.Single(Parser.LogMessages);
             Assert.Equal(4, Msg.Line);
             Assert.Contains("'User'", cXmlParser.GetMessageString(Msg));
