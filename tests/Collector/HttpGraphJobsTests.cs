@@ -120,10 +120,22 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         [Fact(Timeout = 120000)]
         public async Task TemporaryAccessPassIsIssuedForAUser()
         {
-            var Pass = Assert.IsType<JObject>(await F.Collector.ActiveDirectory.GetTAP(await UserAsync("bernd.koch"), null, CancellationToken.None));
+            var User = await UserAsync("bernd.koch");
+            var Pass = Assert.IsType<JObject>(await F.Collector.ActiveDirectory.GetTAP(User, null, CancellationToken.None));
 
             Assert.Equal(8, ((string)Pass["temporaryAccessPass"]).Length);
             Assert.True((bool)Pass["isUsable"]);
+
+            // the lifetime and single use of the global configuration's Intune settings
+            Assert.True(F.Collector.GlobalParameters.LoadFromFile(out _, "<F4SD-Global-Configuration><IntuneConfiguration><TAPLifeTimeInMinutes Policy=\"Default\" Value=\"45\" />"
+                + "<TAPIsUsableOnce Policy=\"Default\" Value=\"false\" /></IntuneConfiguration></F4SD-Global-Configuration>"));
+            try
+            {
+                Pass = Assert.IsType<JObject>(await F.Collector.ActiveDirectory.GetTAP(User, null, CancellationToken.None));
+                Assert.Equal(45, (int)Pass["lifetimeInMinutes"]);
+                Assert.False((bool)Pass["isUsableOnce"]);
+            }
+            finally { Assert.True(F.Collector.RefreshGlobalConfigurationParameters()); }
         }
     }
 }

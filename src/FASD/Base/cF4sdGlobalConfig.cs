@@ -31,9 +31,9 @@ namespace LORDALIX.FASD.Base
 		public cF4sdTicketConfig TicketConfiguration = new cF4sdTicketConfig();
 
 		/// <summary>
-		/// Carries no registry attribute, so the registry helper is never given it and it keeps its
-		/// built-in defaults.
+		/// Stored as a sub-item under the global path, like TicketConfiguration.
 		/// </summary>
+		[RegConfigSubItem()]
 		public cF4sdIntuneConfig IntuneConfiguration = new cF4sdIntuneConfig();
 
 		/// <summary>
@@ -179,7 +179,9 @@ namespace LORDALIX.FASD.Base
 		public const int DefaultTAPLifeTimeInMinutes = 60;
 		public const bool DefaultTAPIsUsableOnce = true;
 
+		[RegConfig(_ValueType: true)]
 		public int TAPLifeTimeInMinutes { get; set; } = DefaultTAPLifeTimeInMinutes;
+		[RegConfig(_ValueType: true)]
 		public bool TAPIsUsableOnce { get; set; } = DefaultTAPIsUsableOnce;
 	}
 }
