@@ -58,6 +58,34 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             // a root element the schema does not know is refused
             Config = (cFasdMenuSectionConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.menuSections, "<Menu/>", Messages);
             Assert.False(Config.IsValid);
+
+            // an unnamed template is dropped; the next duplicate and the unknown Default keep their lines
+            Messages.Clear();
+            var Templates = (cFasdCopyTemplateConfiguration)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.copyTemplates,
+                "<F4SD-CopyTemplate-Configuration><CopyTemplates Default=\"none\">\n<CopyTemplate><CopyContent Format=\"UNICODE\">x</CopyContent></CopyTemplate>\n"
+                + "<CopyTemplate Name=\"A\"><CopyContent Format=\"UNICODE\">a</CopyContent></CopyTemplate>\n"
+                + "<CopyTemplate Name=\"A\"><CopyContent Format=\"UNICODE\">b</CopyContent></CopyTemplate>\n</CopyTemplates></F4SD-CopyTemplate-Configuration>", Messages);
+            Assert.Equal("a", Templates.CopyTemplates.DefaultTemplate.CopyContentList[enumCopyContentFormat.UNICODE].Content);
+            Assert.Contains(Messages, M => M.Message.Contains("Name='A'") && M.Line == 4);
+            Assert.Contains(Messages, M => M.Message.Contains("'Default'") && M.Line == 1);
+
+            // a category without states is dropped; the next one's message names its line
+            Messages.Clear();
+            cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, "<F4SD-HealthCard-Configuration><Global-NamedParameters>"
+                + "<NamedParameter ParameterName=\"N\" Name=\"N\" ValueTable=\"ad-user\" ValueColumn=\"name\" Display=\"String\" /></Global-NamedParameters><HealthCards>\n"
+                + "<HealthCard Name=\"User\" InformationClass=\"User\"><Header><HeaderValue InformationClass=\"User\" ParameterName=\"N\" /></Header><CategoriesStatic>\n"
+                + "<StateCategory Name=\"A\" />\n<StateCategory Name=\"B\" />\n</CategoriesStatic></HealthCard></HealthCards></F4SD-HealthCard-Configuration>", Messages);
+            Assert.Equal(new[] { 3, 4 }, Messages.Where(M => M.Message.Contains("no valid <State>")).Select(M => M.Line));
+
+            // two adjustable parameters of one name: the second is reported, the first stays
+            Messages.Clear();
+            var QuickActions = (cFasdQuickActionConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.quickActions, "<F4SD-QuickAction-Configuration><QuickActions>\n"
+                + "<QuickAction-Server Action=\"A\" Name=\"A\" Id=\"bc98eabc-353f-4866-bab0-681aafe48d7b\"><AdjustableParameters>\n"
+                + "<AdjustableParameter-Boolean ParameterName=\"p\" Default=\"true\" />\n<AdjustableParameter-Boolean ParameterName=\"p\" />\n"
+                + "</AdjustableParameters></QuickAction-Server></QuickActions></F4SD-QuickAction-Configuration>", Messages);
+            var Parameter = Assert.Single(QuickActions.F4SDQuickActions.QuickActions["A"].AdjustableParameters);
+            Assert.True(((cAdjustableParameterBoolean)Parameter.Value).Default);
+            Assert.Contains(Messages, M => M.Message.Contains("Name='p'") && M.Line == 4);
         }
 
         private static cHealthCardTable Table(string Name, bool IsStatic, string Column, params object[] Values)
@@ -89,6 +117,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             var Free = Raw.Tables["Computation_MemoryFree"];
             Assert.False(Free.IsStatic);
             Assert.Equal(new object[] { 6144.0, 5120.0, 7168.0 }, Free.Columns["default"].Values);
+            // a series that starts one row later lines up by its own StartingIndex
+            Raw.Tables["agnt-computer"] = Table("agnt-computer", false, "memTotal", 9e11, 8e11, 7e11, 6e11);
+            Raw.Tables["agnt-computer-perf"].StartingIndex = 1;
+            Raw.Tables["agnt-computer-perf"].Columns["memUsed"].Values = new List<object> { 4e11, 3e11, 2e11 };
+            Card.DoComputations(Raw);
+            Assert.Equal(new object[] { 4e11, 4e11, 4e11 }, Raw.Tables["Computation_MemoryFree"].Columns["default"].Values);
 
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal("25 %", cHealthCardStateBase.GetDisplayValue(0.25, RawValueType.Percent));
