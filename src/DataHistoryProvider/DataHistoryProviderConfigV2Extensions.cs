@@ -398,35 +398,34 @@ namespace LORDALIX.DataHistoryProvider
             if (lElement != null)
             {
                 Parser.EnterElement("Matrix42-DataQueryItems-Template");
-                try
+
+                EntityClassName = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "EntityClassName", null);
+                if (string.IsNullOrEmpty(EntityClassName)) { Parser.LeaveElement("Matrix42-DataQueryItems-Template"); return; }
+
+                string lEntityTypeNames = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "EntityTypeNames", null);
+                if (string.IsNullOrEmpty(lEntityTypeNames)) { Parser.LeaveElement("Matrix42-DataQueryItems-Template"); return; }
+
+                // Only single spaces separate names; "A  B" yields an empty entry that the
+                // trim-and-skip loop below drops, giving ["A", "B"].
+                string[] lEntityTypeNamesArray = lEntityTypeNames.Split(' ');
+                // Split never returns an empty array, so this check cannot fire; an all-space
+                // string still leaves EntityTypeNames empty while the template is marked valid.
+                if (lEntityTypeNamesArray.Length == 0) { Parser.LeaveElement("Matrix42-DataQueryItems-Template"); return; }
+
+                EntityTypeNames = new List<string>(lEntityTypeNamesArray.Length);
+                foreach (string lEntityTypeName in lEntityTypeNamesArray)
                 {
-                    EntityClassName = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "EntityClassName", null);
-                    if (string.IsNullOrEmpty(EntityClassName)) return;
-
-                    string lEntityTypeNames = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "EntityTypeNames", null);
-                    if (string.IsNullOrEmpty(lEntityTypeNames)) return;
-
-                    // Only single spaces separate names; "A  B" yields an empty entry that the
-                    // trim-and-skip loop below drops, giving ["A", "B"].
-                    string[] lEntityTypeNamesArray = lEntityTypeNames.Split(' ');
-                    // Split never returns an empty array, so this check cannot fire; an all-space
-                    // string still leaves EntityTypeNames empty while the template is marked valid.
-                    if (lEntityTypeNamesArray.Length == 0) return;
-
-                    EntityTypeNames = new List<string>(lEntityTypeNamesArray.Length);
-                    foreach (string lEntityTypeName in lEntityTypeNamesArray)
-                    {
-                        string lEntityTypeNameTrimmed = lEntityTypeName.Trim();
-                        if (!string.IsNullOrEmpty(lEntityTypeNameTrimmed)) EntityTypeNames.Add(lEntityTypeNameTrimmed);
-                    }
-
-                    OrderBy = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "OrderBy", null);
-                    WhereExpression = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "WhereExpression", null);
-                    DataQueryName = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "DataQueryName", null);
-
-                    IsValid = true;
+                    string lEntityTypeNameTrimmed = lEntityTypeName.Trim();
+                    if (!string.IsNullOrEmpty(lEntityTypeNameTrimmed)) EntityTypeNames.Add(lEntityTypeNameTrimmed);
                 }
-                finally { Parser.LeaveElement("Matrix42-DataQueryItems-Template"); }
+
+                OrderBy = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "OrderBy", null);
+                WhereExpression = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "WhereExpression", null);
+                DataQueryName = XML.cXmlParser.GetStringFromXmlAttribute(lElement, "DataQueryName", null);
+
+                Parser.LeaveElement("Matrix42-DataQueryItems-Template");
+
+                IsValid = true;
             }
         }
     }
