@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -11,6 +12,7 @@ using System.Threading.Tasks;
 using LORDALIX.FASD.Base;
 using LORDALIX.FASD.Licensing;
 using LORDALIX.FASD.Security;
+using LORDALIX.Logging;
 using LORDALIX.XML;
 using Xunit;
 
@@ -25,6 +27,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         public cDataHistoryCollector Collector;
         public bool Loaded;
         public bool Scanned;
+        /// <summary>What the program logged while the fixture loaded and scanned.</summary>
+        public string ScanLog;
 
         public async Task InitializeAsync()
         {
@@ -34,11 +38,24 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             DataHistorySqlHelper.Initialize(Assembly);
             cXmlParser.XsdAssembly = Assembly;
             Collector = new cDataHistoryCollector();
-            using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
+            string LogFile = Path.Combine(Path.GetTempPath(), "dhp-adscan-" + Guid.NewGuid().ToString("N") + ".log");
+            var Log = cLogManagerFile.Create(LogFile);
+            var OldLogger = cLogManager.DefaultLogger;
+            cLogManager.DefaultLogger = Log.GetLogger();
+            try
             {
-                Loaded = await Collector.LoadConfigurationAsync(true, false, Cancel.Token, null, 0, Assembly);
-                if (Loaded) Scanned = await Collector.ActiveDirectory.DoScanAsync(true, false, null, 0, Cancel.Token);
+                using (var Cancel = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
+                {
+                    Loaded = await Collector.LoadConfigurationAsync(true, false, Cancel.Token, null, 0, Assembly);
+                    if (Loaded) Scanned = await Collector.ActiveDirectory.DoScanAsync(true, false, null, 0, Cancel.Token);
+                }
             }
+            finally
+            {
+                cLogManager.DefaultLogger = OldLogger;
+                Log.Close();
+            }
+            ScanLog = File.ReadAllText(LogFile);
         }
 
         public Task DisposeAsync() => Task.CompletedTask;
@@ -95,6 +112,11 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Subset(Computers.Keys.ToHashSet(), new HashSet<string> { "DC01", "PC-0001", "PC-0002" });
             Assert.Equal("pc-0001$@corp.example.com", Computers["PC-0001"][2]);
             Assert.False(Convert.ToBoolean(Computers["PC-0002"][1]));
+
+            // each computer upserts its domain's row
+            var Domain = (await F.QueryAsync("SELECT [name], [name_nb] FROM [domain data from LDAP scan]")).Single();
+            Assert.Equal(new object[] { "corp.example.com", "CORP" }, Domain);
+            Assert.DoesNotContain("Invalid object name", F.ScanLog);
         }
 
         [Fact]
