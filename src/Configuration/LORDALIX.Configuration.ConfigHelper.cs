@@ -430,19 +430,18 @@ namespace LORDALIX.Configuration
                                                 {
                                                     List<string> strListVals = ConvertListToStringList(prop, val);
 
-                                                    // Lists are written under prop.Name, but loading
-                                                    // reads prop.RegName, so the two agree only when no
-                                                    // RegName override is given.
-                                                    SaveToRegStringList(RegKey3, RegKey4, prop.Name, strListVals.ToArray());
+                                                    // Lists are written under prop.RegName, the same
+                                                    // name that loading reads.
+                                                    SaveToRegStringList(RegKey3, RegKey4, prop.RegName, strListVals.ToArray());
                                                 }
                                                 else if (prop.IsDictionary)
                                                 {
                                                     List<string> strListVals = ConvertDictionaryToStringList(prop, val);
-                                                    SaveToRegStringList(RegKey3, RegKey4, prop.Name, strListVals.ToArray());
+                                                    SaveToRegStringList(RegKey3, RegKey4, prop.RegName, strListVals.ToArray());
                                                 }
                                                 // serialised values are stored in their string form, the readers take both forms
                                                 else if (prop.Attribute?.ValueType == true)
-                                                    SaveToRegString(RegKey3, RegKey4, prop.Name, ConvertValueToString(prop.TypeName, val));
+                                                    SaveToRegString(RegKey3, RegKey4, prop.RegName, ConvertValueToString(prop.TypeName, val));
                                                 else
                                                 {
                                                     switch (prop.TypeName)
@@ -453,13 +452,13 @@ namespace LORDALIX.Configuration
                                                             string strVal = (string)val;
                                                             if (strVal == null) strVal = "";
 
-                                                            SaveToRegString(RegKey3, RegKey4, prop.Name, strVal);
+                                                            SaveToRegString(RegKey3, RegKey4, prop.RegName, strVal);
                                                             break;
                                                         case "Int32":
-                                                            SaveToRegInt32(RegKey3, RegKey4, prop.Name, (int)val);
+                                                            SaveToRegInt32(RegKey3, RegKey4, prop.RegName, (int)val);
                                                             break;
                                                         case "Boolean":
-                                                            SaveToRegBoolean(RegKey3, RegKey4, prop.Name, (bool)val);
+                                                            SaveToRegBoolean(RegKey3, RegKey4, prop.RegName, (bool)val);
                                                             break;
                                                         case "enum":
 
@@ -473,7 +472,7 @@ namespace LORDALIX.Configuration
                                                                 case "Int32":
                                                                     string valStr = val.ToString();
 
-                                                                    SaveToRegString(RegKey3, RegKey4, prop.Name, valStr);
+                                                                    SaveToRegString(RegKey3, RegKey4, prop.RegName, valStr);
                                                                     break;
                                                             }
                                                             break;
@@ -1121,7 +1120,7 @@ namespace LORDALIX.Configuration
                             }
                     }
                     catch { }
-                    RegKeyUser.SetValue(Name, (uint)(Value), RegistryValueKind.QWord);
+                    RegKeyUser.SetValue(Name, Value, RegistryValueKind.DWord);
                 }
             }
             catch { }
