@@ -65,9 +65,9 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix {
 						// one entry per day; MaxAge of zero or less yields an empty map.
 						for (int i = 0; i < MaxAge; i++) {
 							// Days are compared on the local calendar date, so a CollectedDate of
-							// 2024-03-09T23:30 groups under the 9th, offset 1 when today is the
+							// 2024-03-09T23:30 groups under the 9th, offset 1 when RefTime is on the
 							// 10th.
-							var day = DateTime.Now.AddDays(-i).Date;
+							var day = RefTime.AddDays(-i).Date;
 							var listSessionsAtThatDay = groupedSessions.FirstOrDefault(v => v.Key == day);
 							if (listSessionsAtThatDay == null) {
 								healthCardDetailTable.Values[i] = new List<object[]>();

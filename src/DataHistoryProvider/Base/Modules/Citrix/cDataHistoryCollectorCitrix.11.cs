@@ -180,8 +180,8 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
 
         /// <summary>
         /// This is the same procedure as the DC latency method, but for the frame-rate table and
-        /// filter. RefTime and Token are not used by the shown code, and the day buckets are still
-        /// computed from the current local date.
+        /// filter. Token is not used by the shown code, and the day buckets are counted back from
+        /// the date of RefTime.
         /// </summary>
         private async Task<List<cF4SDHealthCardRawData.cHealthCardDetailsTable>> GetSessionMetricsDetailsFpsAsync(Guid Sessionid,                    // The ID of the citrix session
                                                                                                                  string TenantId,                     // the id of the tenant selected in Cockpit 
@@ -240,12 +240,12 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                         var sessionGroupedByDate = (jObject["SessionMetrics"] as JArray)
                             .Where((v) => ((JToken)v)["CollectedDate"] != null && DateTime.TryParse(((JToken)v)["CollectedDate"]?.ToString(), out DateTime _))
                             .GroupBy((v) => DateTime.Parse(((JToken)v)["CollectedDate"].ToString()).Date);
-                        // The key i is the age in days, from 0 for today up to MaxAge-1. Each day
+                        // The key i is the age in days, from 0 for RefTime's date up to MaxAge-1. Each day
                         // is present even when it has no rows, so the consumer can rely on
                         // contiguous keys.
                         for (int i = 0; i < MaxAge; i++)
                         {
-                            DateTime referenceDate = DateTime.Now.AddDays(-i).Date;
+                            DateTime referenceDate = RefTime.AddDays(-i).Date;
                             var foundGroup = sessionGroupedByDate.FirstOrDefault((v) => v.Key.Date == referenceDate);
                             if (foundGroup == null)
                             {

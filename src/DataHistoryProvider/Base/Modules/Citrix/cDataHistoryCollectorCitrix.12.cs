@@ -78,10 +78,10 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                         // produces a table with no day keys.
                         for (int i = 0; i < MaxAge; i++)
                         {
-                            // Day index i counts back from the local date of the current clock, so
-                            // i = 0 is today and i = 1 is yesterday. MaxAge = 3 gives the keys 0,
+                            // Day index i counts back from the date of RefTime, so
+                            // i = 0 is that day and i = 1 the day before. MaxAge = 3 gives the keys 0,
                             // 1 and 2.
-                            var referenceDate = DateTime.Now.AddDays(-i).Date;
+                            var referenceDate = RefTime.AddDays(-i).Date;
                             var entry = categorized.FirstOrDefault(v => v.Key == referenceDate);
 
                             if (entry == null)
