@@ -220,11 +220,11 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 .Where(v => v["CollectedDate"] != null && DateTime.TryParse(v["CollectedDate"]?.ToString(), out _))
                                 .GroupBy(v => DateTime.Parse(v["CollectedDate"].ToString()).Date);
 
-                            // Key i means "i days before today", so keys run from 0 to MaxAge - 1
+                            // Key i means "i days before RefTime", so keys run from 0 to MaxAge - 1
                             // and days without data get an empty list.
                             for (int i = 0; i < MaxAge; i++)
                             {
-                                var referenceDate = DateTime.Now.AddDays(-i).Date;
+                                var referenceDate = RefTime.AddDays(-i).Date;
                                 var l2d = lv.FirstOrDefault(v => v.Key == referenceDate);
                                 if (l2d is null)
                                 {
