@@ -120,7 +120,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                                 new cF4sdIdentityEntry()
                                 {
                                     Class = enumFasdInformationClass.User,
-                                    Id = UserIds.First().Id
+                                    Id = (UserIds.FirstOrDefault(u => u.ForeignUserInfo != null && u.ForeignUserInfo.TryGetValue(enumDataHistoryOrigin.Citrix, out var uIds) && uIds.Contains(tenat)) ?? UserIds.First()).Id
                                 },
                                 new cF4sdIdentityEntry()
                                 {
