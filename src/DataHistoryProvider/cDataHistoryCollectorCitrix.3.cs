@@ -36,14 +36,17 @@ namespace LORDALIX.DataHistoryProvider
             switch (jsonRequest.Action)
             {
                 case "SessionLogoff":
+                case "Session Logoff":
                     result = await SessionLogoff(jsonRequest.Identities, requestInfo, CancellationToken.None);
                 break;
 
                 case "SessionHidden":
+                case "Session Hidden":
                     result = await SessionHidden(jsonRequest.Identities, requestInfo, CancellationToken.None);
                 break;
 
                 case "SendMessageToSession":
+                case "Send Message to Session":
                     result = await SendMessageToSession(jsonRequest.Identities, requestInfo, CancellationToken.None);
                 break;
             }

@@ -148,7 +148,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
         }
 
         /// <summary>
-        /// These entries contain spaces, while QuickActionRun switches on the same words without
+        /// These entries contain spaces; QuickActionRun accepts the same words with or without
         /// spaces.
         /// </summary>
         public override async Task<List<string>> GetQuickActionList()
@@ -175,12 +175,15 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             switch (jsonRequest.Action)
             {
                 case "SessionLogoff":
+                case "Session Logoff":
                     result = await SessionLogoff(jsonRequest.Identities, requestInfo, CancellationToken.None);
                     break;
                 case "SessionHidden":
+                case "Session Hidden":
                     result = await SessionHidden(jsonRequest.Identities, requestInfo, CancellationToken.None);
                     break;
                 case "SendMessageToSession":
+                case "Send Message to Session":
                     result = await SendMessageToSession(jsonRequest.Identities, requestInfo, CancellationToken.None);
                     break;
             }
