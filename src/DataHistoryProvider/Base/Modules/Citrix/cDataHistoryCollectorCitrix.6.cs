@@ -124,7 +124,7 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
                 Collector.DoProcessUiMessage(0, "", LogLevels.Info);
                 // Systems being null is not an error here; the last scan time is still written, so
                 // the schedule moves forward even when nothing was scanned.
-                if (Collector.InfrastructureConfig.Citrix.Systems != null) await DoCitrixScanAsync(requestInfo, LogDeep + 1, Token);
+                if (Collector.InfrastructureConfig.Citrix.Systems != null && !await DoCitrixScanAsync(requestInfo, LogDeep + 1, Token)) return false;
 
                 // Only reached when no exception occurred, so a failed scan leaves the last scan
                 // time unchanged and is retried on the next call.
@@ -377,13 +377,13 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             switch (AggregationType)
             {
                 case eDataHistoryAggregationType.average:
-                    // Nulls are dropped first; DefaultIfEmpty makes an all-null or empty input
+                    // Nulls and database nulls are dropped first; DefaultIfEmpty makes an all-null or empty input
                     // yield 0.0 instead of throwing, so {null, null} averages to 0 and {2, null,
                     // 4} averages to 3.
-                    return objVal.Where(v => v != null).Select(v => Convert.ToDouble(v)).DefaultIfEmpty().Average();
+                    return objVal.Where(v => v != null && v != DBNull.Value).Select(v => Convert.ToDouble(v)).DefaultIfEmpty().Average();
 
                 case eDataHistoryAggregationType.sum:
-                    return objVal.Where(v => v != null).Select(v => Convert.ToDouble(v)).DefaultIfEmpty().Sum();
+                    return objVal.Where(v => v != null && v != DBNull.Value).Select(v => Convert.ToDouble(v)).DefaultIfEmpty().Sum();
 
                 case eDataHistoryAggregationType.max:
                     return objVal.Where(v => v != null).Select(v => v == DBNull.Value ? 0 : Convert.ToDouble(v)).DefaultIfEmpty().Max();
