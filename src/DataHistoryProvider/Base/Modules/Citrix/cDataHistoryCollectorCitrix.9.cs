@@ -252,21 +252,23 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
          // added.
          Task.WaitAll(tskSessionWanLatencyCol, tskSessionAsync, tskSessionIcaLatency, tskSessionClientL7Latency, tskSessionServerL7Latency, tskSessionInputBandwidthUsed, tskSessionOutputBandwidthUsed);
 
-         // The order of these AddRange calls sets the order of the tables in returnTables. The
-         // Result reads cannot block here because WaitAll has already completed every task.
-         returnTables.AddRange(tskSessionAsync.Result);
+         // The first AddRange call that supplies a table name sets its place in returnTables;
+         // later calls skip names already added here. The Result reads cannot block here because
+         // WaitAll has already completed every task.
+         var addedTableNames = new HashSet<string>();
+         returnTables.AddRange(tskSessionWanLatencyCol.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionIcaLatency.Result);
+         returnTables.AddRange(tskSessionIcaLatency.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionClientL7Latency.Result);
+         returnTables.AddRange(tskSessionClientL7Latency.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionServerL7Latency.Result);
+         returnTables.AddRange(tskSessionServerL7Latency.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionWanLatencyCol.Result);
+         returnTables.AddRange(tskSessionAsync.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionInputBandwidthUsed.Result);
+         returnTables.AddRange(tskSessionInputBandwidthUsed.Result.Where(t => addedTableNames.Add(t.TableName)));
 
-         returnTables.AddRange(tskSessionOutputBandwidthUsed.Result);
+         returnTables.AddRange(tskSessionOutputBandwidthUsed.Result.Where(t => addedTableNames.Add(t.TableName)));
       }
       #endregion
 
