@@ -417,8 +417,8 @@ namespace LORDALIX.DataHistoryProvider
 
             cCsvFile csvResult = new LORDALIX.FileImport.cCsvFile();
             if (cLogManager.DefaultLogger.IsDebug) LogContent(Content);
-            // A parse failure only logs. The sub-table is never marked finished, so its table
-            // result is never built.
+            // A parse failure logs and still marks the sub-table finished with a null Result, so
+            // its table result is built from the other sub-tables.
             if (csvResult.ImportFromString(Content))
             {
                 Result = csvResult;
@@ -429,16 +429,19 @@ namespace LORDALIX.DataHistoryProvider
             else
             {
                 cLogManager.LogEntry("Could not convert result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ") to csv.", LogLevels.Error);
+                await TableCollector.ProcessResult(SubTable.Name, Token);
             }
         }
 
         /// <summary>
-        /// Errors only log. Finished stays false, so the table result is never built.
+        /// Errors log and mark the sub-table finished with a null Result, so the table result is
+        /// built from the other sub-tables.
         /// </summary>
         public async Task ErrorProcessing(string Content, CancellationToken Token)
         {
             await Task.CompletedTask;
             cLogManager.LogEntry("Could not get result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ")", LogLevels.Error);
+            await TableCollector.ProcessResult(SubTable.Name, Token);
         }
     }
 

@@ -241,6 +241,7 @@ namespace LORDALIX.DataHistoryProvider
             {
                 lock (DataCollector) DataCollector.errorResultCount++;
                 cLogManager.LogEntry("Could not convert result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ") to csv.", LogLevels.Error);
+                await TableCollector.ProcessResult(SubTable.Name, requestInfo, LogDeep, Token);
                 return;
             }
             Result = csvResult;
@@ -254,6 +255,7 @@ namespace LORDALIX.DataHistoryProvider
             await Task.CompletedTask;
             lock (TableCollector.DataCollector) TableCollector.DataCollector.errorResultCount++;
             cLogManager.LogEntry("Could not get result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ")", LogLevels.Error);
+            await TableCollector.ProcessResult(SubTable.Name, requestInfo, LogDeep, Token);
         }
     }
 }
