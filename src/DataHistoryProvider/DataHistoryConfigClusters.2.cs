@@ -398,9 +398,8 @@ namespace LORDALIX.DataHistoryProvider
 
 			try
 			{
-				// The base class already set IsValid to true on success. Only an exception below
-				// clears it again, and a failed aggregated SQL type returns with the column still
-				// valid.
+				// The base class already set IsValid to true on success. An exception or a failed
+				// aggregated SQL type below clears it again.
 				if (!IsValid) return; // base class detected an error
 				SourceName = cXmlParser.GetStringFromXmlAttribute(XNode, "SourceName", Name);
 				SourceTable = cXmlParser.GetStringFromXmlAttribute(XNode, "SourceTable", null);
@@ -424,6 +423,7 @@ namespace LORDALIX.DataHistoryProvider
 					if (SqlType == null)
 					{
 						Parser.AddMessage(XNode, $"The type '{ValueType}' at element <{XNode.Name}> with Name='{Name}' has no valid corresponding sql type.", LogLevels.Fatal);
+						IsValid = false;
 						return;
 					}
 					SqlTypeBin = cDataHistoryConfigClusters.GetSqlDataTypeFromHistoryType(AggrType, Cardinal, true);
