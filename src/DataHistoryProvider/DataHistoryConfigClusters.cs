@@ -194,7 +194,7 @@ namespace LORDALIX.DataHistoryProvider
           cLogManager.LogException(E, LogLevels.Fatal);
           return;
         }
-        IsValid = true;
+        IsValid = false;
         Name = "Main";
         Origin = enumDataHistoryOrigin.Main;
         InformationClass = enumFasdInformationClass.Main;
