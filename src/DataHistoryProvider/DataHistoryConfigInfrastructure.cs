@@ -487,7 +487,10 @@ namespace LORDALIX.DataHistoryProvider
         {
           cLogManager.LogException(Ex);
         }
-        Parser.LeaveElement(XmlTagAuthorization);
+        finally
+        {
+          Parser.LeaveElement(XmlTagAuthorization);
+        }
       }
       catch (Exception Ex)
       {
