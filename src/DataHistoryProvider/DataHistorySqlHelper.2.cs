@@ -227,6 +227,13 @@ namespace LORDALIX.DataHistoryProvider
                     catch (Exception E)
                     {
                         cLogManager.LogException(E);
+                        lock (Cache)
+                        {
+                            Job.task = null;
+                            Job.data = new cF4SDHealthCardRawData { Id = Id, Tables = null };
+                            Job.Finished = true;
+                            Job.FinishedTime = DateTime.UtcNow;
+                        }
                     }
                     return false;
                 }, Token);
@@ -273,6 +280,7 @@ namespace LORDALIX.DataHistoryProvider
                     SuccessorEntry lstObj;
                     if (!Cache.TryGetValue(Id, out lstObj))
                         return null;
+                    lstTasks.UsageInfo = lstObj.UsageInfo;
 
                     foreach (cSuccessorJob Entry in lstObj)
                     {
@@ -305,6 +313,7 @@ namespace LORDALIX.DataHistoryProvider
                         var res = lstResults[i];
                         if (res?.data?.Tables != null)
                         {
+                            if (RetVal?.data != null && RetVal.data.Tables == null) RetVal.data.Tables = new Dictionary<string, cF4SDHealthCardRawData.cHealthCardTable>();
                             foreach (var Entry in res.data.Tables)
                             {
                                 if (RetVal?.data?.Tables != null) RetVal.data.Tables[Entry.Key] = Entry.Value;
@@ -319,8 +328,8 @@ namespace LORDALIX.DataHistoryProvider
                         var tbl = new cF4SDHealthCardRawData.cHealthCardTable { Name = Table, IsIncomplete = true };
                         if (RetVal?.data?.Tables != null) RetVal.data.Tables[Table] = tbl;
                     }
-                    // UsageInfo is read from lstTasks, which is a fresh entry whose UsageInfo is
-                    // never set here, so this call is skipped.
+                    // UsageInfo is read from lstTasks, which holds the value stored in the cache
+                    // entry for this Id.
                     if (RetVal.data != null&&lstTasks.UsageInfo!=null)
                         cDataHistoryCollector.CorrectUsage(Collector, RetVal.data, lstTasks.UsageInfo);
                     return RetVal.data;

@@ -101,6 +101,23 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal(0.5, (double)Details.Values[0][0][4], 6);
         }
 
+        [Fact]
+        public async Task LateTablesOfTheModulesAreMergedWhenOneDeliveredNothingAndOneFailed()
+        {
+            // the late tables of three modules for one request: no tables, one table, a failure
+            var Id = Guid.NewGuid();
+            SuccessorCache.AddTask(Id, new List<string> { "A" }, Task.FromResult<List<cHealthCardTable>>(null), null, CancellationToken.None);
+            SuccessorCache.AddTask(Id, new List<string> { "B" }, Task.FromResult(new List<cHealthCardTable> { new cHealthCardTable { Name = "B" } }), null, CancellationToken.None);
+            SuccessorCache.AddTask(Id, new List<string> { "C" }, Task.FromException<List<cHealthCardTable>>(new InvalidOperationException("server down")), null, CancellationToken.None);
+            await Task.Delay(500);
+
+            var Result = await SuccessorCache.GetNextResult(null, Id, true, null, 0);
+
+            // B is kept, and the failed job is finished: no table waits for it and the request is done
+            Assert.Equal(new[] { "B" }, Result.Tables.Keys);
+            Assert.Null(await SuccessorCache.GetNextResult(null, Id, true, null, 0));
+        }
+
         private class cRelationProvider : ISearchResultRelationProvider
         {
             private readonly enumFasdInformationClass InfoClass;
