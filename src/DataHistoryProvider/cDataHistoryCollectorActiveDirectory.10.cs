@@ -248,9 +248,8 @@ namespace LORDALIX.DataHistoryProvider
 				var allProcessed = true;
 				foreach (var domain in domains)
 				{
-					// Because && short-circuits, once one domain fails the remaining domains are
-					// not processed at all.
-					allProcessed = allProcessed && TryProcessDomain(domain);
+					// Every domain is processed, even after an earlier domain failed.
+					allProcessed = TryProcessDomain(domain) && allProcessed;
 				}
 				// Set to true only if every domain reported success.
 				WinAuthenticationGropsResolved = allProcessed;
