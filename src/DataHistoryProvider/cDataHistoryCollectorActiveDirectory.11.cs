@@ -200,6 +200,7 @@ namespace LORDALIX.DataHistoryProvider
 
                 Collector.DoProcessUiMessage(2 , $"Scanning {SubNodes.Count} OUs on server {ScanDC.FQDN}..." , LogLevels.Info);
                 int UpdateCount = 0;
+                bool ScanFailed = false;
                 foreach (var ou in SubNodes) {
                     try {
                         Collector.DoProcessUiMessage(4 , "scan node '" + ou + "'" , LogLevels.Info);
@@ -228,8 +229,11 @@ namespace LORDALIX.DataHistoryProvider
                                         // A failing entry is logged and skipped, so one bad object
                                         // does not stop the rest of the page.
                                         if (await ProcessSearchEntry(Conn , entry , LdapProps , Scan , Node , NodeInfo , requestInfo , LogDeep + 1 , Token)) UpdateCount++;
+                                    } catch (OperationCanceledException) {
+                                        throw;
                                     } catch (Exception exp) {
                                         cLogManager.DefaultLogger.LogException(exp, LogLevels.Error);
+                                        ScanFailed = true;
                                     }
                                 }
                             }
@@ -241,8 +245,11 @@ namespace LORDALIX.DataHistoryProvider
                             pageRequestControl.Cookie = pageResponse.Cookie;
                         }
                         cLogManager.LogEntry(" finished scan node '" + ou + "'" , LogLevels.Debug);
+                    } catch (OperationCanceledException) {
+                        throw;
                     } catch (Exception exp) {
                         cLogManager.DefaultLogger.LogException(exp, LogLevels.Error);
+                        ScanFailed = true;
                     }
                 }
                 Collector.DoProcessUiMessage(2 , $"... finished, {UpdateCount} updates processed" , LogLevels.Info);
@@ -251,7 +258,7 @@ namespace LORDALIX.DataHistoryProvider
                 // The USN is read from the rootDSE before any page is fetched, so entries changed
                 // during the scan have a higher uSNChanged and are picked up again by the next
                 // delta run rather than lost.
-                NodeInfo.LastUSN = HighestCommittedUsn;
+                if (!ScanFailed) NodeInfo.LastUSN = HighestCommittedUsn;
                 return ScanDC.FQDN;
             } catch (Exception exp) {
                 cLogManager.DefaultLogger.LogException(exp, LogLevels.Error);
