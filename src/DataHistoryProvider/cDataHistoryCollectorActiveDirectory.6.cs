@@ -238,9 +238,9 @@ namespace LORDALIX.DataHistoryProvider
                     // Devices are grouped by their exact operatingSystem string, so differently
                     // cased spellings such as "Windows" and "windows" form separate groups that
                     // the lowercased switch below sends to the same key. A device without
-                    // operatingSystem gives a null group key, and ToDictionary then throws on it,
-                    // which the outer catch turns into a null result.
-                    var devices = value?.Select(d => (JObject)d).GroupBy(d => (string)d["operatingSystem"]).ToDictionary(g => g.Key, g => (object)g.Count()).ToList();
+                    // operatingSystem is grouped under an empty key, which only counts toward the
+                    // total.
+                    var devices = value?.Select(d => (JObject)d).GroupBy(d => (string)d["operatingSystem"] ?? string.Empty).ToDictionary(g => g.Key, g => (object)g.Count()).ToList();
                     if (cLogManager.DefaultLogger.IsDebug) cLogManager.LogEntry("SpecialDebug GetIntuneUserDeviceCountTableAsync #5", LogLevels.Debug);
                     // Every known system starts at 0 so a user without devices of that kind
                     // reports zero instead of a missing value; "id" carries the user id so a
