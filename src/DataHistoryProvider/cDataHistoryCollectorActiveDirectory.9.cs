@@ -191,8 +191,11 @@ namespace LORDALIX.DataHistoryProvider
 				string retVal;
 				// DomainsRev is keyed by NetBIOS name, so this maps a NetBIOS name to its DNS
 				// name.
-				if (DomainsRev.TryGetValue(domain, out retVal))
-					return retVal;
+				lock (Domains)
+				{
+					if (DomainsRev.TryGetValue(domain, out retVal))
+						return retVal;
+				}
 
 			}
 			catch (Exception E)
@@ -236,8 +239,11 @@ namespace LORDALIX.DataHistoryProvider
 
 				string retVal;
 				// Domains is keyed by DNS name, so this maps a DNS name to its NetBIOS name.
-				if (Domains.TryGetValue(domain, out retVal))
-					return retVal;
+				lock (Domains)
+				{
+					if (Domains.TryGetValue(domain, out retVal))
+						return retVal;
+				}
 			}
 			catch (Exception E)
 			{
