@@ -329,9 +329,9 @@ namespace LORDALIX.DataHistoryProvider
 
             try
             {
-                // When Always is true the stored scan schedule decides whether to scan. When it is
-                // false the schedule is not consulted and a scan always starts.
-                if (Always)
+                // When Always is false the stored scan schedule decides whether to scan. When it is
+                // true the schedule is not consulted and a scan always starts.
+                if (!Always)
                 {
                     // Scan times are read through Collector.CitrixCollector rather than this
                     // instance.
@@ -349,9 +349,9 @@ namespace LORDALIX.DataHistoryProvider
                     }
 
                     var nextScan = scanInfo.NextScan.Value;
-                    // The cast throws when LastScan is null; the outer catch then logs it and the
-                    // method returns false, so no scan runs.
-                    var lastScan = (DateTime)scanInfo.LastScan;
+                    // When no last scan is recorded, the earliest possible time is used, so a scan
+                    // runs.
+                    var lastScan = scanInfo.LastScan ?? DateTime.MinValue;
                     // A scan is due only when the last scan is strictly earlier than the planned
                     // next scan. For example, lastScan 08:00 and nextScan 09:00 triggers a scan,
                     // while lastScan 09:00 and nextScan 09:00 does not.
