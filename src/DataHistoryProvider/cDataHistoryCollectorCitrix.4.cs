@@ -330,16 +330,16 @@ namespace LORDALIX.DataHistoryProvider
             switch (ValueType)
             {
                 // citrix has no single value pro parameter ...
-                case enumFasdValueType.BOOLEAN:
-                case enumFasdValueType.STRING:
-                case enumFasdValueType.DN:
+                case enumFasdValueType.INT:
+                case enumFasdValueType.BIGINT:
+                case enumFasdValueType.FLOAT:
                     {
                         switch (AggregationType)
                         {
                             case eDataHistoryAggregationType.average:
-                                return objVal.Where(v => v != null).Select(v => System.Convert.ToDouble(v)).DefaultIfEmpty(0.0).Average();
+                                return objVal.Where(v => v != null && v != DBNull.Value).Select(v => System.Convert.ToDouble(v)).DefaultIfEmpty(0.0).Average();
                             case eDataHistoryAggregationType.sum:
-                                return objVal.Where(v => v != null).Select(v => System.Convert.ToDouble(v)).DefaultIfEmpty(0.0).Sum();
+                                return objVal.Where(v => v != null && v != DBNull.Value).Select(v => System.Convert.ToDouble(v)).DefaultIfEmpty(0.0).Sum();
                             case eDataHistoryAggregationType.max:
                                 // DBNull counts as 0.0, so for example the values 3, DBNull and 5
                                 // give a max of 5 and a min of 0.
