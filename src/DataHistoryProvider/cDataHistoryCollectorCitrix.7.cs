@@ -107,7 +107,7 @@ namespace LORDALIX.DataHistoryProvider
                                 }
 
                                 int entryIndex = 0;
-                                foreach (var jItem in resJSONSessionMetrics)
+                                foreach (var jItem in histValue)
                                 {
                                     try
                                     {
@@ -250,7 +250,7 @@ namespace LORDALIX.DataHistoryProvider
                                 }
 
                                 int entryIndex = 0;
-                                foreach (var jItem in resJSONSessionMetrics)
+                                foreach (var jItem in histValue)
                                 {
                                     try
                                     {
