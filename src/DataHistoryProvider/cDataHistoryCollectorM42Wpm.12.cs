@@ -54,7 +54,7 @@ namespace LORDALIX.DataHistoryProvider
 				}
 				// Old keys with this name are removed before a new one is requested, so each user
 				// keeps at most one key of this name on the server.
-				string result = await client.GetFragmentListAsync("PLSTSApiTokenBase", Token, $"Name='{nameApiToken}'");
+				string result = await client.GetFragmentListAsync("PLSTSApiTokenBase", Token, $"Name='{nameApiToken.Replace("'", "''")}'");
 				if (!string.IsNullOrEmpty(result))
 				{
 					var deserialized = JsonConvert.DeserializeObject<List<cM42IdResult>>(result);
