@@ -272,7 +272,7 @@ namespace LORDALIX.DataHistoryProvider
         {
             if (Table.Name == constTableNameTicketHistory)
                 return true;
-            else if (Table.SubTables?.First().Value?.Template is cDataHistoryConfigQueryTemplateM42Pickup)
+            else if (Table.SubTables?.FirstOrDefault().Value?.Template is cDataHistoryConfigQueryTemplateM42Pickup)
                 return true;
             else
                 return false;
