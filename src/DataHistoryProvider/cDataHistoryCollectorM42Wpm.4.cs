@@ -55,8 +55,7 @@ namespace LORDALIX.DataHistoryProvider
                         strWhereClause = _Template.WhereExpression;
                 }
 
-                // Only the key column is requested from the server. Other configured columns stay
-                // empty unless the response still carries them.
+                // The key column and all configured columns are requested from the server.
                 string strColPK = Table.KeyColumns.First().SourceName;
 
                 var _cqri = new cM42DataQueryRelationInfo()
@@ -68,7 +67,7 @@ namespace LORDALIX.DataHistoryProvider
                     search = search,
                     pageSize = PageSize,
                     page = Page,
-                    columns = strColPK
+                    columns = string.Join(",", new[] { strColPK }.Concat(Table.Columns.Values.Select(c => c.SourceName)).Distinct())
                 };
 
                 string _json = JsonConvert.SerializeObject(_cqri);
