@@ -292,10 +292,10 @@ namespace LORDALIX.DataHistoryProvider
                 Guid? typeId = null;
                 if (fragments != null)
                 {
-                    // Only the ID of the first fragment row is read; a returned list with no rows
+                    // Only the TypeID of the first fragment row is read; a returned list with no rows
                     // would throw here and be caught below, so no time gets booked.
-                    idAsString = (string)fragments?[0]?.ID;
-                    // A missing or unparsable ID leaves TypeId null, and the null-ignoring
+                    idAsString = (string)fragments?[0]?.TypeID;
+                    // A missing or unparsable TypeID leaves typeId null, and the null-ignoring
                     // serializer then drops it from the request.
                     if (Guid.TryParse(idAsString, out var typeIdTemp))
                     {

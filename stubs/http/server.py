@@ -1114,6 +1114,8 @@ def m42_route(h, method, path, q, body):
                 t = m42_ticket(oid)
                 if int(body.get("Minutes") or 0) <= 0:
                     raise HttpError(400, {"Message": "Minutes must be positive"})
+                if body.get("TypeId") and body["TypeId"].lower() != t["typeId"].lower():
+                    raise HttpError(400, {"Message": "TypeId is not the type of the activity"})
                 t["workingTimes"].append({k: body.get(k) for k in ("Begin", "End", "Minutes", "Description", "ActivityType")})
                 m42_journal(t, user, body.get("Description"), 8)
             return 204, None

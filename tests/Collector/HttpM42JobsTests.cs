@@ -97,6 +97,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal(201, (await TicketAsync(Module, Id)).StatusId);
 
             Assert.NotNull(await Module.CreateM42JournalAsync(new cCreateJournalEntryInfo { ObjectId = Id, Comments = "called the user", EntryType = 2 }, Request, 0, CancellationToken.None));
+            // working time is booked under the ticket's type (the TypeID of its fragment)
+            Assert.True(await Module.AddWorkingTimesAsync(Id, new Dictionary<string, object> { { "NettoWorkingTime", 300.0 } }, Request, 0, CancellationToken.None));
         }
 
         [Fact(Timeout = 120000)]
