@@ -648,10 +648,11 @@ namespace LORDALIX.FASD.Base
                         }
 
                         // A QueryString element is required; without one, or when it is invalid,
-                        // IsValid stays at the value left by the base constructor.
+                        // the action is invalid.
                         if (this.QueryString == null || !this.QueryString.IsValid)
                         {
                             Parser.AddMessage(XNode, "There was no valid <QueryString> element found.", LogLevels.Error);
+                            IsValid = false;
                             break;
                         }
 
