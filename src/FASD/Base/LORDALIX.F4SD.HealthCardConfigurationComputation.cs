@@ -569,7 +569,7 @@ namespace LORDALIX.FASD.Base
                 if (FromBottom) subPartsType.Reverse();
 
                 // When the index is out of range, the full input string is returned unchanged.
-                if (IndexOfType < subPartsType.Count)
+                if (IndexOfType >= 0 && IndexOfType < subPartsType.Count)
                     value = subPartsType[IndexOfType].Item2 ?? value;
                 return value;
             }
