@@ -373,7 +373,7 @@ namespace LORDALIX.FASD.Base
 				string sDirection = cXmlParser.GetStringFromXmlAttribute(XNode, "Direction", null);
 				// Any Direction other than "up", compared without regard to case, counts as
 				// downward.
-				IsDirectionUp = sDirection.ToLower() == "up";
+				IsDirectionUp = sDirection?.ToLower() == "up";
 
 				// Thresholds default to 0 when absent.
 				Warning = cXmlParser.GetDoubleFromXmlAttribute(XNode, "Warning", 0);
@@ -524,7 +524,7 @@ namespace LORDALIX.FASD.Base
 					return;
 				}
 				string sDirection = cXmlParser.GetStringFromXmlAttribute(XNode, "Direction", null);
-				IsDirectionUp = sDirection.ToLower() == "up";
+				IsDirectionUp = sDirection?.ToLower() == "up";
 
 				IsValid = true;
 			}
@@ -550,7 +550,7 @@ namespace LORDALIX.FASD.Base
 				Version.TryParse(cXmlParser.GetStringFromXmlAttribute(XNode, "Error", "0.0.0.0"), out var vError);
 				if (vWarning != null) Warning = vWarning;
 				if (vError != null) Error = vError;
-				IsDirectionUp = cXmlParser.GetStringFromXmlAttribute(XNode, "Direction", null).ToLower() == "up";
+				IsDirectionUp = cXmlParser.GetStringFromXmlAttribute(XNode, "Direction", null)?.ToLower() == "up";
 				IsValid = true;
 			}
 			catch (Exception oEx) { cLogManager.LogException(oEx); }
