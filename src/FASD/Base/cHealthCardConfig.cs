@@ -586,9 +586,9 @@ namespace LORDALIX.FASD.Base
 
                 this.IsRequired = cXmlParser.GetBoolFromXmlAttribute(XNode, "IsRequired");
                 this.Children = new List<IStateContainerElement>();
-                // Every child node is cast to XmlElement, so a comment or text child under a stack
-                // panel ends up in the catch below and the whole panel becomes invalid.
-                foreach (System.Xml.XmlElement childNode in XNode.ChildNodes)
+                // Only element children are read, so a comment or text child under a stack panel
+                // is skipped.
+                foreach (System.Xml.XmlElement childNode in XNode.ChildNodes.OfType<System.Xml.XmlElement>())
                 {
                     // GetContainerElement returns null for an unknown element name, and that null
                     // is still added to Children.
