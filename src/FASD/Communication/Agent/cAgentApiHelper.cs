@@ -551,7 +551,7 @@ namespace LORDALIX.FASD.Communication.Agent {
 				var requestUrl = $"/lordalix/scripts/run";
 				var jsonData = new List<cAgentApiScriptParameter>
 				{
-					new cAgentApiScriptParameter(scriptParameter.ScriptCode, new cAgentApiScriptParameter.cAgentApiScriptEndPoint(scriptParameter.Endpoints[0].DeviceCode, scriptParameter.Endpoints[0].DeviceAccountCode.Value), Parameter)
+					new cAgentApiScriptParameter(scriptParameter.ScriptCode, new cAgentApiScriptParameter.cAgentApiScriptEndPoint(scriptParameter.Endpoints[0].DeviceCode, scriptParameter.Endpoints[0].DeviceAccountCode), Parameter)
 				};
 
 				var requestParameters = new Dictionary<string, object> { { "orgCode", OrgCode } };
