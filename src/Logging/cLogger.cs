@@ -206,7 +206,7 @@ namespace LORDALIX.Logging
         }
 
         /// <summary>
-        /// Frame 1 of the stack trace is the method that called this overload. When it can be read,
+        /// The first stack frame outside cLogger and cLogManager is the method that called the logger. When it can be read,
         /// its "Type.Method" replaces the caller-member name. The file name and the line (only if 0
         /// or greater) are appended, giving for example "cSvc.Run in cSvc.cs at line 42".
         /// </summary>
@@ -220,7 +220,10 @@ namespace LORDALIX.Logging
                 try
                 {
                     StackTrace stackTrace = new StackTrace();
-                    MethodBase mb = stackTrace.GetFrame(1).GetMethod();
+                    int iFrame = 1;
+                    while (stackTrace.GetFrame(iFrame).GetMethod().DeclaringType is Type T && (T == typeof(cLogger) || T == typeof(cLogManager)))
+                        iFrame++;
+                    MethodBase mb = stackTrace.GetFrame(iFrame).GetMethod();
                     string CallerName = mb.DeclaringType.Name + "." + mb.Name;
                     Name = CallerName;
                 }
@@ -818,6 +821,8 @@ namespace LORDALIX.Logging
                 // Append mode keeps earlier entries from the same file, and FileShare.Read lets
                 // other processes read the log while it is being written.
                 privFileStream = GetFileStream(FileName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read);
+                if (privFileStream is System.IO.FileStream fs)
+                    privFileName = fs.Name;
                 if (privFileStream != null)
                     privFile = new System.IO.StreamWriter(privFileStream, Encoding.UTF8);
                 // An existing file that is already over MaxFileSize is rolled over immediately on
@@ -914,6 +919,11 @@ namespace LORDALIX.Logging
             }
             catch
             {
+                lock (myBuffer)
+                {
+                    myConsumer = null;
+                    MyResetEvent.Set();
+                }
             }
         }
 
@@ -1029,6 +1039,8 @@ namespace LORDALIX.Logging
 
         private static void SetInstance(cLogManagerFile LM)
         {
+            if (LM == null)
+                return;
             Instance = LM;
             DefaultLogger = LM.GetLogger();
         }
