@@ -54,7 +54,7 @@ namespace LORDALIX.MultiLanguage
         public string GetValue(string Lang = null, string Default = "")
         {
             if (Lang == null) Lang = cMultiLanguageSupport.CurrentLanguage;
-            if (ContainsKey(Lang)) return this[Lang];
+            if (Lang != null && ContainsKey(Lang)) return this[Lang];
             if (ContainsKey("EN")) return this["EN"];
             foreach (string b in Values) return b;
             return Default;
