@@ -165,7 +165,8 @@ namespace LORDALIX.MultiLanguage
                         try
                         {
                             byte[] arr = Convert.FromBase64String(img);
-                            using (MemoryStream ms = new MemoryStream(arr))
+                            // the stream must stay open for the lifetime of the image
+                            MemoryStream ms = new MemoryStream(arr);
                             {
                                 var img1 = System.Drawing.Image.FromStream(ms);
                                 if (!Icons.ContainsKey(l)) Icons.Add(l, img1);
