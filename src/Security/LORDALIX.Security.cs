@@ -341,7 +341,7 @@ namespace LORDALIX.Security
         public Microsoft.Win32.SafeHandles.SafeAccessTokenHandle SafeAccessToken
         {
             // The wrapper shares the cached raw handle. Dispose releases it through the wrapper
-            // and also calls CloseHandle on the same raw handle.
+            // only.
             get
             {
                 if (_safeAccessToken == null)
@@ -581,6 +581,8 @@ namespace LORDALIX.Security
             {
                 _safeAccessToken.Close();
                 _safeAccessToken.Dispose();
+                _safeAccessToken = null;
+                privUserHandle = IntPtr.Zero;
             }
 
             if (privUserHandle != IntPtr.Zero)
