@@ -1,4 +1,4 @@
-// Issue 7: the historic aggregation (cHistoricAggregationEntry) as the collector reads a history
+// The historic aggregation (cHistoricAggregationEntry) as the collector reads a history
 // table back per day (GetCachedHistoricTable), against the SQL Server stand-in that .ci/run starts
 // (stubs/sqlserver on 127.0.0.1,14330, as the shipped configuration says).
 using System;

@@ -1,4 +1,4 @@
-// Issue 7: the configuration load of the start with a mistake in a file. The loader reads a user
+// The configuration load of the start with a mistake in a file. The loader reads a user
 // copy of each configuration file before the program's Config/ folder; the tests put a changed copy
 // of a shipped file there and restore the folder afterwards.
 using System;

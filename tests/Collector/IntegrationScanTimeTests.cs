@@ -1,4 +1,4 @@
-// Issue 7: the scan intervals (cScanTimeInfo) with the scan timings of the shipped configuration:
+// The scan intervals (cScanTimeInfo) with the scan timings of the shipped configuration:
 // Active Directory every hour at minute 5, the client agent every half hour, Citrix once a day at
 // 00:10 (UTC); and which scan the collector reports to the start's scan loop (the last scan times
 // come from the history database: the SQL Server stand-in that .ci/run starts).

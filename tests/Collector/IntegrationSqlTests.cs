@@ -1,4 +1,4 @@
-// Issue 7: the T-SQL that DataHistorySqlHelper makes from the shipped cluster configuration, as the
+// The T-SQL that DataHistorySqlHelper makes from the shipped cluster configuration, as the
 // server environment check of the start creates the tables (no database needed).
 using System;
 using System.IO;

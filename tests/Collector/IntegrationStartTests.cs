@@ -1,4 +1,4 @@
-// Jobs of issue 7 through the collector as cDataHistoryProviderStart creates it: the licence gate of
+// Jobs through the collector as cDataHistoryProviderStart creates it: the licence gate of
 // the connectors and the relation providers the program registers. The shipped Config/ is loaded
 // without the server environment check, so no stand-in has to run.
 using System;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LORDALIX.DataHistoryProvider.Tests.Collector
 {
-    // Nexthink jobs (issue 10) through the Nexthink connector, built with the program's collector
+    // Nexthink jobs through the Nexthink connector, built with the program's collector
     // (the licence keeps it off, so the test constructs it and prepares its tables as the collector
     // does for a registered connector), against stubs/http (NXQL, LORDALIX_NXQL_SCHEME=http) and the
     // SQL stand-in, with the shipped Nexthink clusters (nxt-computer, nxt-computer-execution, nxt-user).
