@@ -1,4 +1,4 @@
-// Types of the NXQL collectors (DataHistoryCollectorNxql.2.cs): the column info and the
+// Types of the NXQL collectors (DataHistoryCollectorNxql.DailyCollector.cs): the column info and the
 // aggregation of a sub-table result, and the table / sub-table collectors of the NXQL scan
 // (cNxqlDataCollector), which write the rows of all devices of an interval to the history tables.
 using System;

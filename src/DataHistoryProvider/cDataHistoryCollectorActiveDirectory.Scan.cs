@@ -1,5 +1,6 @@
 // Members of the LDAP scan of cDataHistoryCollectorActiveDirectory that its other parts call
-// (.2: NetBIOS lookup, admin account pass, last query/host/port; .5: the Intune table ids).
+// (AdScan: NetBIOS lookup, admin account pass, last query/host/port; IntuneScanAndResults: the Intune
+// table ids).
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
