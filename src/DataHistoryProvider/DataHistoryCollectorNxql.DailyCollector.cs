@@ -439,7 +439,6 @@ namespace LORDALIX.DataHistoryProvider
         /// </summary>
         public async Task ErrorProcessing(string Content, CancellationToken Token)
         {
-            await Task.CompletedTask;
             cLogManager.LogEntry("Could not get result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ")", LogLevels.Error);
             await TableCollector.ProcessResult(SubTable.Name, Token);
         }

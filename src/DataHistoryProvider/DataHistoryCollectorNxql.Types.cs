@@ -252,7 +252,6 @@ namespace LORDALIX.DataHistoryProvider
 
         public async Task ErrorProcessing(string Content, CancellationToken Token)
         {
-            await Task.CompletedTask;
             lock (TableCollector.DataCollector) TableCollector.DataCollector.errorResultCount++;
             cLogManager.LogEntry("Could not get result of NXQL query for subtable " + SubTable.Name + " on engine " + Server.Name + "(" + Server.Address + ")", LogLevels.Error);
             await TableCollector.ProcessResult(SubTable.Name, requestInfo, LogDeep, Token);

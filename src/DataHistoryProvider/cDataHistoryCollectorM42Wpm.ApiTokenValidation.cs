@@ -23,19 +23,19 @@ namespace LORDALIX.DataHistoryProvider
 		/// </summary>
 		private async Task<DateTime> CreateApiToken(cF4SDTokenRegistration TokenRegistration, cM42UserInfoResult UserInfo, CancellationToken Token, cF4sdWebRequestInfo requestInfo, int LogDeep)
 		{
-			MethodBase _stmObj = null;
-			DateTime _stmProcessStarted;
+			MethodBase CM = null;
+			DateTime _startTime;
 			if (cLogManager.DefaultLogger.IsDebug)
 			{
-				_stmObj = System.Reflection.MethodBase.GetCurrentMethod();
-				cLogManager.LogMethodBegin(_stmObj);
+				CM = System.Reflection.MethodBase.GetCurrentMethod();
+				cLogManager.LogMethodBegin(CM);
 			}
 			if (cPerformanceLogger.IsActive && requestInfo != null)
 			{
-				if (_stmObj == null) _stmObj = System.Reflection.MethodBase.GetCurrentMethod();
-				cPerformanceLogger.LogPerformanceStart(LogDeep, _stmObj, requestInfo.id, requestInfo.created);
+				if (CM == null) CM = System.Reflection.MethodBase.GetCurrentMethod();
+				cPerformanceLogger.LogPerformanceStart(LogDeep, CM, requestInfo.id, requestInfo.created);
 			}
-			_stmProcessStarted = DateTime.UtcNow;
+			_startTime = DateTime.UtcNow;
 			try
 			{
 				// The name is the lookup key for deleting earlier keys, so every run for the same
@@ -128,9 +128,9 @@ namespace LORDALIX.DataHistoryProvider
 			{
 				if (cPerformanceLogger.IsActive && requestInfo != null)
 				{
-					cPerformanceLogger.LogPerformanceEnd(LogDeep, _stmObj, requestInfo.id, requestInfo.created, _stmProcessStarted);
+					cPerformanceLogger.LogPerformanceEnd(LogDeep, CM, requestInfo.id, requestInfo.created, _startTime);
 				}
-				if (_stmObj != null) cLogManager.LogMethodEnd(_stmObj);
+				if (CM != null) cLogManager.LogMethodEnd(CM);
 			}
 			return DateTime.MinValue;
 		}
@@ -141,19 +141,19 @@ namespace LORDALIX.DataHistoryProvider
 		/// </summary>
 		public async Task<cF4SdUserInfoChange> ValidateTokenAsync(cF4SDTokenRegistration TokenRegistration, CancellationToken Token, cF4sdWebRequestInfo requestInfo = null, int LogDeep = 0)
 		{
-			MethodBase _stmObj = null;
-			DateTime _stmProcessStarted;
+			MethodBase CM = null;
+			DateTime _startTime;
 			if (cLogManager.DefaultLogger.IsDebug)
 			{
-				_stmObj = System.Reflection.MethodBase.GetCurrentMethod();
-				cLogManager.LogMethodBegin(_stmObj);
+				CM = System.Reflection.MethodBase.GetCurrentMethod();
+				cLogManager.LogMethodBegin(CM);
 			}
 			if (cPerformanceLogger.IsActive && requestInfo != null)
 			{
-				if (_stmObj == null) _stmObj = System.Reflection.MethodBase.GetCurrentMethod();
-				cPerformanceLogger.LogPerformanceStart(LogDeep, _stmObj, requestInfo.id, requestInfo.created);
+				if (CM == null) CM = System.Reflection.MethodBase.GetCurrentMethod();
+				cPerformanceLogger.LogPerformanceStart(LogDeep, CM, requestInfo.id, requestInfo.created);
 			}
-			_stmProcessStarted = DateTime.UtcNow;
+			_startTime = DateTime.UtcNow;
 			try
 			{
 				if (TokenRegistration?.TokenType == cF4SDTokenRegistration.enumTokenType.M42Api && !string.IsNullOrEmpty(Collector?.InfrastructureConfig?.M42Wpm.Server) && !string.IsNullOrEmpty(TokenRegistration?.Secret))
@@ -210,9 +210,9 @@ namespace LORDALIX.DataHistoryProvider
 			{
 				if (cPerformanceLogger.IsActive && requestInfo != null)
 				{
-					cPerformanceLogger.LogPerformanceEnd(LogDeep, _stmObj, requestInfo.id, requestInfo.created, _stmProcessStarted);
+					cPerformanceLogger.LogPerformanceEnd(LogDeep, CM, requestInfo.id, requestInfo.created, _startTime);
 				}
-				if (_stmObj != null) cLogManager.LogMethodEnd(_stmObj);
+				if (CM != null) cLogManager.LogMethodEnd(CM);
 			}
 			return null;
 		}

@@ -306,7 +306,7 @@ namespace LORDALIX.DataHistoryProvider
                 string description = null;
                 DateTime startTime = default;
                 DateTime endTime = default;
-                var nettoWorkingTime = (int)0;
+                var nettoWorkingTime = 0;
 
                 if (workTimes.TryGetValue("Description", out var tempDescription) && tempDescription is string)
                 {
