@@ -206,9 +206,10 @@ namespace LORDALIX.Logging
         }
 
         /// <summary>
-        /// The first stack frame outside cLogger and cLogManager is the method that called the logger. When it can be read,
-        /// its "Type.Method" replaces the caller-member name. The file name and the line (only if 0
-        /// or greater) are appended, giving for example "cSvc.Run in cSvc.cs at line 42".
+        /// The first stack frame outside cLogger and cLogManager is the method that called the
+        /// logger. When it can be read, its "Type.Method" replaces the caller-member name. The file
+        /// name and the line (only if 0 or greater) are appended, giving for example "cSvc.Run in
+        /// cSvc.cs at line 42".
         /// </summary>
         public void LogException(LogLevels Level, Exception E, [CallerMemberName] string callerName = null,
                        [CallerFilePath] string callerPath = null,

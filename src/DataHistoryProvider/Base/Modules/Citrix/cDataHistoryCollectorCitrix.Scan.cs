@@ -377,9 +377,9 @@ namespace LORDALIX.DataHistoryProvider.Base.Modules.Citrix
             switch (AggregationType)
             {
                 case eDataHistoryAggregationType.average:
-                    // Nulls and database nulls are dropped first; DefaultIfEmpty makes an all-null or empty input
-                    // yield 0.0 instead of throwing, so {null, null} averages to 0 and {2, null,
-                    // 4} averages to 3.
+                    // Nulls and database nulls are dropped first; DefaultIfEmpty makes an all-null
+                    // or empty input yield 0.0 instead of throwing, so {null, null} averages to 0
+                    // and {2, null, 4} averages to 3.
                     return objVal.Where(v => v != null && v != DBNull.Value).Select(v => Convert.ToDouble(v)).DefaultIfEmpty().Average();
 
                 case eDataHistoryAggregationType.sum:
