@@ -509,10 +509,10 @@ namespace LORDALIX.DataHistoryProvider
                     if ((b.Length <= 8) && ((b.Length & 0x1) == 0))
                     {
                         string n="";
-                        for (int i = 0; i < b.Length; i += 2)
+                        for (int i = b.Length - 2; i >= 0; i -= 2)
                         {
                             if (n != "") n += ".";
-                            n += (((b[i]+b[i+1])>>8) & 0xffff).ToString();
+                            n += (b[i] + (b[i+1] << 8)).ToString();
                         }
                         return new object[] { n, b };
                     }
@@ -532,17 +532,17 @@ namespace LORDALIX.DataHistoryProvider
                     // or 8.
                     if (v.Minor < 0)
                     {
-                        b = new byte[] { (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) << 8) };
+                        b = new byte[] { (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) >> 8) };
                     }
                     else if (v.Build < 0)
                     {
-                        b = new byte[] { (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) << 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) << 8) };
+                        b = new byte[] { (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) >> 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) >> 8) };
                     }
                     else if (v.Revision < 0)
                     {
-                        b = new byte[] { (byte)(v.Build & 0xff), (byte)((v.Build & 0xff00) << 8), (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) << 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) << 8) };
+                        b = new byte[] { (byte)(v.Build & 0xff), (byte)((v.Build & 0xff00) >> 8), (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) >> 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) >> 8) };
                     }
-                    else b = new byte[] { (byte)(v.Revision & 0xff), (byte)((v.Revision & 0xff00) << 8), (byte)(v.Build & 0xff), (byte)((v.Build & 0xff00) << 8), (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) << 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) << 8) };
+                    else b = new byte[] { (byte)(v.Revision & 0xff), (byte)((v.Revision & 0xff00) >> 8), (byte)(v.Build & 0xff), (byte)((v.Build & 0xff00) >> 8), (byte)(v.Minor & 0xff), (byte)((v.Minor & 0xff00) >> 8), (byte)(v.Major & 0xff), (byte)((v.Major & 0xff00) >> 8) };
                     return new object[] { v.ToString(), b };
                 }
             }
@@ -570,7 +570,7 @@ namespace LORDALIX.DataHistoryProvider
                     {
                         StringBuilder hex = new StringBuilder(b.Length * 2);
                         for (int i = 0; i < b.Length; i++) hex.Append(b[i].ToString("X2"));
-                        return new object[] { hex, b };
+                        return new object[] { hex.ToString(), b };
                     }
                     return null;
                 }
@@ -1496,7 +1496,7 @@ namespace LORDALIX.DataHistoryProvider
                 string Query = "UPDATE " + QuoteSqlName(Table) + " SET " + strSet + " WHERE " + strWhere + "\n";
                 Query += "IF @@ROWCOUNT = 0 INSERT INTO " + QuoteSqlName(Table) + " (" + strInsertCol + ") VALUES (" + strInstertVal + ")";
                 // Writes run with ten times the connector timeout, for example 20 s becomes 200 s.
-                var Res = await ExecuteAsync(Connection.Connection, Query, SqlParams, Token, Connection.Connector.Timeout * 10, null, false, LogSilent);
+                var Res = await ExecuteAsync(Connection.Connection, Query, SqlParams, Token, Connection.Connector.Timeout * 10, Transaction, LogNoResult, LogSilent);
                 if (Res>0) return true;
             }
             catch (Exception E)
@@ -1550,7 +1550,7 @@ namespace LORDALIX.DataHistoryProvider
                 // Parameters are numbered in dictionary order, so the column list and the value
                 // list stay aligned.
                 string Query = "INSERT INTO " + QuoteSqlName(Table) + " (" + strInsertCol + ") VALUES (" + strInstertVal + ")";
-                var Res = await ExecuteAsync(Connection.Connection, Query, SqlParams, Token, Connection.Connector.Timeout * 10, null, false, LogSilent);
+                var Res = await ExecuteAsync(Connection.Connection, Query, SqlParams, Token, Connection.Connector.Timeout * 10, Transaction, LogNoResult, LogSilent);
                 if (Res > 0) return true;
             }
             catch (Exception E)

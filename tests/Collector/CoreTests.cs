@@ -84,6 +84,18 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
         }
 
         [Fact]
+        public void VersionAndMd5ValuesGetTheirTextAndBytes()
+        {
+            // a version part of 256 and more keeps its high byte, and the bytes read back as the same text
+            var Version = DataHistorySqlHelper.GetSqlDataValueFromHistoryType("1.2.300.4", enumFasdValueType.VERSION, 0);
+            Assert.Equal(new byte[] { 4, 0, 44, 1, 2, 0, 1, 0 }, Version[1]);
+            Assert.Equal("1.2.300.4", DataHistorySqlHelper.GetSqlDataValueFromHistoryType(Version[1], enumFasdValueType.VERSION, 0)[0]);
+            // an MD5 value given as bytes gets its hex text as a string
+            var Md5 = Enumerable.Range(0, 16).Select(i => (byte)(i * 17)).ToArray();
+            Assert.Equal(new object[] { "00112233445566778899AABBCCDDEEFF", Md5 }, DataHistorySqlHelper.GetSqlDataValueFromHistoryType(Md5, enumFasdValueType.MD5, 0));
+        }
+
+        [Fact]
         public async Task ComputedDetailColumnIsAppended()
         {
             var (Collector, _, _) = await LoadShippedAsync();
@@ -163,6 +175,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             {
                 var Row = new Dictionary<string, object> { { "sid", "S-1-5-32-" + BitConverter.ToUInt32(Sid, 12) }, { "sid_bin", Sid }, { "account", "core.test.user" }, { "id_agent", AgentId } };
                 Assert.True(await DataHistorySqlHelper.DoUpdateOrInsertAsync(Conn, "main-user", Row, new List<string> { "sid_bin" }, null, 0, CancellationToken.None));
+                // the same row again within a transaction of the caller
+                using (var Transaction = Conn.Connection.BeginTransaction())
+                {
+                    Assert.True(await DataHistorySqlHelper.DoUpdateOrInsertAsync(Conn, "main-user", Row, new List<string> { "sid_bin" }, null, 0, CancellationToken.None, Transaction));
+                    Transaction.Commit();
+                }
             }
             Guid UserId;
             const string Site = "00000000-0000-4000-8000-000000000002";
