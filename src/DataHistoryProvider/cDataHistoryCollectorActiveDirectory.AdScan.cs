@@ -392,12 +392,13 @@ namespace LORDALIX.DataHistoryProvider
                     SearchOptionsControl SOC = new SearchOptionsControl(SearchOption.DomainScope);
 
                     // With the computer clause appended, the filter becomes (&(user-ish)(not
-                    // computer or not group)(objectclass=computer)). For users, only the closing
-                    // parenthesis is added.
+                    // computer or not group)(objectclass=computer)). Computer accounts are users
+                    // too, so users get a not-computer clause instead.
                     string Filter = "(&(|(objectclass=user)(objectcategory=user))(|(!(objectclass=computer))(!(objectclass=group)))";
                     switch (Scan.Type)
                     {
                         case LORDALIX.FASD.Base.enumFasdInformationClass.User:
+                            Filter += "(!(objectclass=computer))";
                             break;
 
                         case LORDALIX.FASD.Base.enumFasdInformationClass.Computer:
@@ -495,30 +496,41 @@ namespace LORDALIX.DataHistoryProvider
                     // sAMAccountType 0x30000001 or adminCount=1. For each match it passes the DN
                     // and the admin flag on.
                     SR = new SearchRequest(NodeDN, "(|(sAMAccountType=" + 0x30000001 + ")(adminCount=1))", System.DirectoryServices.Protocols.SearchScope.Subtree, "distinguishedName", "adminCount");
-                    SearchResponse SPR = (SearchResponse) LC.SendRequest(SR);
-
-                    foreach (SearchResultEntry oEntry in SPR.Entries)
+                    // Paged like the OU pass above, so a node with more of these accounts than
+                    // the server's size limit is read in full.
+                    PageResultRequestControl AdminPRRC = new PageResultRequestControl(1000);
+                    SR.Controls.Add(AdminPRRC);
+                    while (true)
                     {
-                        try
-                        {
-                            string DN = oEntry.Attributes["distinguishedName"][0].ToString();
+                        SearchResponse SPR = (SearchResponse) LC.SendRequest(SR);
 
-                            // A missing adminCount keeps the value "false", so only an exact "1"
-                            // marks the account as admin.
-                            string AdminCount = "false";
+                        foreach (SearchResultEntry oEntry in SPR.Entries)
+                        {
                             try
                             {
-                                AdminCount = oEntry.Attributes["adminCount"][0].ToString();
-                            }
-                            catch { }
+                                string DN = oEntry.Attributes["distinguishedName"][0].ToString();
 
-                            bool b = (AdminCount == "1");
-                            await DoUAMFromSidrAsync(NodeInfo, DN, b, Conn, requestInfo, LogDeep + 1, Token);
+                                // A missing adminCount keeps the value "false", so only an exact "1"
+                                // marks the account as admin.
+                                string AdminCount = "false";
+                                try
+                                {
+                                    AdminCount = oEntry.Attributes["adminCount"][0].ToString();
+                                }
+                                catch { }
+
+                                bool b = (AdminCount == "1");
+                                await DoUAMFromSidrAsync(NodeInfo, DN, b, Conn, requestInfo, LogDeep + 1, Token);
+                            }
+                            catch (Exception Ex)
+                            {
+                                cLogManager.DefaultLogger.LogException(Ex, LogLevels.Error);
+                            }
                         }
-                        catch (Exception Ex)
-                        {
-                            cLogManager.DefaultLogger.LogException(Ex, LogLevels.Error);
-                        }
+
+                        PageResultResponseControl AdminPRRCRes = (PageResultResponseControl)SPR.Controls[0];
+                        if (AdminPRRCRes.Cookie.Length == 0) break;
+                        AdminPRRC.Cookie = AdminPRRCRes.Cookie;
                     }
                 }
 
@@ -1022,8 +1034,8 @@ namespace LORDALIX.DataHistoryProvider
 
 
         /// <summary>
-        /// For computers this upserts one domain row keyed on name and name_nb, taken from this
-        /// entry's RID and domain-controller attributes. Users write nothing here.
+        /// For domain controllers this upserts one domain row keyed on name and name_nb, taken from
+        /// this entry's RID and domain-controller attributes. Other entries write nothing here.
         /// </summary>
         private async Task ProcessAdditionalTables(cDbConnection Conn, SearchResultEntry Entry, enumFasdInformationClass InformationClass, cDataHistoryAdScanNode Node, cDbAdScanNode NodeInfo, cF4sdWebRequestInfo requestInfo, int LogDeep, CancellationToken Token)
         {
@@ -1106,6 +1118,9 @@ namespace LORDALIX.DataHistoryProvider
                             }
 
                             bool res;
+                            // Only a domain controller writes the row, so an ordinary computer
+                            // scanned after it does not overwrite its RID data and flag.
+                            if ((int)SqlParams["domain_controller"] == 1)
                             {
                                 res = await DataHistorySqlHelper.DoUpdateOrInsertAsync(
                                     Conn,

@@ -28,6 +28,9 @@ rootDSE $here/rootdse.ldif
 access to dn.base="" by * read
 access to attrs=userPassword by anonymous auth by * none
 access to * by users read by * none
+# a size limit as AD's MaxPageSize, scaled to the test directory: a search without paging gets one
+# entry at most (more end in "size limit exceeded"), a paged search pages through all
+sizelimit size.soft=1 size.hard=1 size.pr=1000 size.prtotal=unlimited
 database mdb
 suffix "DC=corp,DC=example,DC=com"
 rootdn "CN=Administrator,CN=Users,DC=corp,DC=example,DC=com"

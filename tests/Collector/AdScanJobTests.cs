@@ -98,10 +98,13 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
                 .ToDictionary(R => (string)R[0]);
             Assert.Subset(Users.Keys.ToHashSet(), new HashSet<string> { "anna.berger", "bernd.koch", "carla.diaz" });
             Assert.DoesNotContain("import.pending", Users.Keys);
+            // a computer account in the users' OU is no user
+            Assert.DoesNotContain(Users.Keys, K => K.EndsWith("$"));
             Assert.Equal("Anna Berger", Users["anna.berger"][1]);
             Assert.Equal("anna.berger@corp.example.com", Users["anna.berger"][4]);
             Assert.Equal("CORP", Users["anna.berger"][5]);
-            // userAccountControl 514 is a disabled account; adminCount=1 comes from the admin pass
+            // userAccountControl 514 is a disabled account; adminCount=1 comes from the admin pass,
+            // which pages past the directory's size limit
             Assert.False(Convert.ToBoolean(Users["bernd.koch"][2]));
             Assert.True(Convert.ToBoolean(Users["anna.berger"][2]));
             Assert.True(Convert.ToBoolean(Users["carla.diaz"][3]));
@@ -113,9 +116,9 @@ namespace LORDALIX.DataHistoryProvider.Tests.Collector
             Assert.Equal("pc-0001$@corp.example.com", Computers["PC-0001"][2]);
             Assert.False(Convert.ToBoolean(Computers["PC-0002"][1]));
 
-            // each computer upserts its domain's row
-            var Domain = (await F.QueryAsync("SELECT [name], [name_nb] FROM [domain data from LDAP scan]")).Single();
-            Assert.Equal(new object[] { "corp.example.com", "CORP" }, Domain);
+            // the domain controller writes its domain's row; the workstations after it leave it
+            var Domain = (await F.QueryAsync("SELECT [name], [name_nb], [domain_controller] FROM [domain data from LDAP scan]")).Single();
+            Assert.Equal(new object[] { "corp.example.com", "CORP", 1 }, Domain.Select(V => V is long L ? (int)L : V));
             Assert.DoesNotContain("Invalid object name", F.ScanLog);
         }
 
