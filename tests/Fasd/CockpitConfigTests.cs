@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using LORDALIX.FASD.Base;
 using LORDALIX.XML;
 using Xunit;
@@ -77,6 +78,17 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
                 + "<StateCategory Name=\"A\" />\n<StateCategory Name=\"B\" />\n</CategoriesStatic></HealthCard></HealthCards></F4SD-HealthCard-Configuration>", Messages);
             Assert.Equal(new[] { 3, 4 }, Messages.Where(M => M.Message.Contains("no valid <State>")).Select(M => M.Line));
 
+            // two translators of one name: the second is reported, the first and the rest of the card stay
+            Messages.Clear();
+            const string Translator = "<Translator Name=\"t\"><DefaultTranslation Name=\"Unknown\" StateLevel=\"Error\" /><Translation Name=\"Yes\" StateLevel=\"Info\"><Value>{0}</Value></Translation></Translator>";
+            var Cards = (cF4SDHealthCardConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, "<F4SD-HealthCard-Configuration><HealthCards>\n"
+                + "<HealthCard Name=\"C\" InformationClass=\"Computer\"><Translations>\n" + string.Format(Translator, "1") + "\n" + string.Format(Translator, "2") + "\n</Translations>"
+                + CardRest.Replace("<CategoriesStatic>", "<CategoriesStatic>\n<StateCategory Name=\"A\" />\n") + "</HealthCards></F4SD-HealthCard-Configuration>", Messages);
+            var Kept = Assert.IsType<cHealthCardTranslator>(Assert.Single(Cards.HealthCards["C"].Prerequisites.Translations).Value);
+            Assert.Equal("1", Kept.Translations.Single().Values.Single());
+            Assert.Contains(Messages, M => M.Message.Contains("Name='t'"));
+            Assert.Contains(Messages, M => M.Message.Contains("no valid <State>") && M.Line == 6);
+
             // two adjustable parameters of one name: the second is reported, the first stays
             Messages.Clear();
             var QuickActions = (cFasdQuickActionConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.quickActions, "<F4SD-QuickAction-Configuration><QuickActions>\n"
@@ -88,6 +100,11 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             Assert.Contains(Messages, M => M.Message.Contains("Name='p'") && M.Line == 4);
         }
 
+        // the rest of a computer card "C": a header and one state in each static section
+        private const string CardRest = "<Header><HeaderValue InformationClass=\"Computer\" ParameterName=\"N\" /></Header>"
+            + "<CategoriesStatic><StateCategory Name=\"S\"><State-Info Name=\"A\" ValueTable=\"ad-computer\" ValueColumn=\"default\" /></StateCategory></CategoriesStatic>"
+            + "<CategoriesStatic-Slim><StateCategory Name=\"S\"><State-Info Name=\"A\" ValueTable=\"ad-computer\" ValueColumn=\"default\" /></StateCategory></CategoriesStatic-Slim></HealthCard>";
+
         private static cHealthCardTable Table(string Name, bool IsStatic, string Column, params object[] Values)
         {
             var T = new cHealthCardTable() { Name = Name, IsStatic = IsStatic };
@@ -96,7 +113,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
         }
 
         [Fact]
-        public void HealthCardComputesAndFormatsValues()
+        public async Task HealthCardComputesAndFormatsValues()
         {
             var Config = (cF4SDHealthCardConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, ReadOnly: true);
             var Card = Config.HealthCards["Computer"];
@@ -104,6 +121,15 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             var Tables = cHealthCard.GetRequiredTables(Card);
             Assert.Superset(new HashSet<string> { "ad-computer", "agnt-computer-disk", "agnt-computer", "agnt-computer-perf" }, Tables);
             Assert.DoesNotContain(Tables, T => T.StartsWith("Computation_"));
+            // two computations that read each other end with the tables they read
+            var Cycle = (cF4SDHealthCardConfig)cFasdBaseConfig.GetConfigByType(enumFasdConfigurationType.healthCard, "<F4SD-HealthCard-Configuration><HealthCards>"
+                + "<HealthCard Name=\"C\" InformationClass=\"Computer\"><Computations>"
+                + "<Computation-LinearAddition Name=\"A\" ValueTable0=\"Computation_B\" ValueColumn0=\"default\" ValueTable1=\"agnt-computer\" ValueColumn1=\"memTotal\" />"
+                + "<Computation-LinearAddition Name=\"B\" ValueTable0=\"Computation_A\" ValueColumn0=\"default\" /></Computations>"
+                + CardRest.Replace("ad-computer", "Computation_A") + "</HealthCards></F4SD-HealthCard-Configuration>", new List<cXmlParserNodeMessage>());
+            var CycleTables = Task.Run(() => cHealthCard.GetRequiredTables(Cycle.HealthCards["C"]));
+            Assert.Same(CycleTables, await Task.WhenAny(CycleTables, Task.Delay(10000)));
+            Assert.Equal(new[] { "agnt-computer" }, await CycleTables);
 
             var Disk = Table("agnt-computer-disk", true, "used", 50.0);
             Disk.Columns["size"] = new cHealthCardTableColumn(Disk) { ColumnName = "size", Values = new List<object> { 200.0 } };
@@ -133,6 +159,23 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
             Assert.Equal("2d", cHealthCardStateBase.GetDisplayValue(48, RawValueType.Hour));
             Assert.Equal("1d 6h", cHealthCardStateBase.GetDisplayValue(30, RawValueType.Hour));
             Assert.Equal("", cHealthCardStateBase.GetDisplayValue(null, RawValueType.Integer));
+            Assert.Equal("42", cHealthCardStateBase.GetDisplayValue(42, RawValueType.Integer, hideNull: true));
+        }
+
+        [Fact]
+        public void UpgradeAddsTheSessionAndMobileDeviceCards()
+        {
+            var Xml = new System.Xml.XmlDocument();
+            Xml.LoadXml("<F4SD-HealthCard-Configuration><HealthCards><HealthCard Name=\"DefaultComputer\" /></HealthCards></F4SD-HealthCard-Configuration>");
+            Assert.True(new cF4SDHealthCardConfig().DoXmlUpdates(Xml.DocumentElement, withIntuneConfig: true, withMobileDeviceConfig: true, withCitrixConfig: true));
+
+            // the session card's host load widgets read the machine's memory and disk columns
+            const string Session = "HealthCards/HealthCard[@Name='DefaultVirtualSession']/Computations/Computation-LinearAddition[@Name='{0}']/@ValueColumn0";
+            Assert.Equal("Memory", Xml.DocumentElement.SelectSingleNode(string.Format(Session, "Memory_Used")).Value);
+            Assert.Equal("Disk", Xml.DocumentElement.SelectSingleNode(string.Format(Session, "Disk_Used")).Value);
+            // the mobile device card gets its management widget beside the overview
+            var Widgets = Xml.DocumentElement.SelectNodes("HealthCards/HealthCard[@Name='DefaultMobileDevice']/CategoriesStatic/StateCategory/State-Info[1]/@Name");
+            Assert.Contains("Management Info", Widgets.Cast<System.Xml.XmlNode>().Select(N => N.Value));
         }
     }
 }

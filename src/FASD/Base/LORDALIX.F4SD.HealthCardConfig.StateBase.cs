@@ -412,8 +412,8 @@ namespace LORDALIX.FASD.Base
         // hideNull: Do not display "(null)"
         public static string GetDisplayValue(object underlyingValue, RawValueType displayType, bool hideNull = false, int referencDays = 0)
         {
-            // Returns an empty string whenever hideNull is true, whatever the value.
-            if (hideNull == true || underlyingValue == null)
+            // A null value gives an empty string, so "(null)" is never shown.
+            if (underlyingValue == null)
                 return "";
 
             string display = null;

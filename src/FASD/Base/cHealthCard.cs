@@ -288,8 +288,9 @@ namespace LORDALIX.FASD.Base {
 				// replace computation tables by the tables their values come from
 				string computationPrefix = "Computation_";
 				// Loops until no computation names are left, because a computation's inputs can be
-				// other computations. Each pass removes one "Computation_" name, and a cycle
-				// between computations keeps the loop running.
+				// other computations. Each pass removes one "Computation_" name; a name already
+				// resolved is not added again, so a cycle between computations ends.
+				HashSet<string> resolvedComputations = new HashSet<string>();
 				while (output.Any(tableName => tableName.StartsWith(computationPrefix))) {
 					var computationKeyName = output.First(name => name.StartsWith(computationPrefix));
 					var computationName = computationKeyName.Substring(computationPrefix.Length);
@@ -298,12 +299,13 @@ namespace LORDALIX.FASD.Base {
 					var computation = cF4SDHealthCardConfig.GetComputationsWithName(healthCard, computationName);
 					if (computation?.Values?.Length > 0) {
 						foreach (var tableInfo in computation.Values) {
-							if (tableInfo.ValueTable != null)
+							if (tableInfo.ValueTable != null && !resolvedComputations.Contains(tableInfo.ValueTable))
 								output.Add(tableInfo.ValueTable);
 						}
 					}
 					// The name is removed after its inputs are added. A computation that refers to
 					// itself is therefore dropped rather than looped on.
+					resolvedComputations.Add(computationKeyName);
 					output.Remove(computationKeyName);
 				}
 

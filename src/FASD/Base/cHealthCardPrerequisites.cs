@@ -137,8 +137,8 @@ namespace LORDALIX.FASD.Base
 			{
 				if (CurrentStateNode == null) return dResult;
 
-				// When the current node is not an IStateNode, its parents are not visited and the
-				// result is empty.
+				// Nodes that are not IStateNode add nothing but still pass on their ancestors'
+				// entries; the node's own entries win over its ancestors'.
 				if (CurrentStateNode is IStateNode _CurrentState)
 				{
 					foreach (var c in _CurrentState.Prerequisites.NamedParameters)
@@ -146,11 +146,11 @@ namespace LORDALIX.FASD.Base
 						if (dResult.ContainsKey(c.Key)) continue;
 						dResult.Add(c.Key, c.Value);
 					}
-					foreach (var c in GetNamedParameters(CurrentStateNode.ParentNode))
-					{
-						if (dResult.ContainsKey(c.Key)) continue;
-						dResult.Add(c.Key, c.Value);
-					}
+				}
+				foreach (var c in GetNamedParameters(CurrentStateNode.ParentNode))
+				{
+					if (dResult.ContainsKey(c.Key)) continue;
+					dResult.Add(c.Key, c.Value);
 				}
 			}
 			catch (Exception exc)
