@@ -59,11 +59,12 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
         [Fact]
         public async Task CloudLogonSessionsMachinesAndMonitorScans()
         {
+            cCitrixCommunicationSystem System;
             using (var Server = new cTestHttpServer(CitrixCloud))
             {
                 var Cloud = new cCitrixCommunicationCloudBase(Server.Url);
                 Assert.True(await Cloud.LogonAsync(new cOAuthLogonInfo() { Tenant = Tenant, ClientID = "api-client", ClientSecret = "s3cret" }));
-                var System = new cCitrixCommunicationSystem(Cloud, "Cloud");
+                System = new cCitrixCommunicationSystem(Cloud, "Cloud");
                 System.Monitor.MaxPageSize = 2;
 
                 // customer and site from CVAD, rated against the machines the monitor reports
@@ -87,6 +88,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Fasd
                 var Sessions = await System.Monitor.Request.RequestListAsync("Sessions?$select=SessionKey");
                 Assert.Equal(new[] { "a", "b", "c" }, Sessions.Select(S => (string)S.Result.SessionKey));
             }
+            // with the service gone, the machine list fails rather than coming back empty
+            Assert.Null(await System.Monitor.GetMachineNamesAsync(CancellationToken.None));
         }
     }
 }

@@ -16,7 +16,7 @@ namespace LORDALIX.DataHistoryProvider.Tests.Foundation
         private static string NewJwt(int N, DateTime Expires) =>
             new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("m42", "dhp", new[] { new System.Security.Claims.Claim("n", N.ToString()) }, DateTime.UtcNow.AddMinutes(-1), Expires));
 
-        /// <summary>A Matrix42 server as the real one answers: API-token logon (key "key1" for an hour, "short" already expired), user info, a data query and the journal, each only with a valid bearer.</summary>
+        /// <summary>A Matrix42 server as the real one answers: API-token logon (key "key1" for an hour, "short" already expired), user info, a data query, a fragment list and the journal, each only with a valid bearer.</summary>
         private sealed class cM42Service : IDisposable
         {
             public readonly cTestHttpServer Server;
@@ -44,6 +44,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Foundation
                         return (200, "{\"Id\":\"" + UserId + "\",\"FirstName\":\"Ada\",\"LastName\":\"Lovelace\",\"ObjectID\":\"" + UserId + "\",\"LoginName\":\"LAB\\\\ada\"}");
                     if (Path == "/m42services/api/dataquery/q1")
                         return (200, "[{\"Name\":\"PC1\"}]");
+                    if (Path == "/m42services/api/data/fragments/spsuserclassbase")
+                        return (200, "[{\"Name\":\"Ada\"}]");
                     if (Path == "/m42services/api/journal/add" && Req.HttpMethod == "POST")
                     {
                         Journal.Enqueue(Body);
@@ -76,6 +78,8 @@ namespace LORDALIX.DataHistoryProvider.Tests.Foundation
             Assert.Equal(UserId, Info.User.Id);
             Assert.Equal("LAB\\ada", Info.User.LoginName);
             Assert.Equal("[{\"Name\":\"PC1\"}]", Data);
+            // a fragment list without options reads the whole list
+            Assert.Equal("[{\"Name\":\"Ada\"}]", await Client.GetFragmentListAsync("SPSUserClassBase", CancellationToken.None));
             Assert.Equal("{\"Text\":\"checked\"}", Assert.Single(Service.Journal));
             Assert.Null(await Client.GetDataQueryDataStringAsync("unknown"));
         }

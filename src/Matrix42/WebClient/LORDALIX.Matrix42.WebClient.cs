@@ -1117,7 +1117,7 @@ namespace LORDALIX.Matrix42.WebClient
 
         public static bool CustomCertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
         {
-            return true; // accepting any certificate here. It is ridiculous and over control. it is done for the sake of simplicity.
+            return error == System.Net.Security.SslPolicyErrors.None; // the certificate is accepted only when the platform reported no policy error
         }
 
         public async Task<eReason> CheckOnline()
@@ -1359,14 +1359,13 @@ namespace LORDALIX.Matrix42.WebClient
                 if (!String.IsNullOrEmpty(strOptions))
                 {
                     strOptions = "?" + strOptions.Remove(0, 1);
-
-
-                    string strError = $"getting M42 fragment list  for '{ddName}' with options {strOptions}";
-                    string url = string.Format(constFragmentList, ddName, strOptions);
-
-                    string _jsonResult = await GetApiJson(url, strError, Token, ReportTag);
-                    return _jsonResult;
                 }
+
+                string strError = $"getting M42 fragment list  for '{ddName}' with options {strOptions}";
+                string url = string.Format(constFragmentList, ddName, strOptions);
+
+                string _jsonResult = await GetApiJson(url, strError, Token, ReportTag);
+                return _jsonResult;
             }
             catch (Exception E)
             {

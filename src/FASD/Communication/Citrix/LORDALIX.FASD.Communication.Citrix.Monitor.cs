@@ -71,6 +71,8 @@ namespace LORDALIX.FASD.Communication.Citrix
 				_processor.ProcessScannedItemAsync,
 				token
 			);
+			// A failed request gives no list, as the CVAD variant does, rather than a partial one.
+			if (_count < 0) return null;
 
 			return _processor.Result;
 		}
